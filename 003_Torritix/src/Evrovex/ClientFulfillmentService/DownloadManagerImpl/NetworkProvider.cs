@@ -1,0 +1,7 @@
+namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
+{
+    public enum NetworkProvider
+    {
+        MsBits,
+    }
+}

@@ -1,0 +1,129 @@
+using System;
+using System.Globalization;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
+
+namespace Torritix.Evrovex.Core
+{
+    /// <summary>
+    /// Opens keys in an explicit 32- or 64-bit registry view by calling RegOpenKeyEx directly.
+    /// </summary>
+    public class RegistryFake4
+    {
+        public enum RegistryView
+        {
+            Registry64,
+            Registry32
+        }
+
+        [Flags]
+        enum KeyAccess : uint
+        {
+            KeyRead = 0x20019,
+            KeyWrite = 0x20006,
+            /// <summary>
+            /// Only one of these WOW64 flags is ever ORed into the read or write rights.
+            /// </summary>
+            KeyWow6464Key = 0x0100,
+            KeyWow6432Key = 0x0200,
+        }
+
+        [DllImport("Advapi32.dll", EntryPoint = "RegOpenKeyEx", SetLastError = true)]
+        private static extern int RegOpenKeyEx(UIntPtr hkey, string lpSubKey, uint ulOptions, KeyAccess samDesired, ref IntPtr phkResult);
+
+        public static RegistryKey GetKeyFromKeyName(String keyName, RegistryView view, bool isWritable)
+        {
+            if (keyName == null) 
+                return null;
+            
+            int i = keyName.IndexOf('\\');
+            // The hive name is compared case-insensitively, e.g. "hkey_local_machine\\SOFTWARE\\X"
+            // gives hive "HKEY_LOCAL_MACHINE" and subkey "SOFTWARE\\X".
+            var str = i != -1 ? keyName.Substring(0, i).ToUpper(CultureInfo.InvariantCulture) : keyName.ToUpper(CultureInfo.InvariantCulture);
+
+            var baseKey = UIntPtr.Zero;
+
+            switch (str)
+            {
+                case "HKEY_CURRENT_USER":
+                    baseKey = new UIntPtr(0x80000001);  
+                    break;
+                case "HKEY_LOCAL_MACHINE":
+                    baseKey = new UIntPtr(0x80000002);  
+                    break;
+                case "HKEY_CLASSES_ROOT":
+                    baseKey = new UIntPtr(0x80000000);  
+                    break;
+                case "HKEY_USERS":
+                    baseKey = new UIntPtr(0x80000003);  
+                    break;
+                case "HKEY_PERFORMANCE_DATA":
+                    baseKey = new UIntPtr(0x80000004);  
+                    break;
+                case "HKEY_CURRENT_CONFIG":
+                    baseKey = new UIntPtr(0x80000005);  
+                    break;
+                case "HKEY_DYN_DATA":
+                    baseKey = new UIntPtr(0x80000006);  
+                    break;
+            }
+            if (baseKey == UIntPtr.Zero)
+                return null;
+
+            // A bare hive name without a subkey returns null instead of opening the hive.
+            if ((i == -1) || ((i == keyName.Length)))
+                return null;
+
+            var subKey = keyName.Substring(i + 1, keyName.Length - i - 1);
+            // Write access or read access, plus the view flag; for Registry32 that is KeyRead |
+            // 0x0200.
+            var access = (KeyAccess) ((isWritable ? (uint) KeyAccess.KeyWrite : (uint) KeyAccess.KeyRead) | (uint) ((view == RegistryView.Registry32) ? KeyAccess.KeyWow6432Key : KeyAccess.KeyWow6464Key));
+            var zero = IntPtr.Zero;
+            int num3 = RegOpenKeyEx(baseKey, subKey, 0, access, ref zero);
+
+            // RegOpenKeyEx returns 0 on success; any error code gives null.
+            if (num3 == 0)
+            {
+                Type type = Type.GetType("Microsoft.Win32.SafeHandles.SafeRegistryHandle");
+                Type type2 = typeof(RegistryKey);
+
+                const BindingFlags InstanceNonPublicAttr = BindingFlags.NonPublic | BindingFlags.Instance;
+
+                // RegistryKey has no public constructor that takes a raw handle, so its non-public
+                // one is used through reflection; the true passed with the handle makes the
+                // SafeRegistryHandle own it and close it.
+                ConstructorInfo constructor = type2.GetConstructor(InstanceNonPublicAttr, null, CallingConventions.Any, new Type[] { type, typeof(bool) }, null);
+
+                ConstructorInfo info3 = type.GetConstructor(InstanceNonPublicAttr, null, CallingConventions.Any, new Type[] { typeof(IntPtr), typeof(bool) }, null);
+
+                object obj2 = info3.Invoke(new object[] { zero, true });
+                return (RegistryKey) constructor.Invoke(new object[] { obj2, isWritable });
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// The text after the last backslash is the value name, e.g. "HKEY_LOCAL_MACHINE\\A\\B\\V"
+        /// reads value "V" of key "A\\B".
+        /// </summary>
+        public static object GetValue(string path, RegistryView view, bool isWritable)
+        {
+            int i;
+            if ((i = path.LastIndexOf('\\')) != -1)
+            {
+                string keyName = path.Substring(0, i);
+                string name = path.Substring(i + 1);
+
+                var registryKey = GetKeyFromKeyName(keyName, view, isWritable);
+                if (registryKey != null)
+                    return registryKey.GetValue(name);
+            }
+
+            return null;
+        }
+    }
+
+}
