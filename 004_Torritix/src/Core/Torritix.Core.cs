@@ -21,7 +21,18 @@ namespace Torritix.Core
     {
         DontAskAgain = -1,
         Postpone = 0,
-        Allow = 1
+        Allow = 1,
+        // Names the callers use for the same three choices.
+        Undefined = Postpone,
+        NotYet = Postpone,
+        Ask = Postpone,
+        Later = Postpone,
+        Now = Allow,
+        Continue = Allow,
+        Download = Allow,
+        DontRemindMe = DontAskAgain,
+        WillNeverStartDelivering = DontAskAgain,
+        WindowsServiceFullyLaunched = DontAskAgain
     }
 
     /// <summary>
@@ -81,6 +92,19 @@ namespace Torritix.Core.DawsClient
         YellowBangFound,
         MenuItemClicked,
         CustomEvent,
-        ApplicationUninstall
+        ApplicationUninstall,
+        DeliveryStarted,
+
+        // Names the callers use for the kinds above.
+        Ping = ApplicationHeartbeat,
+        DownloadStart = DownloadStarted,
+        DownloadComplete = DownloadCompleted,
+        DownloadFinished = DownloadCompleted,
+        InstallStart = InstallationStarted,
+        InstallStarted = InstallationStarted,
+        InstallFinished = InstallationCompleted,
+        InstallFailed = InstallationFailed,
+        PackageResetUserSettings = ClientReset,
+        ServiceStoppingWithUninstall = ApplicationUninstall
     }
 }

@@ -18,7 +18,7 @@ namespace Torritix.Core.DawsClient
 {
     public static class DeviceInfo
     {
-        private static readonly ILog Log = Torritix.Core.DawsClient.Logging.GetWinServiceLogger();
+        private static readonly ILog Log = Torritix.Core.Logging.GetWinServiceLogger();
 
         #region To read the device info
         private static string _deviceInfoHeader = string.Empty;
@@ -222,7 +222,7 @@ namespace Torritix.Core.DawsClient
             const string STRING_REGISTRY_HKLM_TORRITIX_SOFTWARE_SUBKEY_UPDATES = "Updates";
             try
             {
-                object valueInRegistry = DawsClient.RegistryHelper.GetValue(STRING_REGISTRY_HKLM_TORRITIX_SOFTWARE, STRING_REGISTRY_HKLM_TORRITIX_SOFTWARE_SUBKEY_UPDATES);
+                object valueInRegistry = Torritix.Core.RegistryHelper.GetValue(STRING_REGISTRY_HKLM_TORRITIX_SOFTWARE, STRING_REGISTRY_HKLM_TORRITIX_SOFTWARE_SUBKEY_UPDATES);
                 // Only the text "true" counts as consent, in any letter case. A value that is not
                 // a string throws, is logged, and is treated as no consent.
                 if (valueInRegistry != null)
@@ -603,7 +603,7 @@ namespace Torritix.Core.DawsClient
             {
                 try
                 {
-                    var value = DawsClient.RegistryHelper.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\OOBE\Stats", "EndTimeStamp");
+                    var value = Torritix.Core.RegistryHelper.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\OOBE\Stats", "EndTimeStamp");
                     if (value != null)
                     {
                         Byte[] byteArray = (Byte[])value;

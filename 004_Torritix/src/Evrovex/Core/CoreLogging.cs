@@ -10,7 +10,7 @@ using log4net.Filter;
 using log4net.Layout;
 using log4net.Repository.Hierarchy;
 
-namespace Torritix.Evrovex.Core
+namespace Torritix.Core
 {
     /// <summary>
     /// Static helpers that hand out one log4net logger per log file, each created on first request
@@ -24,11 +24,11 @@ namespace Torritix.Evrovex.Core
         /// Per-user file names keep several interactive users from writing to the same log file;
         /// the service and shell-execute logs have one shared file.
         /// </summary>
-        public static readonly string MainLogFileName = Path.Combine(DeliveryConstants.File.CirrusLogPath, string.Format("Delivery ({0}).log", Environment.UserName));
-        public static readonly string ServiceLogFileName = Path.Combine(DeliveryConstants.File.CirrusLogPath, "Service.Log");
-        public static readonly string CrashLogFileName = Path.Combine(DeliveryConstants.File.CirrusLogPath, string.Format("Crash ({0}).log", Environment.UserName));
-        public static readonly string ShellExecuteLogFileName = Path.Combine(DeliveryConstants.File.CirrusLogPath, "ShellExecute.log");
-        public static readonly string WinSvcAdminLogFileName = Path.Combine(DeliveryConstants.File.CirrusLogPath, string.Format("ServiceAdmin ({0}).log", Environment.UserName));
+        public static readonly string MainLogFileName = Path.Combine(k.File.CirrusLogPath, string.Format("Delivery ({0}).log", Environment.UserName));
+        public static readonly string ServiceLogFileName = Path.Combine(k.File.CirrusLogPath, "Service.Log");
+        public static readonly string CrashLogFileName = Path.Combine(k.File.CirrusLogPath, string.Format("Crash ({0}).log", Environment.UserName));
+        public static readonly string ShellExecuteLogFileName = Path.Combine(k.File.CirrusLogPath, "ShellExecute.log");
+        public static readonly string WinSvcAdminLogFileName = Path.Combine(k.File.CirrusLogPath, string.Format("ServiceAdmin ({0}).log", Environment.UserName));
         #endregion
 
         #region Members

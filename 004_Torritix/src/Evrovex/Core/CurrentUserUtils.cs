@@ -2,7 +2,7 @@ using System.Linq;
 using System.Management;
 using System.Security.Principal;
 
-namespace Torritix.Evrovex.Core
+namespace Torritix.Core
 {
     public class CurrentUserUtils
     {

@@ -1,6 +1,6 @@
 using System.Collections;
 
-namespace Torritix.Evrovex.Core
+namespace Torritix.Core
 {
 	public static class EnumHelper
 	{

@@ -3,7 +3,7 @@ using System.Management;
 using System.Threading;
 using log4net;
 
-namespace Torritix.Evrovex.Core
+namespace Torritix.Core
 {
     public static class MiscUtils
     {

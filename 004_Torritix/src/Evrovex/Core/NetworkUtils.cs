@@ -5,7 +5,7 @@ using Microsoft.Win32;
 using log4net;
 
 
-namespace Torritix.Evrovex.Core
+namespace Torritix.Core
 {
     /// <summary>
     /// Has the routines to check the Internet Connection

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 
-namespace Torritix.Evrovex.Core
+namespace Torritix.Core
 {
     /// <summary>
     /// Opens keys in an explicit 32- or 64-bit registry view by calling RegOpenKeyEx directly.

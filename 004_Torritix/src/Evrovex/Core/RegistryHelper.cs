@@ -1,9 +1,10 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using log4net;
 using Microsoft.Win32;
 
-namespace Torritix.Evrovex.Core
+namespace Torritix.Core
 {
     public class RegistryHelper
     {
@@ -118,6 +119,32 @@ namespace Torritix.Evrovex.Core
 
             // Null defaults become the empty string, so this never returns null.
             return defaultValue;
+        }
+
+        /// <summary>
+        /// Typed settings are stored as strings, like every other setting, so the string getters
+        /// read them too. A value that does not parse gives the default.
+        /// </summary>
+        public static void SaveSetting(String settingName, int settingValue)
+        {
+            SaveSetting(settingName, settingValue.ToString(CultureInfo.InvariantCulture));
+        }
+
+        public static void SaveSetting(String settingName, DateTime settingValue)
+        {
+            SaveSetting(settingName, settingValue.ToString("o", CultureInfo.InvariantCulture));
+        }
+
+        public static int GetSetting(String settingName, int defaultValue)
+        {
+            int value;
+            return int.TryParse(GetSetting(settingName, (String)null), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : defaultValue;
+        }
+
+        public static DateTime GetSetting(String settingName, DateTime defaultValue)
+        {
+            DateTime value;
+            return DateTime.TryParse(GetSetting(settingName, (String)null), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value) ? value : defaultValue;
         }
 
         public static object GetValue(RegistryKey baseKey, String subKey, String valueName)

@@ -1,7 +1,7 @@
 using System.Resources;
 using System.Reflection;
 
-namespace Torritix.Evrovex.Core
+namespace Torritix.Core
 {
     /// <summary>
     /// Base name must match the embedded resource's namespace path, or lookups throw
@@ -17,6 +17,6 @@ namespace Torritix.Evrovex.Core
         /// One shared instance; resource lookups happen lazily per call, using the current UI
         /// culture unless one is passed.
         /// </summary>
-        private static ResourceManager resMan = new ResourceManager("Torritix.Evrovex.Core.Localization.Strings", Assembly.GetExecutingAssembly());
+        private static ResourceManager resMan = new ResourceManager("Torritix.Core.Localization.Strings", Assembly.GetExecutingAssembly());
     }
 }

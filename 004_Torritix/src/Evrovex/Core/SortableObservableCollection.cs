@@ -4,7 +4,7 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 
-namespace Torritix.Evrovex.Core
+namespace Torritix.Core
 {
 	public class SortableObservableCollection<T> : ObservableCollection<T>
 	{
