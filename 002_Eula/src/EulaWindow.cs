@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Interop;
 using System.Windows.Resources;
-using Torritix.Core.k;
+using static Torritix.Core.k;
 
 namespace Eula
 {

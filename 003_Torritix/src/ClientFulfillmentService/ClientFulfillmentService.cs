@@ -17,8 +17,6 @@ using Microsoft.Win32;
 using log4net;
 using log4net.Config;
 
-using Controller;
-using FulFillment;
 using Torritix.Core;
 using Torritix.Core.Localization;
 using Torritix.Evrovex.WebApps.Fulfillment.Client;
@@ -87,7 +85,12 @@ namespace Torritix.ClientFulfillmentService
             }
             catch { }
 
-            if (Debugger.IsAttached)
+            // WinSvcAdmin asks to skip the wait for the one launch it starts; the request is used up here.
+            bool skipDelay = RegistryHelper.GetSetting(Torritix.Core.k.ConfigKey.SkipOneTimeServiceLaunchDelay, "0") == "1";
+            if (skipDelay)
+                RegistryHelper.DeleteSetting(Torritix.Core.k.ConfigKey.SkipOneTimeServiceLaunchDelay);
+
+            if (Debugger.IsAttached || skipDelay)
                 _initializeTimer = new Timer(InitializeService, null, 0, Timeout.Infinite);
             else
                 _initializeTimer = new Timer(InitializeService, null, Torritix.Core.k.ServiceStartDelayMs, Timeout.Infinite);
@@ -177,7 +180,7 @@ namespace Torritix.ClientFulfillmentService
 
             try
             {
-                if (Controller.Controller.Instance.Initialize(ServiceName, SlowPollingFrequencyMin, FastPollingFrequencyMin, null, null, true))
+                if (Controller.Instance.Initialize(ServiceName, SlowPollingFrequencyMin, FastPollingFrequencyMin, null, null, true))
                 {
                     Log.Info("Receiver Started");
                 }
@@ -805,7 +808,7 @@ namespace Torritix.ClientFulfillmentService
 
             try
             {
-                Controller.Controller.Instance.ShutDownApp();
+                Controller.Instance.ShutDownApp();
             }
             catch (Exception e)
             {
@@ -937,8 +940,8 @@ namespace Torritix.ClientFulfillmentService
                     WaitForUserLogin();
 
                     Log.Info("Launching tray app if necessary.");
-                    Controller.Controller._trayAppLaunched = false;
-                    Controller.Controller.LaunchTrayAppIfNecessary();
+                    Controller._trayAppLaunched = false;
+                    Controller.LaunchTrayAppIfNecessary();
                     break;
 
                 default:

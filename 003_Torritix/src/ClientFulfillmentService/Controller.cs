@@ -20,6 +20,7 @@ using Torritix.ClientFulfillmentService.DownloadManagerImpl;
 using Torritix.ClientFulfillmentService.DTOExtensions;
 using Torritix.Core;
 using Torritix.Core.DawsClient;
+using Event = Torritix.Core.DawsClient.Event;
 using Torritix.Core.Localization;
 using Torritix.NamedPipe;
 using Torritix.Evrovex.WebApps.Fulfillment.Client;

@@ -5,7 +5,6 @@ using Torritix.Core;
 using Torritix.NamedPipe;
 using System.IO.Pipes;
 using Torritix.ClientFulfillmentService.DownloadManagerImpl;
-using Torritix.ClientFulfillmentService.Engines.FileTransfer;
 
 namespace Torritix.ClientFulfillmentService
 {

@@ -16,6 +16,11 @@ namespace Torritix.Core
         /// <summary>One-time wait before the service initializes, unless WinSvcAdmin asked to skip it.</summary>
         public const int ServiceStartDelayMs = 5 * 60 * 1000;
         public const int BindingMaxBufferSize = 16 * 1024 * 1024;
+        /// <summary>DAWS analytics event receiver; DawsTestUrl when Debug_UseTestServerDaws is 1.</summary>
+        public const string DawsUrl = "https://cloud.services.example/daws/LogEvent";
+        public const string DawsTestUrl = "https://sit.services.example/SIT/daws/LogEvent";
+        /// <summary>HMAC key the DAWS sender signs each event's parameters with; the server shares it.</summary>
+        public const string DawsSecretKey = "Torritix-DAWS-2014-6f1c9a3e";
 
         public static class File
         {

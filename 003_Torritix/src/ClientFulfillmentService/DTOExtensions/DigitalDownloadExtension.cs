@@ -32,14 +32,14 @@ namespace Torritix.ClientFulfillmentService.DTOExtensions
 	
     }
 
-	public class DigitalDownloadValidator
+	public static class DigitalDownloadValidator
 	{
         #region Private Declarations
         private static readonly ILog Log = Logging.GetWinServiceLogger();
         #endregion
 
         #region Public Methods
-		public static bool Validate(DigitalDownload dd, EntitlementListWrapper entilementsList)
+		public static bool Validate(this DigitalDownload dd, EntitlementListWrapper entilementsList)
 		{
 
 			// Required fields

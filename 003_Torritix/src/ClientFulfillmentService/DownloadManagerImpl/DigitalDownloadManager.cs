@@ -4,7 +4,6 @@ using System.ServiceModel;
 using System.ServiceModel.Activation;
 using Torritix.QUATAVIO.DigitalFulfillment.Contracts;
 using System.Timers;
-using Torritix.Helper.Common;
 using System.Diagnostics.Contracts;
 using log4net.Repository.Hierarchy;
 

@@ -7,7 +7,7 @@ using Torritix.NamedPipe;
 using Torritix.QUATAVIO.DigitalFulfillment.Contracts;
 using Torritix.QUATAVIO.Entitlement.Contracts.Enums;
 using Torritix.ClientFulfillmentService.DTOExtensions;
-using Torritix.Core.k;
+using static Torritix.Core.k;
 using log4net;
 
 namespace Torritix.ClientFulfillmentService.DownloadManagerImpl

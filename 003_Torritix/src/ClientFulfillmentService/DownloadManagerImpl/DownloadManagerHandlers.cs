@@ -6,7 +6,7 @@ using Torritix.QUATAVIO.DigitalFulfillment.Contracts;
 using Torritix.QUATAVIO.Entitlement.Contracts.Enums;
 using Torritix.ClientFulfillmentService.DTOExtensions;
 using Torritix.Core;
-using Torritix.Core.k;
+using static Torritix.Core.k;
 using Torritix.NamedPipe;
 using log4net;
 

@@ -9,7 +9,7 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
     public class MsBitsJobs : MsBitsEnum<IBackgroundCopyJob>
     {
         public MsBitsJobs(IEnumBackgroundCopyJobs jobs)
-            : base(() =>
+            : base(jobs.Reset, () =>
                        {
                            IBackgroundCopyJob job;
                            uint fetched = 0;
@@ -33,7 +33,7 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
     public class MsBitsFiles : MsBitsEnum<IBackgroundCopyFile>
     {
         public MsBitsFiles(IEnumBackgroundCopyFiles files)
-            : base(() =>
+            : base(files.Reset, () =>
                        {
                            IBackgroundCopyFile job;
                            uint fetched = 0;

@@ -96,7 +96,7 @@ namespace Torritix.Core.DawsClient
             }
         }
 
-        private static string GetPlatformName()
+        internal static string GetPlatformName()
         {
             try
             {
@@ -117,7 +117,7 @@ namespace Torritix.Core.DawsClient
             return _platformName;
         }
 
-        private static string GetPlatformId()
+        internal static string GetPlatformId()
         {
             try
             {

@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 using System.Net;
-using Torritix.Evrovex.Core;
+using Torritix.Core;
 
-namespace Torritix.Evrovex.ClientFulfillmentService
+namespace Torritix.ClientFulfillmentService
 {
     public class IconsMap
     {

@@ -8,12 +8,12 @@ using System.Xml.Serialization;
 using Torritix.QUATAVIO.DigitalFulfillment.Contracts;
 using Torritix.QUATAVIO.Entitlement.Contracts.Enums;
 using Torritix.QUATAVIO.Entitlement.Contracts.Models;
-using Torritix.Evrovex.NamedPipe;
+using Torritix.NamedPipe;
 using Torritix.Evrovex.WebApps.Fulfillment.Client;
-using Torritix.Evrovex.Core;
+using Torritix.Core;
 using log4net;
 
-namespace Torritix.Evrovex.ClientFulfillmentService
+namespace Torritix.ClientFulfillmentService
 {
     // Wrapper for list of Entitlements in order to be able to save/load from file.
     public class EntitlementListWrapper : IXmlSerializable
@@ -42,8 +42,8 @@ namespace Torritix.Evrovex.ClientFulfillmentService
 
         /// <summary>
         /// Only visible entitlements count. The three "All..." properties differ only in which
-        /// states count as done: here Installed or DisabledByUser; below Installed or
-        /// InstalledWithError; and lastly any of the three.
+        /// states count as done: here Completed or Disabled; below Completed or
+        /// Failed; and lastly any of the three.
         /// </summary>
         public bool AllInstalled
         {
@@ -52,7 +52,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                 lock (_entitlementsSync)
                 {
                     bool result = Initialized;
-                    if (_mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Installed && ent.State != EntitlementUiState.DisabledByUser))
+                    if (_mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Completed && ent.State != EntitlementUiState.Disabled))
                         result = false;
                     return result;
                 }
@@ -66,7 +66,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                 lock (_entitlementsSync)
                 {
                     bool result = Initialized;
-                    if (_mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Installed && ent.State != EntitlementUiState.InstalledWithError))
+                    if (_mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Completed && ent.State != EntitlementUiState.Failed))
                         result = false;
                     return result;
                 }
@@ -80,7 +80,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                 lock (_entitlementsSync)
                 {
                     bool result = Initialized;
-                    if (_mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Installed && ent.State != EntitlementUiState.InstalledWithError && ent.State != EntitlementUiState.DisabledByUser))
+                    if (_mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Completed && ent.State != EntitlementUiState.Failed && ent.State != EntitlementUiState.Disabled))
                         result = false;
                     return result;
                 }
@@ -95,7 +95,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                 // Unlike the other getters, this returns null rather than an empty list when the
                 // list is not loaded. Distinct is used because several entitlements may carry the
                 // same package ID.
-                return _map == null ? null : _map.Values.Where(val => val.DownloadStatus == status && val.PackageID.HasValue).Select(dto => (long)dto.PackageID.Value).Distinct().ToList();
+                return _map == null ? null : _map.Values.Where(val => val.DownloadStatus == status && val.PackageID != 0).Select(dto => dto.PackageID).Distinct().ToList();
             }
         }
 
@@ -127,7 +127,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             {
                 EntitlementDTO entitlement;
                 if (Initialized && _map.TryGetValue(entitlementId, out entitlement))
-                    return entitlement.PackageID.GetValueOrDefault();
+                    return (int)entitlement.PackageID;
             }
 
             return 0;
@@ -244,19 +244,19 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                         var conn = FulfillmentServiceUtils.CreateConnection();
                         foreach (var e in _map.Values)
                         {
-                            if (e.Status == EnumEntitlementStatus.Assigned && e.DownloadStatus != EnumDownloadStatus.Pending)
+                            if (e.Status == EnumEntitlementStatus.Assigned && e.DownloadStatus != EnumDownloadStatus.pending)
                             {
                                 Log.Info(string.Format("\tEID:{0}-PID:{1} has download status '{2}'; requesting download; manually changing local download status.", e.ID, e.PackageID, e.DownloadStatus));
                                 var status = conn.RequestDownload(e.ID);
-                                if (status == EnumRequestStatus.RequestAccepted)
+                                if (status == EnumRequestStatus.Success)
                                 {
-                                    // The local status is set to Pending and the UI state to
-                                    // PausedByClient as soon as the server accepts the request,
+                                    // The local status is set to pending and the UI state to
+                                    // Paused as soon as the server accepts the request,
                                     // without waiting for a server refresh. A rejected request
                                     // leaves both unchanged, so the item is checked again on the
                                     // next full rebuild.
-                                    e.DownloadStatus = EnumDownloadStatus.Pending;
-                                    _mapUiWrapper[e.ID].State = EntitlementUiState.PausedByClient;
+                                    e.DownloadStatus = EnumDownloadStatus.pending;
+                                    _mapUiWrapper[e.ID].State = EntitlementUiState.Paused;
                                 }
                                 else
                                     Log.ErrorFormat("\t\tRequestDownload() has failed with error {0}", status);
@@ -264,7 +264,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                         }
                     }
                     // This runs after the wrappers are created and after the re-download loop, so
-                    // a DisabledByUser choice overrides the PausedByClient state set above. It
+                    // a Disabled choice overrides the Paused state set above. It
                     // runs only when the list is rebuilt; entries added by the merge branch do not
                     // get the user's disable choices applied here.
                     UpdateUserDownloadChoice();
@@ -300,11 +300,11 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             {
                 // If the file is missing, nothing changes. The file is expected to have a
                 // UserDownloadChoices root with one ID child per disabled entitlement.
-                if (System.IO.File.Exists(Constants.File.CirrusAppDataPath + "\\entitlementStatus.xml"))
+                if (System.IO.File.Exists(k.File.DisabledEntitlementsFile))
                 {
                     XmlDocument xmldoc = new XmlDocument();
                     xmldoc.XmlResolver = null;
-                    xmldoc.Load(Constants.File.CirrusAppDataPath + "\\entitlementStatus.xml");
+                    xmldoc.Load(k.File.DisabledEntitlementsFile);
                     XmlNodeList idNodes;
                     foreach (EntitlementDTO entitlementStatus in _map.Values)
                     {
@@ -318,7 +318,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                             if (id.InnerText == entitlementStatus.ID.ToString())
                             {
                                 //We have a match, so make the entitlement be disabled. 
-                                _mapUiWrapper[entitlementStatus.ID].State = EntitlementUiState.DisabledByUser;
+                                _mapUiWrapper[entitlementStatus.ID].State = EntitlementUiState.Disabled;
                                 Log.DebugFormat("Entitlement " + entitlementStatus.Name + " set to state Disabled");
                             }
                         }
@@ -346,11 +346,11 @@ namespace Torritix.Evrovex.ClientFulfillmentService
 
                 foreach (var entitlement in _map.Values)
                 {
-                    if (entitlement.PackageID.HasValue)
+                    if (entitlement.PackageID != 0)
                     {
                         // this IF shouldn't be true... the service should never give the app duplicate package IDs
-                        if (!_mapPackageIdToEntitlement.ContainsKey(entitlement.PackageID.Value))
-                            _mapPackageIdToEntitlement.Add(entitlement.PackageID.Value, entitlement);
+                        if (!_mapPackageIdToEntitlement.ContainsKey(entitlement.PackageID))
+                            _mapPackageIdToEntitlement.Add(entitlement.PackageID, entitlement);
                         else
                         {
                             Log.InfoFormat("   Found entitlement (ID {0}) with duplicate Package ID = {1}.", entitlement.ID, entitlement.PackageID);
@@ -412,6 +412,49 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                     _mapUiWrapper.TryGetValue(id, out wrapper);
             }
             return wrapper;
+        }
+
+        public EntitlementDTO FindEntitlementById(int id)
+        {
+            EntitlementDTO entitlement = null;
+            lock (_entitlementsSync)
+            {
+                if (Initialized)
+                    _map.TryGetValue(id, out entitlement);
+            }
+            return entitlement;
+        }
+
+        /// <summary>
+        /// The do-not-reinstall (DNR) list: entitlements the service already installed once. It is
+        /// kept in the registry (comma-separated IDs), not in the state file, so it outlives a
+        /// settings reset.
+        /// </summary>
+        private const string DnrListSetting = "DONT_REINSTALL_ENTITLEMENTS";
+
+        public List<int> GetDnrList()
+        {
+            return RegistryHelper.GetSetting(DnrListSetting, "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
+        }
+
+        public void AddEntitlementToDnrList(int id)
+        {
+            var list = GetDnrList();
+            if (!list.Contains(id))
+                RegistryHelper.SaveSetting(DnrListSetting, string.Join(",", list.Concat(new[] { id })));
+        }
+
+        public void RemoveEntitlementFromDnrList(int id)
+        {
+            var list = GetDnrList();
+            if (list.Remove(id))
+                RegistryHelper.SaveSetting(DnrListSetting, string.Join(",", list));
+        }
+
+        public void ClearDnrList()
+        {
+            if (RegistryHelper.SettingExists(DnrListSetting))
+                RegistryHelper.DeleteSetting(DnrListSetting);
         }
 
         /// <summary>

@@ -1,0 +1,14 @@
+using System.Windows;
+
+namespace EULA
+{
+    // A plain Application (no App.xaml) so that Program.Main stays the entry point.
+    public class App : Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            new Eula.EulaWindow().Show();
+        }
+    }
+}
