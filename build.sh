@@ -2,13 +2,26 @@
 # Builds every project of the solution; "./build.sh test" also runs the xunit tests under Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
+# Native stand-ins (stubs/Native/<name>.c -> stubs/Native/bin/lib<name>.so), copied beside the programs.
+mkdir -p stubs/Native/bin
+for c in stubs/Native/*.c; do gcc -O2 -Wall -shared -fPIC -o "stubs/Native/bin/lib$(basename "$c" .c).so" "$c"; done
+mkdir -p stubs/ServiceTag/bin
+gcc -shared -fPIC -O2 -o stubs/ServiceTag/bin/libServiceTagPlusPlus.so stubs/ServiceTag/ServiceTagPlusPlus.c
 dotnet build Torritix.slnx -c Release -nologo -v q
 [ "${1:-}" = "test" ] || exit 0
 
 export MONO_REGISTRY_PATH="$(mktemp -d)"
+# The cloud services stand-in, on a copy of its sample data (the tests read TORRITIX_CLOUD_DATA).
+stubs/setup-cloud.sh
+export TORRITIX_CLOUD_DATA="$(mktemp -d)"
+cp -r stubs/CloudServer/data/. "$TORRITIX_CLOUD_DATA"
+mono stubs/CloudServer/bin/Release/CloudServer.exe "$TORRITIX_CLOUD_DATA" > "$TORRITIX_CLOUD_DATA/server.out" 2>&1 &
+cloud_pid=$!
+trap 'kill $cloud_pid 2>/dev/null || true' EXIT
+for _ in $(seq 60); do grep -q listening "$TORRITIX_CLOUD_DATA/server.out" && break; kill -0 $cloud_pid || { cat "$TORRITIX_CLOUD_DATA/server.out"; exit 1; }; sleep 0.5; done
 runner="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472" -name xunit.console.exe | head -1)"
 set +e
-mono "$runner" tests/bin/Release/Torritix.Tests.dll -nologo -parallel none | tee /tmp/torritix-tests.log
+mono "$runner" tests/bin/Release/Torritix.Tests.dll -nologo -noshadow -parallel none | tee /tmp/torritix-tests.log
 rc=${PIPESTATUS[0]}
 set -e
 awk '/Total:/ { gsub(",", ""); for (i = 1; i <= NF; i++) { if ($i == "Total:") t = $(i+1); if ($i == "Failed:") f = $(i+1); if ($i == "Errors:") e = $(i+1) } }

@@ -102,7 +102,7 @@ namespace Torritix.Stubs.CloudServer
         public EnumRequestStatus RequestDownload(string deviceID, int entitlementID)
         {
             if (!UpdateDownloadStatus(deviceID, entitlementID, EnumDownloadStatus.pending))
-                throw new WebFaultException(HttpStatusCode.NotFound);
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
             return EnumRequestStatus.Success;
         }
 
@@ -137,7 +137,11 @@ namespace Torritix.Stubs.CloudServer
         public Stream GetFile(string name)
         {
             string file = Path.Combine(DataFolder, "files", Path.GetFileName(name));
-            if (!File.Exists(file)) throw new WebFaultException(HttpStatusCode.NotFound);
+            if (!File.Exists(file))
+            {
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
+                return null;
+            }
             WebOperationContext.Current.OutgoingResponse.ContentType = "application/octet-stream";
             return File.OpenRead(file);
         }

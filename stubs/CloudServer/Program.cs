@@ -31,6 +31,7 @@ namespace Torritix.Stubs.CloudServer
                 Add(host, service, typeof(IDawsEvents), prefix + "daws");
             }
             Add(host, service, typeof(IFileStore), "files");
+            host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
             host.Open();
             Console.WriteLine("CloudServer listening on {0}, data in {1}", host.BaseAddresses[0], service.DataFolder);
             Thread.Sleep(Timeout.Infinite);

@@ -37,7 +37,7 @@ namespace Torritix.Core
         public static void LaunchAppOnActiveDesktop(string exe)
         {
             Log.InfoFormat("Launching '{0}' on the active desktop.", exe);
-            Process.Start(exe).Dispose();
+            using (Process.Start(exe)) { }
         }
 
         public static void LaunchAppOnActiveDesktopAndWait(ProcessStartInfo psi, out int exitCode)

@@ -103,7 +103,7 @@ namespace Torritix.Core
                     { "ad2", dawsEvent.AdditionalData2 ?? "" },
                     { "fs", dawsEvent.FileSize.HasValue ? dawsEvent.FileSize.Value.ToString() : "" },
                     { "ec", dawsEvent.ExitCode.ToString() },
-                    { "di", DeviceInfo.GetDeviceInfoHeader(includeDetails) ?? "" },
+                    { "di", DeviceInfo.GetDeviceInfoHeader(includeDetails) },
                     { "ts", DateTime.UtcNow.ToString("o") },
                 };
                 nvc.Add("hmac", Encryption.ComputeHash(k.DawsSecretKey, nvc));
