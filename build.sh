@@ -15,13 +15,14 @@ export MONO_REGISTRY_PATH="$(mktemp -d)"
 stubs/setup-cloud.sh
 export TORRITIX_CLOUD_DATA="$(mktemp -d)"
 cp -r stubs/CloudServer/data/. "$TORRITIX_CLOUD_DATA"
+for _ in $(seq 180); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null || break; sleep 1; done  # port 443 taken: wait
 mono stubs/CloudServer/bin/Release/CloudServer.exe "$TORRITIX_CLOUD_DATA" > "$TORRITIX_CLOUD_DATA/server.out" 2>&1 &
 cloud_pid=$!
 trap 'kill $cloud_pid 2>/dev/null || true' EXIT
 for _ in $(seq 60); do grep -q listening "$TORRITIX_CLOUD_DATA/server.out" && break; kill -0 $cloud_pid || { cat "$TORRITIX_CLOUD_DATA/server.out"; exit 1; }; sleep 0.5; done
 runner="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472" -name xunit.console.exe | head -1)"
 set +e
-mono "$runner" tests/bin/Release/Torritix.Tests.dll -nologo -noshadow -parallel none | tee /tmp/torritix-tests.log
+mono "$runner" tests/bin/Release/Torritix.Tests.dll -nologo -noshadow -parallel none ${XUNIT_ARGS:-} | tee /tmp/torritix-tests.log
 rc=${PIPESTATUS[0]}
 set -e
 awk '/Total:/ { gsub(",", ""); for (i = 1; i <= NF; i++) { if ($i == "Total:") t = $(i+1); if ($i == "Failed:") f = $(i+1); if ($i == "Errors:") e = $(i+1) } }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.ServiceModel.Channels;
 using System.Text;
 using Torritix.Core;
 using Torritix.Entitlement.Service;
@@ -67,10 +69,18 @@ namespace Torritix.Tests
         }
 
         [Fact]
-        public void AReplyOtherThan200RaisesInStpPasser()
+        public void AReplyOtherThan200Raises()
         {
-            var ex = Assert.ThrowsAny<Exception>(() => FulfillmentServiceUtils.CreateConnection().RequestDownload(999));
-            Assert.Contains("unexpected Status Code 'NotFound'", ex.ToString());
+            // Mono's channel raises on an HTTP error status (404: unknown entitlement) before the
+            // inspector sees it; StpPasser raises on any other status it is handed.
+            Assert.ThrowsAny<Exception>(() => FulfillmentServiceUtils.CreateConnection().RequestDownload(999));
+
+            var reply = Message.CreateMessage(MessageVersion.None, "");
+            reply.Properties[HttpResponseMessageProperty.Name] = new HttpResponseMessageProperty { StatusCode = HttpStatusCode.Accepted };
+            var ex = Assert.Throws<Exception>(() => new StpPasser().AfterReceiveReply(ref reply, null));
+            Assert.Equal("The service returned unexpected Status Code 'Accepted'.", ex.Message);
+            reply.Properties[HttpResponseMessageProperty.Name] = new HttpResponseMessageProperty { StatusCode = HttpStatusCode.OK };
+            new StpPasser().AfterReceiveReply(ref reply, null);
         }
 
         [Fact]
@@ -102,12 +112,14 @@ namespace Torritix.Tests
             var logs = Path.Combine(Data, "logs");
             int before = Directory.Exists(logs) ? Directory.GetFiles(logs).Length : 0;
 
-            FulfillmentServiceUtils.CreateConnection().SendLog(new MemoryStream(Encoding.ASCII.GetBytes("log line one")));
+            var payload = Encoding.ASCII.GetBytes("log line one");
+            FulfillmentServiceUtils.CreateConnection().SendLog(new MemoryStream(payload));
 
             var stored = Directory.GetFiles(logs).OrderBy(f => f).Last();
             Assert.Equal(before + 1, Directory.GetFiles(logs).Length);
             Assert.Contains("POST /ClientServices/Client.svc/Logging/SendLog", File.ReadAllText(Path.Combine(Data, "requests.log")));
-            Assert.NotEmpty(File.ReadAllBytes(stored));
+            // Mono's client sends the MemoryStream serialized, its buffer in Base64.
+            Assert.Contains(Convert.ToBase64String(payload), File.ReadAllText(stored));
         }
 
         [Fact]

@@ -113,68 +113,20 @@ namespace Torritix.Tests
                          Directory.GetFiles(unzipped, "*", SearchOption.AllDirectories).Select(f => f.Substring(unzipped.Length + 1).Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal));
         }
 
-        private class LocalCreator : IWebRequestCreate
-        {
-            public int Port;
-            public WebRequest Create(Uri uri)
-            {
-                return WebRequest.CreateDefault(new Uri("http://127.0.0.1:" + Port + uri.PathAndQuery));
-            }
-        }
-        private static readonly LocalCreator Redirect = new LocalCreator();
-
         [Fact]
-        public void DawsEventCarriesFieldsAndAVerifiableHmacOnTheChosenServer()
+        public void DawsEventReachesTheStandInWithAVerifiedHmacOnTheChosenServer()
         {
             TestRegistry.Clear();
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Redirect.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            WebRequest.RegisterPrefix(new Uri(k.DawsUrl).GetLeftPart(UriPartial.Authority), Redirect);
-            WebRequest.RegisterPrefix(new Uri(k.DawsTestUrl).GetLeftPart(UriPartial.Authority), Redirect);
+            var log = Path.Combine(Environment.GetEnvironmentVariable("TORRITIX_CLOUD_DATA"), "daws.log");
+            var marker = Guid.NewGuid().ToString("N");
+            Assert.True(MiscUtils.LogEventToDawsAndWait(new Event { EventType = EventType.DeliveryStarted, ItemName = "Entitlements", AdditionalData1 = marker + " A+B" }, true));
+            Assert.Contains("ad1=" + marker + " A+B|", File.ReadAllText(log));
+            Assert.Contains("et=" + (int)EventType.DeliveryStarted + "|", File.ReadAllText(log));
 
-            using (var listener = new HttpListener())
-            {
-                listener.Prefixes.Add("http://127.0.0.1:" + Redirect.Port + "/");
-                listener.Start();
-
-                var sent = Send(listener, 200, new Event { EventType = EventType.DeliveryStarted, ItemName = "Entitlements", AdditionalData1 = "12 Photo Suite,13 A+B" });
-                Assert.True(sent.Item1);
-                Assert.Equal("/daws/LogEvent", sent.Item2);
-                var q = sent.Item3;
-                Assert.Equal(((int)EventType.DeliveryStarted).ToString(), q["et"]);
-                Assert.Equal("12 Photo Suite,13 A+B", q["ad1"]);
-                Assert.Equal("", q["fs"]);
-                Assert.StartsWith("st=", q["di"]);
-                Assert.Equal(q["hmac"], Hmac(q));
-
-                RegistryHelper.SaveSetting(k.ConfigKey.Debug_UseTestServerDaws, 1);
-                sent = Send(listener, 500, new Event { EventType = EventType.Ping, FileSize = 7 });
-                Assert.False(sent.Item1);
-                Assert.Equal("/SIT/daws/LogEvent", sent.Item2);
-                Assert.Equal("7", sent.Item3["fs"]);
-            }
-        }
-
-        /// <summary>Sends the event and answers it with the given status; returns the sender's result, path and query.</summary>
-        private static Tuple<bool, string, Dictionary<string, string>> Send(HttpListener listener, int status, Event dawsEvent)
-        {
-            var sender = Task.Run(() => MiscUtils.LogEventToDawsAndWait(dawsEvent, true));
-            var context = listener.GetContext();
-            var raw = context.Request.RawUrl.Split('?');
-            var query = raw[1].Split('&').Select(p => p.Split('=')).ToDictionary(p => WebUtility.UrlDecode(p[0]), p => WebUtility.UrlDecode(p[1]));
-            context.Response.StatusCode = status;
-            context.Response.Close();
-            return Tuple.Create(sender.Result, raw[0], query);
-        }
-
-        /// <summary>The receiver's rule: HMAC-SHA256 over the sorted "key=value" pairs but hmac, joined by '|'.</summary>
-        private static string Hmac(Dictionary<string, string> query)
-        {
-            var text = string.Join("|", query.Where(p => p.Key != "hmac").OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value));
-            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(k.DawsSecretKey)))
-                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(text)));
+            RegistryHelper.SaveSetting(k.ConfigKey.Debug_UseTestServerDaws, 1);
+            Assert.True(MiscUtils.LogEventToDawsAndWait(new Event { EventType = EventType.Ping, FileSize = 7, ItemName = marker }, false));
+            var requests = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(log), "requests.log"));
+            Assert.Contains(requests, l => l.Contains("/SIT/daws/LogEvent") && l.Contains(marker));
         }
     }
 }

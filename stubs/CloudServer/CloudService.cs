@@ -15,6 +15,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
 using System.Text;
+using System.Web;
 using System.Xml.Serialization;
 using Torritix.Core;
 using Torritix.Entitlement.Service;
@@ -131,7 +132,6 @@ namespace Torritix.Stubs.CloudServer
             Directory.CreateDirectory(DataFile("logs"));
             string file = Path.Combine(DataFile("logs"), "log-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".bin");
             using (var f = File.Create(file)) log.CopyTo(f);
-            Append("requests.log", "stored upload " + file);
         }
 
         public Stream GetFile(string name)
@@ -152,7 +152,8 @@ namespace Torritix.Stubs.CloudServer
         /// </summary>
         public void LogEvent()
         {
-            NameValueCollection q = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters;
+            // Form decoding ('+' is a space), as the sender encodes.
+            NameValueCollection q = HttpUtility.ParseQueryString(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.Query);
             string signed = string.Join("|", q.AllKeys.Where(key => key.ToLower() != "hmac").OrderBy(key => key).Select(key => key + "=" + q[key]));
             string hmac;
             using (var h = new HMACSHA256(Encoding.UTF8.GetBytes(k.DawsSecretKey)))

@@ -1,0 +1,118 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.ServiceModel;
+using System.ServiceProcess;
+using System.Threading;
+using Microsoft.Win32;
+using Torritix.ClientFulfillmentService;
+using Xunit;
+
+namespace Torritix.Tests
+{
+    /// <summary>
+    /// The service's start as the service control manager (mono-service) drives it, against the
+    /// cloud stand-in build.sh starts (its data folder is TORRITIX_CLOUD_DATA).
+    /// </summary>
+    public class ServiceStartTests
+    {
+        private const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+
+        private static object Field(object obj, string name)
+        {
+            return obj.GetType().GetField(name, Any).GetValue(obj);
+        }
+
+        private static object Invoke(object obj, Type type, string name, params object[] args)
+        {
+            return type.GetMethod(name, Any).Invoke(obj, args);
+        }
+
+        private static void Until(Func<bool> condition, string what)
+        {
+            for (int i = 0; i < 600 && !condition(); i++)
+                Thread.Sleep(100);
+            Assert.True(condition(), what);
+        }
+
+        /// <summary>A finished Windows machine (out of audit mode) whose one-time OOBE wait already ran.</summary>
+        private static void SeedFinishedMachine()
+        {
+            TestRegistry.Clear();
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State"))
+                key.SetValue("ImageState", "IMAGE_STATE_COMPLETE");
+            using (var key = Registry.LocalMachine.CreateSubKey(TestRegistry.SettingsKey))
+                key.SetValue("OobeDate", DateTime.UtcNow.ToString());
+        }
+
+        [Fact]
+        public void OnStart_initializes_the_service_through_Controller_and_its_first_poll()
+        {
+            SeedFinishedMachine();
+            using (var key = Registry.LocalMachine.CreateSubKey(TestRegistry.SettingsKey))
+            {
+                key.SetValue("UserAgreedToEula", "1");
+                key.SetValue("SkipOneTimeServiceLaunchDelay", "1");
+            }
+            // A valid app config offering this very version: checked, no upgrade.
+            string config = Path.Combine(Environment.GetEnvironmentVariable("TORRITIX_CLOUD_DATA"), "config", "_upgradePath2.xml");
+            string sample = File.ReadAllText(config);
+            File.WriteAllText(config, sample.Replace("<AppHash></AppHash>", "<AppHash>0123456789abcdef0123456789abcdef</AppHash>")
+                .Replace("<AppUrl></AppUrl>", "<AppUrl>https://cloud.services.example/files/none.msi</AppUrl>"));
+            var service = new ClientFulfillmentService.ClientFulfillmentService();
+            var stateType = typeof(Controller).Assembly.GetType("Torritix.ClientFulfillmentService.State");
+            object state = stateType.GetProperty("Default").GetValue(null);
+            DateTime started = DateTime.Now.AddSeconds(-1);
+            try
+            {
+                Invoke(service, typeof(ServiceBase), "OnStart", new object[] { null });
+                Until(() => Field(service, "_initializeTimer") == null, "initialization finished");
+
+                Assert.Null(TestRegistry.Read("SkipOneTimeServiceLaunchDelay"));
+                Assert.Equal("1", TestRegistry.Read("RunCount"));
+                Assert.Equal("1", TestRegistry.Read("AppConfigProcessed"));
+                Assert.Equal("60", TestRegistry.Read("SlowPollingFrequencyMin"));
+                var host = (ServiceHost)Field(Controller.Instance, "_host");
+                Assert.Equal(CommunicationState.Opened, host.State);
+                Assert.Equal("net.pipe://localhost/DDDService", host.Description.Endpoints[0].Address.Uri.ToString());
+                Assert.True(((Thread)Field(Controller.Instance, "_thread")).IsAlive);
+                Until(() => (DateTime)stateType.GetProperty("LastPollingTime").GetValue(state) >= started, "first poll answered by the stand-in");
+            }
+            finally
+            {
+                File.WriteAllText(config, sample);
+                Invoke(service, typeof(ClientFulfillmentService.ClientFulfillmentService), "OnStop");
+            }
+            Assert.Null(Field(Controller.Instance, "_thread"));
+            Assert.Null(Field(Controller.Instance, "_host"));
+        }
+
+        [Theory]
+        [InlineData("-1", false)]
+        [InlineData("0", true)]
+        [InlineData("1", true)]
+        public void PreInitCheck_stops_only_when_the_user_never_wants_downloads(string choice, bool proceeds)
+        {
+            SeedFinishedMachine();
+            using (var key = Registry.LocalMachine.CreateSubKey(TestRegistry.SettingsKey))
+                key.SetValue("UserAgreedToStartDownloading", choice);
+            var service = new ClientFulfillmentService.ClientFulfillmentService();
+
+            Assert.Equal(proceeds, (bool)Invoke(service, service.GetType(), "PreInitCheck"));
+            Assert.Equal("1", TestRegistry.Read("RunCount"));
+        }
+
+        [Fact]
+        public void EULA_registry_decision_is_only_consulted_on_W7_and_W8()
+        {
+            SeedFinishedMachine();
+            using (var key = Registry.LocalMachine.CreateSubKey(TestRegistry.SettingsKey))
+                key.SetValue("UserAgreedToEula", "0");
+
+            // Under Mono the OS is not Windows 7/8, so a stored refusal does not stop the service.
+            string os = Core.MiscUtils.GetTorritixOsVersionWithoutArch();
+            Assert.False(os == "W7" || os == "W8");
+            Assert.True(ClientFulfillmentService.ClientFulfillmentService.UserHasAcceptedEula());
+        }
+    }
+}
