@@ -77,32 +77,10 @@ namespace Torritix.Core
                 return null;
 
             var subKey = keyName.Substring(i + 1, keyName.Length - i - 1);
-            // Write access or read access, plus the view flag; for Registry32 that is KeyRead |
-            // 0x0200.
-            var access = (KeyAccess) ((isWritable ? (uint) KeyAccess.KeyWrite : (uint) KeyAccess.KeyRead) | (uint) ((view == RegistryView.Registry32) ? KeyAccess.KeyWow6432Key : KeyAccess.KeyWow6464Key));
-            var zero = IntPtr.Zero;
-            int num3 = RegOpenKeyEx(baseKey, subKey, 0, access, ref zero);
-
-            // RegOpenKeyEx returns 0 on success; any error code gives null.
-            if (num3 == 0)
-            {
-                Type type = Type.GetType("Microsoft.Win32.SafeHandles.SafeRegistryHandle");
-                Type type2 = typeof(RegistryKey);
-
-                const BindingFlags InstanceNonPublicAttr = BindingFlags.NonPublic | BindingFlags.Instance;
-
-                // RegistryKey has no public constructor that takes a raw handle, so its non-public
-                // one is used through reflection; the true passed with the handle makes the
-                // SafeRegistryHandle own it and close it.
-                ConstructorInfo constructor = type2.GetConstructor(InstanceNonPublicAttr, null, CallingConventions.Any, new Type[] { type, typeof(bool) }, null);
-
-                ConstructorInfo info3 = type.GetConstructor(InstanceNonPublicAttr, null, CallingConventions.Any, new Type[] { typeof(IntPtr), typeof(bool) }, null);
-
-                object obj2 = info3.Invoke(new object[] { zero, true });
-                return (RegistryKey) constructor.Invoke(new object[] { obj2, isWritable });
-            }
-
-            return null;
+            // The base key values are the RegistryHive values; .NET 4's OpenBaseKey opens the
+            // requested view (the raw-handle RegistryKey constructor this used is gone in .NET 4).
+            using (var hive = RegistryKey.OpenBaseKey((RegistryHive)unchecked((int)baseKey.ToUInt32()), view == RegistryView.Registry32 ? Microsoft.Win32.RegistryView.Registry32 : Microsoft.Win32.RegistryView.Registry64))
+                return hive.OpenSubKey(subKey, isWritable);
         }
 
         /// <summary>
