@@ -22,7 +22,8 @@ trap 'kill $cloud_pid 2>/dev/null || true' EXIT
 for _ in $(seq 60); do grep -q listening "$TORRITIX_CLOUD_DATA/server.out" && break; kill -0 $cloud_pid || { cat "$TORRITIX_CLOUD_DATA/server.out"; exit 1; }; sleep 0.5; done
 runner="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472" -name xunit.console.exe | head -1)"
 set +e
-mono "$runner" tests/bin/Release/Torritix.Tests.dll -nologo -noshadow -parallel none ${XUNIT_ARGS:-} | tee /tmp/torritix-tests.log
+# The service runs with MONO_IOMAP=all (README): its backslash paths (downloads, info.xml) need it in the tests too.
+MONO_IOMAP=all mono "$runner" tests/bin/Release/Torritix.Tests.dll -nologo -noshadow -parallel none ${XUNIT_ARGS:-} | tee /tmp/torritix-tests.log
 rc=${PIPESTATUS[0]}
 set -e
 awk '/Total:/ { gsub(",", ""); for (i = 1; i <= NF; i++) { if ($i == "Total:") t = $(i+1); if ($i == "Failed:") f = $(i+1); if ($i == "Errors:") e = $(i+1) } }

@@ -41,3 +41,7 @@ if [ -n "$net" ]; then
   set_value 'SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full' Install int 1
   set_value 'SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full' Version string "$net"
 fi
+
+# The product's uninstall entry, as its Windows Installer package writes it on install: the service looks
+# for its display name (k.AppDisplayName) there when it stops and reports an uninstall when it is gone.
+set_value 'SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\TorritixDigitalDelivery' DisplayName string 'Torritix Digital Delivery'

@@ -16,19 +16,19 @@ namespace Torritix.Tests
     /// </summary>
     public class ServiceStartTests
     {
-        private const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+        internal const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
 
-        private static object Field(object obj, string name)
+        internal static object Field(object obj, string name)
         {
             return obj.GetType().GetField(name, Any).GetValue(obj);
         }
 
-        private static object Invoke(object obj, Type type, string name, params object[] args)
+        internal static object Invoke(object obj, Type type, string name, params object[] args)
         {
             return type.GetMethod(name, Any).Invoke(obj, args);
         }
 
-        private static void Until(Func<bool> condition, string what)
+        internal static void Until(Func<bool> condition, string what)
         {
             for (int i = 0; i < 600 && !condition(); i++)
                 Thread.Sleep(100);
@@ -36,7 +36,7 @@ namespace Torritix.Tests
         }
 
         /// <summary>A finished Windows machine (out of audit mode) whose one-time OOBE wait already ran.</summary>
-        private static void SeedFinishedMachine()
+        internal static void SeedFinishedMachine()
         {
             TestRegistry.Clear();
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State"))
@@ -54,11 +54,7 @@ namespace Torritix.Tests
                 key.SetValue("UserAgreedToEula", "1");
                 key.SetValue("SkipOneTimeServiceLaunchDelay", "1");
             }
-            // A valid app config offering this very version: checked, no upgrade.
-            string config = Path.Combine(Environment.GetEnvironmentVariable("TORRITIX_CLOUD_DATA"), "config", "_upgradePath2.xml");
-            string sample = File.ReadAllText(config);
-            File.WriteAllText(config, sample.Replace("<AppHash></AppHash>", "<AppHash>0123456789abcdef0123456789abcdef</AppHash>")
-                .Replace("<AppUrl></AppUrl>", "<AppUrl>https://cloud.services.example/files/none.msi</AppUrl>"));
+            // The sample app config offers an older version: checked, no upgrade.
             var service = new ClientFulfillmentService.ClientFulfillmentService();
             var stateType = typeof(Controller).Assembly.GetType("Torritix.ClientFulfillmentService.State");
             object state = stateType.GetProperty("Default").GetValue(null);
@@ -80,7 +76,6 @@ namespace Torritix.Tests
             }
             finally
             {
-                File.WriteAllText(config, sample);
                 Invoke(service, typeof(ClientFulfillmentService.ClientFulfillmentService), "OnStop");
             }
             Assert.Null(Field(Controller.Instance, "_thread"));

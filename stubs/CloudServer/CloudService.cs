@@ -137,6 +137,15 @@ namespace Torritix.Stubs.CloudServer
         public Stream GetFile(string name)
         {
             string file = Path.Combine(DataFolder, "files", Path.GetFileName(name));
+            // A CDN link carries the AuthGUID the services handed out with the download: one they do not list (any more) is refused.
+            string auth = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["AuthGUID"];
+            bool issued;
+            lock (_lock) issued = auth == null || Load().Any(i => i.DownloadDTO.DownloadLocations.Any(l => l.EndsWith("AuthGUID=" + auth)));
+            if (!issued)
+            {
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.Forbidden;
+                return null;
+            }
             if (!File.Exists(file))
             {
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;

@@ -1737,10 +1737,20 @@ namespace Torritix.ClientFulfillmentService
 
         private static void OnResume(int entitlementId)
         {
+            int packageId = Entitlements.GetPackageIdByEntitlementId(entitlementId);
+            Log.InfoFormat("Tray app resumes EID:{0}-PID:{1}.", entitlementId, packageId);
+            foreach (IDownloadObject item in State.Default.Downloads.WorkingList)
+                if (item.PId == packageId)
+                    item.Resume();
         }
 
         private static void OnPause(int entitlementId)
         {
+            int packageId = Entitlements.GetPackageIdByEntitlementId(entitlementId);
+            Log.InfoFormat("Tray app pauses EID:{0}-PID:{1}.", entitlementId, packageId);
+            foreach (IDownloadObject item in State.Default.Downloads.WorkingList)
+                if (item.PId == packageId)
+                    item.Pause();
         }
 
         private static bool DeleteInstalledBits(int packageId)
@@ -2176,6 +2186,25 @@ namespace Torritix.ClientFulfillmentService
 
         public void UploadLogs()
         {
+            Log.Info("Tray app asked to upload the logs.");
+            string zipFilename = Path.Combine(Path.GetTempPath(), string.Format("Torritix Digital Delivery Logs {0:yyyy-M-dd-HHmmss}.zip", DateTime.Now));
+            try
+            {
+                System.IO.File.Delete(zipFilename);
+                ZipUtil.ZipUpFolder(zipFilename, Torritix.Core.k.File.CirrusLogPath, null);
+                using (var log = new MemoryStream(System.IO.File.ReadAllBytes(zipFilename)))
+                    FulfillmentServiceUtils.CreateConnection().SendLog(log);
+                State.Default.LastLogUploadTime = DateTime.Now;
+                State.Default.Save();
+            }
+            catch (Exception e)
+            {
+                Log.Error("Uploading the logs failed.", e);
+            }
+            finally
+            {
+                System.IO.File.Delete(zipFilename);
+            }
         }
 
         public void ShutDownApp()
