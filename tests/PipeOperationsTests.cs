@@ -53,6 +53,9 @@ namespace Torritix.Tests
                 // A fresh service process: no handlers wired by an earlier start in this test process.
                 foreach (FieldInfo f in SessionType.GetFields(BindingFlags.Public | BindingFlags.Static))
                     f.SetValue(null, null);
+                // The state file outlives a run: start as a service that never polled, so the first poll fetches the entitlements.
+                foreach (var value in new Dictionary<string, object> { { "Entitlements", new EntitlementListWrapper() }, { "LastPollingTime", DateTime.MinValue }, { "SlowPollingMode", false } })
+                    State.GetType().GetProperty(value.Key).SetValue(State, value.Value);
                 Assert.True(Controller.Instance.Initialize(k.WinSvcName, 60, 15));
                 Until(() => Entitlements != null && Entitlements.FindEntitlementWrapperById(Stalled) != null, "first poll brought the entitlements");
                 _host = new ServiceHost(SessionType, new Uri(Address));

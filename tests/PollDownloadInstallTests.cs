@@ -34,7 +34,7 @@ namespace Torritix.Tests
         internal static EntitlementListWrapper Entitlements { get { return (EntitlementListWrapper)StateOf("Entitlements"); } }
         private static Dictionary<Guid, Package> Packages { get { return ((PackagesMap)StateOf("Packages")).Map; } }
 
-        internal static string[] Requests() { return File.ReadAllLines(Path.Combine(Data, "requests.log")); }
+        internal static string[] Requests() { string log = Path.Combine(Data, "requests.log"); return File.Exists(log) ? File.ReadAllLines(log) : new string[0]; }
 
         internal static EnumDownloadStatus ServerStatus(int id)
         {
@@ -52,14 +52,21 @@ namespace Torritix.Tests
                 Directory.Delete(k.File.DownloadedEntitlementsPath, true);
             File.Delete(k.File.DisabledEntitlementsFile);
             File.Delete(Installs);
-            foreach (var name in new[] { "Entitlements", "Packages", "Downloads", "PendingUpdateCalls" })
-                State.GetType().GetProperty(name).SetValue(State, null);
+            foreach (object empty in new object[] { new EntitlementListWrapper(), new PackagesMap { Map = new SerializableDictionary<Guid, Package>() }, new DownloadListWrapper(), new PendingUpdateCallsWrapper() })
+                State.GetType().GetProperties().Single(p => p.PropertyType == empty.GetType()).SetValue(State, empty);
             State.GetType().GetProperty("LastPollingTime").SetValue(State, DateTime.MinValue);
             State.GetType().GetProperty("SlowPollingMode").SetValue(State, false);
             foreach (object manager in new object[] { DownloadManager.Instance, typeof(Controller).Assembly.GetType("Torritix.ClientFulfillmentService.InstallationManager").GetProperty("Instance").GetValue(null) })
                 foreach (var handlers in manager.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
                     handlers.SetValue(manager, null);
             ((Queue<Event>)Field(DownloadManager.Instance, "_pendingEvents")).Clear();
+            typeof(DownloadManager).GetField("_activeTransfers", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(DownloadManager.Instance, 0);
+            Restarted();
+        }
+
+        /// <summary>The Controller as a new process has it: no queued actions, initialization not complete.</summary>
+        private static void Restarted()
+        {
             ((LinkedList<Action>)Field(Controller.Instance, "_actions")).Clear();
             typeof(Controller).GetField("_initComplete", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Controller.Instance, false);
         }
@@ -171,8 +178,7 @@ namespace Torritix.Tests
             Assert.Equal(6, Packages.Count);
             Assert.True(Packages.Values.Single(p => p.PackageID == 1).InstalledAccordingToRegistry);
             int before = Requests().Length;
-            ((LinkedList<Action>)Field(Controller.Instance, "_actions")).Clear();
-            typeof(Controller).GetField("_initComplete", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Controller.Instance, false);
+            Restarted();
             Assert.True(Controller.Instance.Initialize(k.WinSvcName, 60, 15));
             Until(() => (bool)Field(Controller.Instance, "_initComplete"), "the restarted service waits for its next poll");
             Assert.Empty(Requests().Skip(before));
@@ -270,7 +276,7 @@ namespace Torritix.Tests
         {
             PollDownloadInstallTests.Fresh("0");
             var entitlements = new EntitlementListWrapper();
-            entitlements.Initialize(new List<EntitlementDTO> { new EntitlementDTO { ID = 1, PackageID = 1, Name = "Tool", Type = "Software", DownloadStatus = EnumDownloadStatus.pending } });
+            entitlements.Initialize(new List<EntitlementDTO> { new EntitlementDTO { ID = 1, PackageID = 1, Name = "Tool", Type = "Software", Key = "", DownloadStatus = EnumDownloadStatus.pending } });
             PollDownloadInstallTests.State.GetType().GetProperty("Entitlements").SetValue(PollDownloadInstallTests.State, entitlements);
             entitlements.AddEntitlementToDnrList(1);
             entitlements.AddEntitlementToDnrList(1);
