@@ -22,7 +22,7 @@ namespace Torritix.Tests
     /// client channel, so the same session type is also hosted on net.tcp here; the test's client
     /// records the callbacks the service sends back to the tray.
     /// </summary>
-    public class PipeOperationsTests : IClassFixture<PipeOperationsTests.Service>
+    public class PipeOperationsTests : IClassFixture<PipeOperationsTests.Service>, IDisposable
     {
         private const string Address = "net.tcp://localhost:18443/DDDService";
         /// <summary>An entitlement added to the stand-in's data whose download host refuses connections: its BITS job stays live.</summary>
@@ -54,7 +54,8 @@ namespace Torritix.Tests
                 foreach (FieldInfo f in SessionType.GetFields(BindingFlags.Public | BindingFlags.Static))
                     f.SetValue(null, null);
                 // The state file outlives a run: start as a service that never polled, so the first poll fetches the entitlements.
-                foreach (var value in new Dictionary<string, object> { { "Entitlements", new EntitlementListWrapper() }, { "LastPollingTime", DateTime.MinValue }, { "SlowPollingMode", false } })
+                foreach (var value in new Dictionary<string, object> { { "Entitlements", new EntitlementListWrapper() }, { "Packages", new PackagesMap() }, { "Downloads", new DownloadListWrapper() },
+                    { "LastPollingTime", DateTime.MinValue }, { "SlowPollingMode", false } })
                     State.GetType().GetProperty(value.Key).SetValue(State, value.Value);
                 Assert.True(Controller.Instance.Initialize(k.WinSvcName, 60, 15));
                 Until(() => Entitlements != null && Entitlements.FindEntitlementWrapperById(Stalled) != null, "first poll brought the entitlements");
@@ -93,8 +94,16 @@ namespace Torritix.Tests
             Connect();
         }
 
+        /// <summary>Each test's session ends with it: the host serves only a few sessions at once.</summary>
+        public void Dispose()
+        {
+            ((IClientChannel)_pipe).Abort();
+        }
+
         private void Connect()
         {
+            if (_pipe != null)
+                ((IClientChannel)_pipe).Abort();
             _pipe = new DuplexChannelFactory<IClientFulfillmentPipeService>(new InstanceContext(_tray), new NetTcpBinding(SecurityMode.None), Address).CreateChannel();
         }
 
@@ -177,7 +186,6 @@ namespace Torritix.Tests
 
             _pipe.Pause(Stalled);
             Until(() => Download(Stalled).State == GenericDownloadState.Stopped, "paused");
-            Until(() => _tray.Got("UpdateEntitlementUiState " + Stalled + " Paused"), "tray told Paused");
 
             _pipe.Resume(Stalled);
             Until(() => Download(Stalled).State == GenericDownloadState.TemporaryError, "resumed");

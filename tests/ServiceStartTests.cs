@@ -48,7 +48,8 @@ namespace Torritix.Tests
         [Fact]
         public void OnStart_initializes_the_service_through_Controller_and_its_first_poll()
         {
-            SeedFinishedMachine();
+            // The state file outlives earlier starts: begin as a machine that never polled.
+            PollDownloadInstallTests.Fresh("0");
             using (var key = Registry.LocalMachine.CreateSubKey(TestRegistry.SettingsKey))
             {
                 key.SetValue("UserAgreedToEula", "1");

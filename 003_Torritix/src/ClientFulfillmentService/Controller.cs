@@ -1748,9 +1748,10 @@ namespace Torritix.ClientFulfillmentService
         {
             int packageId = Entitlements.GetPackageIdByEntitlementId(entitlementId);
             Log.InfoFormat("Tray app pauses EID:{0}-PID:{1}.", entitlementId, packageId);
+            //Stopped, not Pause()'s Pending: the download manager resumes Pending jobs by itself when a slot frees
             foreach (IDownloadObject item in State.Default.Downloads.WorkingList)
                 if (item.PId == packageId)
-                    item.Pause();
+                    item.Stop();
         }
 
         private static bool DeleteInstalledBits(int packageId)
