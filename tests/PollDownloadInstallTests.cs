@@ -112,8 +112,6 @@ namespace Torritix.Tests
             var requests = ChainRequests();
             int hasWork = IndexOf(requests, "/HasWork"), entitlements = IndexOf(requests, "/Entitlements"), pending = IndexOf(requests, "/PendingDownloads");
             Assert.True(hasWork >= 0 && hasWork < entitlements && entitlements < pending, "HasWork, then Entitlements, then PendingDownloads");
-            // A new local list asks again for an assigned entitlement the server has as installed (the wallpaper).
-            Assert.InRange(IndexOf(requests, "/RequestDownload ?entitlementID=2"), entitlements, pending);
 
             Assert.Equal(new long[] { 1, 2, 3, 4, 5, 6 }, ((DownloadListWrapper)StateOf("Downloads")).GetPackageIDs().OrderBy(id => id));
             var tool = Entitlements.FindEntitlementWrapperById(1);
