@@ -7,6 +7,7 @@ using System.Reflection;
 using System.ServiceModel;
 using Microsoft.Win32;
 using Torritix.ClientFulfillmentService;
+using Torritix.Evrovex.WebApps.Fulfillment.Client;
 using Torritix.ClientFulfillmentService.DownloadManagerImpl;
 using Torritix.Core;
 using Torritix.NamedPipe;
@@ -40,7 +41,6 @@ namespace Torritix.Tests
 
             public Service()
             {
-                SeedFinishedMachine();
                 _sample = File.ReadAllText(_entitlements);
                 File.WriteAllText(_entitlements, _sample.Replace("</ArrayOfCombinedEntitlementDownload>", string.Format(
                     @"<CombinedEntitlementDownload><EntitlementDTO><ID>{0}</ID><PackageID>{0}</PackageID><Name>Stalled</Name><Description>Never arrives</Description>
@@ -53,10 +53,8 @@ namespace Torritix.Tests
                 // A fresh service process: no handlers wired by an earlier start in this test process.
                 foreach (FieldInfo f in SessionType.GetFields(BindingFlags.Public | BindingFlags.Static))
                     f.SetValue(null, null);
-                // The state file outlives a run: start as a service that never polled, so the first poll fetches the entitlements.
-                foreach (var value in new Dictionary<string, object> { { "Entitlements", new EntitlementListWrapper() }, { "Packages", new PackagesMap() }, { "Downloads", new DownloadListWrapper() },
-                    { "LastPollingTime", DateTime.MinValue }, { "SlowPollingMode", false } })
-                    State.GetType().GetProperty(value.Key).SetValue(State, value.Value);
+                // The state file and the managers outlive earlier starts: begin as a service that never polled.
+                PollDownloadInstallTests.Fresh("0");
                 Assert.True(Controller.Instance.Initialize(k.WinSvcName, 60, 15));
                 Until(() => Entitlements != null && Entitlements.FindEntitlementWrapperById(Stalled) != null, "first poll brought the entitlements");
                 _host = new ServiceHost(SessionType, new Uri(Address));
@@ -73,6 +71,7 @@ namespace Torritix.Tests
         }
 
         /// <summary>The tray's side of the session: records each callback by name.</summary>
+        [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
         private sealed class Tray : IClientFulfillmentPipeServiceCallbacks
         {
             private readonly List<string> _calls = new List<string>();
@@ -180,6 +179,12 @@ namespace Torritix.Tests
         [Fact]
         public void Pause_and_Resume_act_on_the_entitlements_download_and_on_all()
         {
+            if (Download(Stalled) == null)
+            {
+                // An earlier test of this class cancelled it: have the stand-in hand it out again and enable it.
+                FulfillmentServiceUtils.CreateConnection().RequestDownload(Stalled);
+                Entitlements.FindEntitlementWrapperById(Stalled).State = EntitlementUiState.Disabled;
+            }
             _pipe.EnableEntitlements(new[] { new KeyValuePair<int, bool>(Stalled, true) });
             _pipe.SetUserDownloadChoice(UserDownloadChoice.Now);
             Until(() => Download(Stalled) != null && Download(Stalled).State == GenericDownloadState.TemporaryError, "download of the stalled entitlement retrying");

@@ -19,7 +19,14 @@ namespace Torritix.Tests
         {
             Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")) && Type.GetType("Mono.Runtime") != null,
                 "run the tests through build.sh, which sets MONO_REGISTRY_PATH");
-            Registry.LocalMachine.DeleteSubKeyTree(SettingsKey, false);
+            // Values, not the key: Mono refuses writes through a handle another thread holds on a deleted key.
+            using (var key = Registry.LocalMachine.CreateSubKey(SettingsKey))
+            {
+                foreach (var name in key.GetValueNames())
+                    key.DeleteValue(name);
+                foreach (var name in key.GetSubKeyNames())
+                    key.DeleteSubKeyTree(name);
+            }
         }
 
         public static object Read(string name)
