@@ -13,6 +13,7 @@ using Torritix.Core;
 using Torritix.NamedPipe;
 using Torritix.QUATAVIO.DigitalFulfillment.Contracts;
 using Xunit;
+using static Torritix.Tests.PollDownloadInstallTests;
 using static Torritix.Tests.ServiceStartTests;
 
 namespace Torritix.Tests
@@ -28,10 +29,7 @@ namespace Torritix.Tests
         private const string Address = "net.tcp://localhost:18443/DDDService";
         /// <summary>An entitlement added to the stand-in's data whose download host refuses connections: its BITS job stays live.</summary>
         private const int Stalled = 90;
-        private static readonly string Data = Environment.GetEnvironmentVariable("TORRITIX_CLOUD_DATA");
         private static readonly Type SessionType = typeof(Controller).Assembly.GetType("Torritix.ClientFulfillmentService.UiWcfSession");
-        private static object State { get { return typeof(Controller).Assembly.GetType("Torritix.ClientFulfillmentService.State").GetProperty("Default").GetValue(null); } }
-        private static EntitlementListWrapper Entitlements { get { return (EntitlementListWrapper)State.GetType().GetProperty("Entitlements").GetValue(State); } }
 
         public sealed class Service : IDisposable
         {
@@ -108,12 +106,12 @@ namespace Torritix.Tests
 
         private static int Requests(string what)
         {
-            return File.ReadAllLines(Path.Combine(Data, "requests.log")).Count(line => line.Contains(what));
+            return PollDownloadInstallTests.Requests().Count(line => line.Contains(what));
         }
 
         private static IDownloadObject Download(int packageId)
         {
-            var downloads = (DownloadListWrapper)State.GetType().GetProperty("Downloads").GetValue(State);
+            var downloads = (DownloadListWrapper)StateOf("Downloads");
             return downloads.WorkingList.FirstOrDefault(item => item.PId == packageId);
         }
 
@@ -152,7 +150,7 @@ namespace Torritix.Tests
             Assert.Equal(before + 1, Directory.GetFiles(logs).Length);
             // Mono's client sends the MemoryStream serialized, its buffer in Base64: a zip starts with "PK\x03\x04".
             Assert.Contains("UEsDB", File.ReadAllText(Directory.GetFiles(logs).OrderBy(f => f).Last()));
-            Assert.True((DateTime)State.GetType().GetProperty("LastLogUploadTime").GetValue(State) >= started);
+            Assert.True((DateTime)StateOf("LastLogUploadTime") >= started);
         }
 
         [Fact]
@@ -254,7 +252,7 @@ namespace Torritix.Tests
             }
             finally
             {
-                ((PackagesMap)State.GetType().GetProperty("Packages").GetValue(State)).Map.Remove(package.BigID);
+                ((PackagesMap)StateOf("Packages")).Map.Remove(package.BigID);
                 Directory.Delete(folder, true);
                 Registry.LocalMachine.DeleteSubKey(@"SOFTWARE\TorritixPipeTest", false);
             }
@@ -277,7 +275,7 @@ namespace Torritix.Tests
             // Mono has no service control manager: the stop the handler asks for fails there.
             Assert.ThrowsAny<FaultException>(() => _pipe.SetUserDownloadChoice(UserDownloadChoice.DontRemindMe));
             Assert.Equal("-1", TestRegistry.Read(k.ConfigKey.UserAgreedToStartDownloading));
-            Assert.True((bool)State.GetType().GetProperty("SlowPollingMode").GetValue(State));
+            Assert.True((bool)StateOf("SlowPollingMode"));
             Assert.Equal(60, (int)Invoke(Controller.Instance, typeof(Controller), "get_PollingIntervalMin"));
 
             Connect();
