@@ -4,7 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.ServiceModel;
+using System.Collections;
+using System.Runtime.Serialization;
 using Microsoft.Win32;
 using Torritix.ClientFulfillmentService;
 using Torritix.Evrovex.WebApps.Fulfillment.Client;
@@ -21,12 +22,11 @@ namespace Torritix.Tests
     /// <summary>
     /// The tray app's operations (UiWcfSession), called as a connected session calls them once
     /// Controller.Initialize has wired them, against the cloud stand-in. Mono has no named-pipe
-    /// client channel, so the same session type is also hosted on net.tcp here; the test's client
-    /// records the callbacks the service sends back to the tray.
+    /// client channel, so each test's session is made in-process as the pipe host makes one for a
+    /// connecting tray, its callback channel a recorder of what the service sends back.
     /// </summary>
     public class PipeOperationsTests : IClassFixture<PipeOperationsTests.Service>, IDisposable
     {
-        private const string Address = "net.tcp://localhost:18443/DDDService";
         /// <summary>An entitlement added to the stand-in's data whose download host refuses connections: its BITS job stays live.</summary>
         private const int Stalled = 90;
         private static readonly Type SessionType = typeof(Controller).Assembly.GetType("Torritix.ClientFulfillmentService.UiWcfSession");
@@ -35,7 +35,6 @@ namespace Torritix.Tests
         {
             private readonly string _entitlements = Path.Combine(Data, "entitlements.xml");
             private readonly string _sample;
-            private readonly ServiceHost _host;
 
             public Service()
             {
@@ -55,21 +54,16 @@ namespace Torritix.Tests
                 PollDownloadInstallTests.Fresh("0");
                 Assert.True(Controller.Instance.Initialize(k.WinSvcName, 60, 15));
                 Until(() => Entitlements != null && Entitlements.FindEntitlementWrapperById(Stalled) != null, "first poll brought the entitlements");
-                _host = new ServiceHost(SessionType, new Uri(Address));
-                _host.AddServiceEndpoint(typeof(IClientFulfillmentPipeService), new NetTcpBinding(SecurityMode.None), "");
-                _host.Open();
             }
 
             public void Dispose()
             {
-                _host.Close();
                 Controller.Instance.Dispose();
                 File.WriteAllText(_entitlements, _sample);
             }
         }
 
         /// <summary>The tray's side of the session: records each callback by name.</summary>
-        [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
         private sealed class Tray : IClientFulfillmentPipeServiceCallbacks
         {
             private readonly List<string> _calls = new List<string>();
@@ -84,24 +78,21 @@ namespace Torritix.Tests
         }
 
         private readonly Tray _tray = new Tray();
-        private IClientFulfillmentPipeService _pipe;
+        private readonly IClientFulfillmentPipeService _pipe;
 
+        /// <summary>What UiWcfSession's constructor does for a connecting tray, with the tray's callback channel given.</summary>
         public PipeOperationsTests()
         {
-            Connect();
+            _pipe = (IClientFulfillmentPipeService)FormatterServices.GetUninitializedObject(SessionType);
+            SessionType.GetField("_callbackChanel", Any).SetValue(_pipe, _tray);
+            lock (SessionType.GetField("ClientsSync", Any).GetValue(null))
+                ((IList)SessionType.GetField("Clients", Any).GetValue(null)).Add(_pipe);
         }
 
-        /// <summary>Each test's session ends with it: the host serves only a few sessions at once.</summary>
+        /// <summary>Each test's session ends with it.</summary>
         public void Dispose()
         {
-            ((IClientChannel)_pipe).Abort();
-        }
-
-        private void Connect()
-        {
-            if (_pipe != null)
-                ((IClientChannel)_pipe).Abort();
-            _pipe = new DuplexChannelFactory<IClientFulfillmentPipeService>(new InstanceContext(_tray), new NetTcpBinding(SecurityMode.None), Address).CreateChannel();
+            ((IDisposable)_pipe).Dispose();
         }
 
         private static int Requests(string what)
@@ -273,12 +264,11 @@ namespace Torritix.Tests
             Until(() => Field(Controller.Instance, "_PingManagersTimer") == null, "download and installation managers pinged");
 
             // Mono has no service control manager: the stop the handler asks for fails there.
-            Assert.ThrowsAny<FaultException>(() => _pipe.SetUserDownloadChoice(UserDownloadChoice.DontRemindMe));
+            Assert.ThrowsAny<NotImplementedException>(() => _pipe.SetUserDownloadChoice(UserDownloadChoice.DontRemindMe));
             Assert.Equal("-1", TestRegistry.Read(k.ConfigKey.UserAgreedToStartDownloading));
             Assert.True((bool)StateOf("SlowPollingMode"));
             Assert.Equal(60, (int)Invoke(Controller.Instance, typeof(Controller), "get_PollingIntervalMin"));
 
-            Connect();
             _pipe.SetUserDownloadChoice(UserDownloadChoice.Undefined);
             State.GetType().GetProperty("SlowPollingMode").SetValue(State, false);
         }

@@ -187,6 +187,7 @@ namespace Torritix.ClientFulfillmentService
             // The lock is held for the whole merge, including the RequestDownload calls to the
             // service, so every reader that takes _entitlementsSync waits until those calls
             // return.
+            bool bIsDirty = false;
             lock (_entitlementsSync)
             {
                 if (null == _map)
@@ -197,7 +198,6 @@ namespace Torritix.ClientFulfillmentService
                     DebugLogDump();
                 }
 
-                bool bIsDirty = false;
                 // Insert each entitlement the server knows about but the local copy lacks,
                 // so that we have an up-to-date version of the entitlements list
                 if (null != _map)
@@ -279,11 +279,13 @@ namespace Torritix.ClientFulfillmentService
                 {
                     // rebuild the Pid2Entitlement map
                     PopulatePackageIdToEntitlementMap();
-
-                    // Save any changes.
-                    State.Default.Save();
                 }
             }
+
+            // Save any changes, after the lock: saving writes this list through WriteXml, which
+            // takes _entitlementsSync, while a save on another thread holds the State lock.
+            if (bIsDirty)
+                State.Default.Save();
 
         }
 

@@ -21,6 +21,14 @@ namespace Torritix.ClientFulfillmentService
         private void SettingsSavingEventHandler(object sender, global::System.ComponentModel.CancelEventArgs e) {
         }
         
+        // .NET's SettingsBase.Save takes the Synchronized lock; Mono's ApplicationSettingsBase.Save does not,
+        // and two threads saving at once truncate each other's user.config there.
+        public override void Save() {
+            lock (this) {
+                base.Save();
+            }
+        }
+        
         public static State Default {
             get {
                 return defaultInstance;
