@@ -1,14 +1,11 @@
 using System;
 using System.Globalization;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 
 namespace Torritix.Core
 {
     /// <summary>
-    /// Opens keys in an explicit 32- or 64-bit registry view by calling RegOpenKeyEx directly.
+    /// Opens keys in an explicit 32- or 64-bit registry view.
     /// </summary>
     public class RegistryFake4
     {
@@ -17,21 +14,6 @@ namespace Torritix.Core
             Registry64,
             Registry32
         }
-
-        [Flags]
-        enum KeyAccess : uint
-        {
-            KeyRead = 0x20019,
-            KeyWrite = 0x20006,
-            /// <summary>
-            /// Only one of these WOW64 flags is ever ORed into the read or write rights.
-            /// </summary>
-            KeyWow6464Key = 0x0100,
-            KeyWow6432Key = 0x0200,
-        }
-
-        [DllImport("Advapi32.dll", EntryPoint = "RegOpenKeyEx", SetLastError = true)]
-        private static extern int RegOpenKeyEx(UIntPtr hkey, string lpSubKey, uint ulOptions, KeyAccess samDesired, ref IntPtr phkResult);
 
         public static RegistryKey GetKeyFromKeyName(String keyName, RegistryView view, bool isWritable)
         {
