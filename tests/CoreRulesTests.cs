@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading;
 using Torritix.Core;
 using Xunit;
 
@@ -31,6 +33,21 @@ namespace Torritix.Tests
             Assert.Equal(-3, RegistryHelper.GetSetting("Bad", -3));
             Assert.Equal(DateTime.MaxValue, RegistryHelper.GetSetting("Bad", DateTime.MaxValue));
             Assert.Equal(5, RegistryHelper.GetSetting("Missing", 5));
+        }
+
+        [Fact]
+        public void SettingsSavedWhileAnotherThreadReadsTheKeyAreAllKept()
+        {
+            TestRegistry.Clear();
+            bool saving = true;
+            var reader = new Thread(() => { while (Volatile.Read(ref saving)) RegistryHelper.GetSetting("Other", 0); });
+            reader.Start();
+            for (int i = 0; i < 300; i++)
+                RegistryHelper.SaveSetting("Value" + i, i);
+            Volatile.Write(ref saving, false);
+            reader.Join();
+
+            Assert.Equal(Enumerable.Range(0, 300), Enumerable.Range(0, 300).Select(i => RegistryHelper.GetSetting("Value" + i, -1)));
         }
     }
 }

@@ -75,6 +75,7 @@ namespace Torritix.Tests
         {
             private readonly string _sample = File.ReadAllText(Path.Combine(Data, "entitlements.xml"));
             public readonly int RequestsBefore = Requests().Length;
+            public readonly DateTime Started = DateTime.UtcNow;
 
             public Chain()
             {
@@ -159,9 +160,8 @@ namespace Torritix.Tests
             Assert.Equal(new[] { "SampleZip.zip", "info.xml", "install.bat" }, Directory.GetFiles(zip.Path).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
             Assert.True(Package.FromInfoFile(Packages.Values.Single(p => p.PackageID == 5).Path).ExplicitlyMarkedAsInstalled);
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, Entitlements.GetDnrList().OrderBy(id => id));
-            var daws = File.ReadAllText(Path.Combine(Data, "daws.log"));
             foreach (var et in new[] { EventType.DownloadStarted, EventType.DownloadFinished, EventType.InstallStarted, EventType.InstallFinished, EventType.InstallFailed })
-                Assert.Contains("et=" + (int)et + "|", daws);
+                Until(() => DawsEvents(et, _chain.Started) > 0, et + " reported");
         }
 
         [Fact]

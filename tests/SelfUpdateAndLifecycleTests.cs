@@ -38,13 +38,8 @@ namespace Torritix.Tests
             return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
         }
 
-        private static int DawsEvents(Core.DawsClient.EventType type)
-        {
-            return Lines(Path.Combine(Data, "daws.log")).Count(l => l.Contains("|et=" + (int)type + "|"));
-        }
-
-        /// <summary>A finished, installed machine whose cloud answers with the given sample app config (else its usual one); no upgrade tried yet.</summary>
-        private static void Prepare(string config = null, bool installed = true)
+        /// <summary>A finished, installed machine whose cloud answers with the given sample app config (else its usual one); no upgrade tried yet. Returns the UTC time it is ready.</summary>
+        private static DateTime Prepare(string config = null, bool installed = true)
         {
             SeedFinishedMachine();
             if (installed)
@@ -57,6 +52,13 @@ namespace Torritix.Tests
             StateType.GetProperty("NumUpgradesCompleted").SetValue(State, 0);
             StateType.GetProperty("LastUpgradeTime").SetValue(State, DateTime.MinValue);
             File.Delete(Upgrade);
+            return DateTime.UtcNow;
+        }
+
+        /// <summary>The upgrade's download start is reported on a thread of its own: waits for it.</summary>
+        private static void UntilDownloadStartSent(DateTime sinceUtc)
+        {
+            Until(() => DawsEvents(Core.DawsClient.EventType.DownloadStart, sinceUtc) > 0, "download start reported");
         }
 
         private static void Restore()
@@ -67,7 +69,7 @@ namespace Torritix.Tests
         [Fact]
         public void A_newer_version_is_downloaded_checked_and_installed_and_the_service_stops()
         {
-            Prepare("_upgradePath2-newer");
+            DateTime sent = Prepare("_upgradePath2-newer");
             using (var key = Registry.LocalMachine.CreateSubKey(TestRegistry.SettingsKey))
                 key.SetValue("SkipOneTimeServiceLaunchDelay", "1");
             int installs = Lines(MsiexecLog).Length;
@@ -91,12 +93,13 @@ namespace Torritix.Tests
             Until(() => Lines(MsiexecLog).Length > installs, "msiexec started");
             Assert.Equal("/log \"" + k.File.CirrusAppDataPath + "/TorritixDigitalDelivery-3.5.0.0.msi_install_log.txt\" ALLUSERS=1 IS_COMMERCIAL=0 /qn /norestart /i \"" + Upgrade + "\"",
                 Lines(MsiexecLog).Skip(installs).Single());
+            UntilDownloadStartSent(sent);
         }
 
         [Fact]
         public void An_upgrade_whose_hash_does_not_match_is_deleted_and_not_installed()
         {
-            Prepare("_upgradePath2-badhash");
+            DateTime sent = Prepare("_upgradePath2-badhash");
             int installs = Lines(MsiexecLog).Length;
             var service = new ClientFulfillmentService.ClientFulfillmentService();
             try
@@ -112,6 +115,7 @@ namespace Torritix.Tests
             Assert.False(File.Exists(Upgrade));
             Assert.Equal(installs, Lines(MsiexecLog).Length);
             Assert.False((bool)Field(service, "_stopEventReceived"));
+            UntilDownloadStartSent(sent);
         }
 
         [Theory]
@@ -119,7 +123,7 @@ namespace Torritix.Tests
         [InlineData(8, true)]
         public void After_ten_upgrade_attempts_the_next_waits_a_week(int daysSinceLastAttempt, bool upgrades)
         {
-            Prepare("_upgradePath2-newer");
+            DateTime sent = Prepare("_upgradePath2-newer");
             StateType.GetProperty("NumUpgradesCompleted").SetValue(State, 10);
             StateType.GetProperty("LastUpgradeTime").SetValue(State, DateTime.Now.AddDays(-daysSinceLastAttempt));
             var service = new ClientFulfillmentService.ClientFulfillmentService();
@@ -135,13 +139,14 @@ namespace Torritix.Tests
             Assert.Equal(upgrades ? 11 : 10, StateType.GetProperty("NumUpgradesCompleted").GetValue(State));
             Assert.Equal(upgrades, File.Exists(Upgrade));
             Assert.Equal(upgrades, (bool)Field(service, "_stopEventReceived"));
+            if (upgrades)
+                UntilDownloadStartSent(sent);
         }
 
         [Fact]
         public void Two_starts_send_one_heartbeat_and_one_ping_and_each_stop_saves_state_and_shuts_the_Controller_down()
         {
-            Prepare();
-            int heartbeats = DawsEvents(Core.DawsClient.EventType.Ping), pings = DawsEvents(Core.DawsClient.EventType.OneTimePing);
+            DateTime sent = Prepare();
             // Without MONO_IOMAP the code's backslash path to the state file names one folder in /usr: make it for the save.
             string stateFile = UserlessSettingsProvider.GetConfigFilePath(StateType.Name);
             bool made = !Directory.Exists(Path.GetDirectoryName(stateFile));
@@ -155,7 +160,7 @@ namespace Torritix.Tests
                     var service = new ClientFulfillmentService.ClientFulfillmentService();
                     Invoke(service, typeof(ServiceBase), "OnStart", new object[] { null });
                     Until(() => Field(service, "_initializeTimer") == null, "initialization ended");
-                    Until(() => DawsEvents(Core.DawsClient.EventType.Ping) > heartbeats && DawsEvents(Core.DawsClient.EventType.OneTimePing) > pings, "heartbeat and ping logged");
+                    UntilStartEventsSent(sent);
                     DateTime stopping = DateTime.Now.AddSeconds(-1);
 
                     Invoke(service, Service, "OnStop");
@@ -163,8 +168,8 @@ namespace Torritix.Tests
                     Assert.Null(Field(Controller.Instance, "_host"));
                     Assert.True(File.GetLastWriteTime(stateFile) >= stopping, "state saved");
                 }
-                Assert.Equal(heartbeats + 1, DawsEvents(Core.DawsClient.EventType.Ping));
-                Assert.Equal(pings + 1, DawsEvents(Core.DawsClient.EventType.OneTimePing));
+                Assert.Equal(1, DawsEvents(Core.DawsClient.EventType.Ping, sent));
+                Assert.Equal(1, DawsEvents(Core.DawsClient.EventType.OneTimePing, sent));
                 Assert.Equal("1", TestRegistry.Read("LoggedOneTimePing_" + Service.Assembly.GetName().Version));
             }
             finally
@@ -179,14 +184,13 @@ namespace Torritix.Tests
         [InlineData(false)]
         public void A_stop_reports_an_uninstall_only_when_the_products_uninstall_entry_is_gone(bool installed)
         {
-            Prepare(installed: installed);
-            int uninstalls = DawsEvents(Core.DawsClient.EventType.ServiceStoppingWithUninstall);
+            DateTime sent = Prepare(installed: installed);
 
             Assert.Equal(!installed, (bool)Invoke(null, Service, "ClientUninstalled", k.AppDisplayName));
             if (!installed)
             {
                 Invoke(new ClientFulfillmentService.ClientFulfillmentService(), Service, "OnStop");
-                Until(() => DawsEvents(Core.DawsClient.EventType.ServiceStoppingWithUninstall) > uninstalls, "uninstall reported");
+                Until(() => DawsEvents(Core.DawsClient.EventType.ServiceStoppingWithUninstall, sent) > 0, "uninstall reported");
             }
         }
     }

@@ -1,11 +1,15 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 using Torritix.ClientFulfillmentService;
+using Torritix.Core.DawsClient;
 using Xunit;
 
 namespace Torritix.Tests
@@ -35,6 +39,21 @@ namespace Torritix.Tests
             Assert.True(condition(), what);
         }
 
+        /// <summary>The stand-in's DAWS events of the type whose send time (ts, UTC) is from the given moment on.</summary>
+        internal static int DawsEvents(EventType type, DateTime sinceUtc)
+        {
+            string log = Path.Combine(PollDownloadInstallTests.Data, "daws.log");
+            return (File.Exists(log) ? File.ReadAllLines(log) : new string[0]).Select(l => Regex.Match(l, @"\|et=(\d+)\|.*\|ts=([^|]+)\|"))
+                .Count(m => m.Success && m.Groups[1].Value == ((int)type).ToString() && DateTime.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal) >= sinceUtc);
+        }
+
+        /// <summary>Waits for what a start sends on its own threads: the heartbeat, and the one-time ping until it is recorded.</summary>
+        internal static void UntilStartEventsSent(DateTime sinceUtc)
+        {
+            Until(() => DawsEvents(EventType.Ping, sinceUtc) > 0 && DawsEvents(EventType.OneTimePing, sinceUtc) > 0, "heartbeat and one-time ping logged");
+            Until(() => TestRegistry.Read("LoggedOneTimePing_" + typeof(ClientFulfillmentService.ClientFulfillmentService).Assembly.GetName().Version) != null, "one-time ping recorded");
+        }
+
         /// <summary>A finished Windows machine (out of audit mode) whose one-time OOBE wait already ran.</summary>
         internal static void SeedFinishedMachine()
         {
@@ -59,7 +78,7 @@ namespace Torritix.Tests
             var service = new ClientFulfillmentService.ClientFulfillmentService();
             var stateType = typeof(Controller).Assembly.GetType("Torritix.ClientFulfillmentService.State");
             object state = stateType.GetProperty("Default").GetValue(null);
-            DateTime started = DateTime.Now.AddSeconds(-1);
+            DateTime started = DateTime.Now.AddSeconds(-1), sent = DateTime.UtcNow;
             try
             {
                 Invoke(service, typeof(ServiceBase), "OnStart", new object[] { null });
@@ -74,6 +93,7 @@ namespace Torritix.Tests
                 Assert.Equal("net.pipe://localhost/DDDService", host.Description.Endpoints[0].Address.Uri.ToString());
                 Assert.True(((Thread)Field(Controller.Instance, "_thread")).IsAlive);
                 Until(() => (DateTime)stateType.GetProperty("LastPollingTime").GetValue(state) >= started, "first poll answered by the stand-in");
+                UntilStartEventsSent(sent);
             }
             finally
             {

@@ -9,12 +9,10 @@ using log4net;
 namespace Torritix.Core
 {
     /// <summary>
-    /// Runs programs for the user at the desktop on behalf of the service.
-    /// On Windows this would go through the terminal-services session API (the active console
-    /// session, its user token and CreateProcessAsUser). Those parts are stood in for with what
-    /// .NET/Mono give: logged-in users are the names the host's `who` lists, programs start with
-    /// Process.Start in the service's own session, and a process's identity is built from the
-    /// owner uid in /proc (Mono's WindowsIdentity takes a uid as its token).
+    /// Runs programs for the user at the desktop on behalf of the service. Logged-in users are
+    /// the names the host's `who` lists, programs start with Process.Start in the service's own
+    /// session, and a process's identity is built from the owner uid in /proc (Mono's
+    /// WindowsIdentity takes a uid as its token).
     /// </summary>
     public static class ImpersonationHelper
     {

@@ -59,8 +59,8 @@ namespace Torritix.Core
                 return null;
 
             var subKey = keyName.Substring(i + 1, keyName.Length - i - 1);
-            // The base key values are the RegistryHive values; .NET 4's OpenBaseKey opens the
-            // requested view (the raw-handle RegistryKey constructor this used is gone in .NET 4).
+            // The base key values are the RegistryHive values; the hive is opened in the requested
+            // view and the subkey is opened under it.
             using (var hive = RegistryKey.OpenBaseKey((RegistryHive)unchecked((int)baseKey.ToUInt32()), view == RegistryView.Registry32 ? Microsoft.Win32.RegistryView.Registry32 : Microsoft.Win32.RegistryView.Registry64))
                 return hive.OpenSubKey(subKey, isWritable);
         }

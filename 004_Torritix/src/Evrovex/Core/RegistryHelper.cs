@@ -25,6 +25,12 @@ namespace Torritix.Core
         private static readonly String defaultSubKey = String.Format(@"SOFTWARE\{0}\{1}", "Torritix", "Digital Delivery");
 
         /// <summary>
+        /// Serializes each open-use-close of a key: Mono's registry, unlike Windows', loses values and
+        /// throws when several threads open and close the same key at once.
+        /// </summary>
+        private static readonly object sRegistryLock = new object();
+
+        /// <summary>
         /// Creating a key under HKEY_LOCAL_MACHINE needs administrative rights; failures are only
         /// logged, so callers must still handle a missing key.
         /// </summary>
@@ -32,6 +38,7 @@ namespace Torritix.Core
         {
             try
             {
+                lock (sRegistryLock)
                 using (RegistryKey rk = defaultBaseKey.OpenSubKey(defaultSubKey, true))
                 {
                     if (rk == null)
@@ -57,6 +64,7 @@ namespace Torritix.Core
         {
             EnsureDefaultSubKeyExists();
 
+            lock (sRegistryLock)
             using (RegistryKey rk = defaultBaseKey.OpenSubKey(defaultSubKey, true))
             {
                 try
@@ -77,6 +85,7 @@ namespace Torritix.Core
         {
             EnsureDefaultSubKeyExists();
 
+            lock (sRegistryLock)
             using (RegistryKey rk = defaultBaseKey.OpenSubKey(defaultSubKey, true))
             {
                 try
@@ -98,6 +107,7 @@ namespace Torritix.Core
             if (defaultValue == null)
                 defaultValue = "";
 
+            lock (sRegistryLock)
             using (RegistryKey rk = defaultBaseKey.OpenSubKey(defaultSubKey))
             {
                 try
@@ -149,6 +159,7 @@ namespace Torritix.Core
 
         public static object GetValue(RegistryKey baseKey, String subKey, String valueName)
         {
+            lock (sRegistryLock)
             using (RegistryKey rk = baseKey.OpenSubKey(subKey))
             {
                 try
@@ -193,6 +204,7 @@ namespace Torritix.Core
 
         public static bool KeyExists(RegistryKey baseKey, String subKey)
         {
+            lock (sRegistryLock)
             using (RegistryKey rk = baseKey.OpenSubKey(subKey))
             {
                 if (rk != null)
@@ -204,6 +216,7 @@ namespace Torritix.Core
 
         public static bool ValueExists(RegistryKey baseKey, String subKey, String valueName)
         {
+            lock (sRegistryLock)
             using (RegistryKey rk = baseKey.OpenSubKey(subKey))
             {
                 if (rk != null && rk.GetValue(valueName) != null)
