@@ -52,8 +52,10 @@ namespace Torritix.Tests
                     f.SetValue(null, null);
                 // The state file and the managers outlive earlier starts: begin as a service that never polled.
                 PollDownloadInstallTests.Fresh("0");
+                DateTime sent = DateTime.UtcNow;
                 Assert.True(Controller.Instance.Initialize(k.WinSvcName, 60, 15));
                 Until(() => Entitlements != null && Entitlements.FindEntitlementWrapperById(Stalled) != null, "first poll brought the entitlements");
+                Until(() => DawsEvents(Core.DawsClient.EventType.DeliveryStarted, sent) > 0, "first entitlements reported");
             }
 
             public void Dispose()
@@ -276,15 +278,14 @@ namespace Torritix.Tests
         [Fact]
         public void ArchiveAndResetSettings_needs_the_service_name()
         {
-            string daws = Path.Combine(Data, "daws.log");
-            int resets = File.ReadAllLines(daws).Count(line => line.Contains("|et=17|"));
+            DateTime sent = DateTime.UtcNow;
             object name = Field(Controller.Instance, "WindowsServiceName");
             typeof(Controller).GetField("WindowsServiceName", Any).SetValue(Controller.Instance, null);
             try
             {
                 // The reset is reported to DAWS (ClientReset); without the name the handler stops there, the process lives on.
                 _pipe.ArchiveAndResetSettings();
-                Until(() => File.ReadAllLines(daws).Count(line => line.Contains("|et=17|")) > resets, "reset event reached DAWS");
+                Until(() => DawsEvents(Core.DawsClient.EventType.PackageResetUserSettings, sent) > 0, "reset event reached DAWS");
             }
             finally
             {

@@ -160,7 +160,7 @@ namespace Torritix.Tests
             Assert.Equal(new[] { "SampleZip.zip", "info.xml", "install.bat" }, Directory.GetFiles(zip.Path).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
             Assert.True(Package.FromInfoFile(Packages.Values.Single(p => p.PackageID == 5).Path).ExplicitlyMarkedAsInstalled);
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, Entitlements.GetDnrList().OrderBy(id => id));
-            foreach (var et in new[] { EventType.DownloadStarted, EventType.DownloadFinished, EventType.InstallStarted, EventType.InstallFinished, EventType.InstallFailed })
+            foreach (var et in new[] { EventType.DeliveryStarted, EventType.DownloadStarted, EventType.DownloadFinished, EventType.InstallStarted, EventType.InstallFinished, EventType.InstallFailed })
                 Until(() => DawsEvents(et, _chain.Started) > 0, et + " reported");
         }
 
@@ -295,6 +295,7 @@ namespace Torritix.Tests
         {
             string data = Path.Combine(PollDownloadInstallTests.Data, "entitlements.xml"), sample = File.ReadAllText(data);
             PollDownloadInstallTests.Fresh(((int)UserDownloadChoice.Now).ToString());
+            DateTime sent = DateTime.UtcNow;
             try
             {
                 Assert.True(Controller.Instance.Initialize(k.WinSvcName, 60, 15, startThread: false));
@@ -306,6 +307,7 @@ namespace Torritix.Tests
 
                 DownloadManager.Instance.Download(zip);
                 Until(() => PollDownloadInstallTests.ServerStatus(3) == EnumDownloadStatus.Installed, "re-requested download installed");
+                Until(() => DawsEvents(EventType.DeliveryStarted, sent) > 0 && DawsEvents(EventType.InstallFinished, sent) > 0, "entitlements and installation reported");
 
                 var requests = PollDownloadInstallTests.Requests().Skip(before).ToList();
                 int stale = requests.FindIndex(line => line.Contains("GET /files/SampleZip.zip ?AuthGUID=00000000")),

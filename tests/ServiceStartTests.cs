@@ -94,6 +94,7 @@ namespace Torritix.Tests
                 Assert.True(((Thread)Field(Controller.Instance, "_thread")).IsAlive);
                 Until(() => (DateTime)stateType.GetProperty("LastPollingTime").GetValue(state) >= started, "first poll answered by the stand-in");
                 UntilStartEventsSent(sent);
+                Until(() => DawsEvents(EventType.DeliveryStarted, sent) > 0, "first entitlements reported");
             }
             finally
             {
