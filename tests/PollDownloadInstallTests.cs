@@ -34,7 +34,7 @@ namespace Torritix.Tests
         internal static EntitlementListWrapper Entitlements { get { return (EntitlementListWrapper)StateOf("Entitlements"); } }
         private static Dictionary<Guid, Package> Packages { get { return ((PackagesMap)StateOf("Packages")).Map; } }
 
-        internal static string[] Requests() { string log = Path.Combine(Data, "requests.log"); return File.Exists(log) ? File.ReadAllLines(log) : new string[0]; }
+        internal static string[] Requests() { return Lines(Path.Combine(Data, "requests.log")); }
 
         internal static EnumDownloadStatus ServerStatus(int id)
         {

@@ -33,11 +33,6 @@ namespace Torritix.Tests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "Msiexec") + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
-        private static string[] Lines(string file)
-        {
-            return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
-        }
-
         /// <summary>A finished, installed machine whose cloud answers with the given sample app config (else its usual one); no upgrade tried yet. Returns the UTC time it is ready.</summary>
         private static DateTime Prepare(string config = null, bool installed = true)
         {

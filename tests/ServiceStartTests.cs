@@ -39,11 +39,15 @@ namespace Torritix.Tests
             Assert.True(condition(), what);
         }
 
+        internal static string[] Lines(string file)
+        {
+            return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
+        }
+
         /// <summary>The stand-in's DAWS events of the type whose send time (ts, UTC) is from the given moment on.</summary>
         internal static int DawsEvents(EventType type, DateTime sinceUtc)
         {
-            string log = Path.Combine(PollDownloadInstallTests.Data, "daws.log");
-            return (File.Exists(log) ? File.ReadAllLines(log) : new string[0]).Select(l => Regex.Match(l, @"\|et=(\d+)\|.*\|ts=([^|]+)\|"))
+            return Lines(Path.Combine(PollDownloadInstallTests.Data, "daws.log")).Select(l => Regex.Match(l, @"\|et=(\d+)\|.*\|ts=([^|]+)\|"))
                 .Count(m => m.Success && m.Groups[1].Value == ((int)type).ToString() && DateTime.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal) >= sinceUtc);
         }
 
