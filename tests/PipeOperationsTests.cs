@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Collections;
 using System.Runtime.Serialization;
+using System.ServiceModel;
 using Microsoft.Win32;
 using Torritix.ClientFulfillmentService;
 using Torritix.Evrovex.WebApps.Fulfillment.Client;
@@ -77,6 +78,17 @@ namespace Torritix.Tests
             public void SetEntitlementList(List<EntitlementUiWrapper> list) { Add("SetEntitlementList " + string.Join(",", list.Select(e => e.ID))); }
             public void UpdateEntitlementUiState(int id, EntitlementUiState state, ulong done, ulong total) { Add("UpdateEntitlementUiState " + id + " " + state); }
             public void SetAppState(AppState state) { Add("SetAppState " + state); }
+        }
+
+        /// <summary>A tray whose callback channel has failed: each callback throws.</summary>
+        private sealed class BrokenTray : IClientFulfillmentPipeServiceCallbacks
+        {
+            public void ShowBalloonTip(int timeout, string tipTitle, string tipText, BalloonTipIcon tipIcon) { throw new CommunicationException(); }
+            public void SetWallpaper(string filename) { throw new CommunicationException(); }
+            public void ShutDownApp() { throw new CommunicationException(); }
+            public void SetEntitlementList(List<EntitlementUiWrapper> list) { throw new CommunicationException(); }
+            public void UpdateEntitlementUiState(int id, EntitlementUiState state, ulong done, ulong total) { throw new CommunicationException(); }
+            public void SetAppState(AppState state) { throw new CommunicationException(); }
         }
 
         private readonly Tray _tray = new Tray();
@@ -273,6 +285,30 @@ namespace Torritix.Tests
 
             _pipe.SetUserDownloadChoice(UserDownloadChoice.Undefined);
             State.GetType().GetProperty("SlowPollingMode").SetValue(State, false);
+        }
+
+        [Fact]
+        public void A_tray_whose_callback_fails_is_dropped_and_the_other_trays_still_get_each_callback()
+        {
+            var clients = (IList)SessionType.GetField("Clients", Any).GetValue(null);
+            foreach (var call in new[] {
+                Tuple.Create("ShowBalloonTip", new object[] { "Title", "tip", BalloonTipIcon.Info }, "ShowBalloonTip tip"),
+                Tuple.Create("SetWallpaper", new object[] { "/tmp/wallpaper.bmp" }, "SetWallpaper /tmp/wallpaper.bmp"),
+                Tuple.Create("ShutDownApp", new object[0], "ShutDownApp"),
+                Tuple.Create("SetEntitlementList", new object[] { new List<EntitlementUiWrapper>() }, "SetEntitlementList "),
+                Tuple.Create("UpdateEntitlementStatus", new object[] { 4711, EntitlementUiState.Downloading, 1UL, 2UL }, "UpdateEntitlementUiState 4711 Downloading"),
+                Tuple.Create("SetAppState", new object[] { AppState.NothingToDo }, "SetAppState NothingToDo") })
+            {
+                object broken = FormatterServices.GetUninitializedObject(SessionType);
+                SessionType.GetField("_callbackChanel", Any).SetValue(broken, new BrokenTray());
+                lock (SessionType.GetField("ClientsSync", Any).GetValue(null))
+                    clients.Insert(0, broken);
+
+                SessionType.GetMethod(call.Item1).Invoke(null, call.Item2);
+
+                Assert.True(_tray.Got(call.Item3), call.Item1);
+                Assert.DoesNotContain(broken, clients.Cast<object>());
+            }
         }
 
         [Fact]

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Serialization;
+using System.Threading;
+using System.Diagnostics;
 using BackgroundCopyManager;
 using Microsoft.Win32;
 using Torritix.ClientFulfillmentService;
@@ -267,6 +270,130 @@ namespace Torritix.Tests
                 Assert.Equal(ui.Value, DownloadManager.ConvertDownloadStatusToUiStatus(generic));
             else
                 Assert.Throws<ArgumentException>(() => DownloadManager.ConvertDownloadStatusToUiStatus(generic));
+        }
+
+        [Fact]
+        public void A_preloaded_package_whose_hash_does_not_match_the_servers_is_deleted_and_downloaded_again()
+        {
+            PollDownloadInstallTests.Fresh("0");
+            var dd = Download();
+            dd.InstallInstructions = new List<DDInstallInstruction>();
+            string folder = Path.Combine(k.File.DownloadedEntitlementsPath, "BinaryDownload", "Tool");
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(PollDownloadInstallTests.Data, "files", "SampleTool.sh"), Path.Combine(folder, "SampleTool.sh"));
+            new Package(dd, folder + "\\SampleTool.sh", true).CreateInfoFile();
+            PollDownloadInstallTests.State.GetType().GetProperty("Packages").SetValue(PollDownloadInstallTests.State, new PackagesMap());
+            dd.Hash = "0e689a01b0e2c8da8def12e1a2ea7000";
+            var args = new object[] { new List<DigitalDownload> { dd } };
+
+            typeof(Controller).GetMethod("FilterExistingContent", Any).Invoke(Controller.Instance, args);
+
+            Assert.False(Directory.Exists(folder));
+            Assert.Equal(new[] { dd }, (List<DigitalDownload>)args[0]);
+            PollDownloadInstallTests.Fresh("0");
+        }
+
+        [Fact]
+        public void A_transferred_download_whose_file_cannot_take_its_name_is_reported_failed_not_completed()
+        {
+            PollDownloadInstallTests.Fresh("0");
+            var bits = new MsBitsWrapper();
+            bits.Initialize((IDownloadTransportCallbacks)DownloadManager.Instance);
+            string destination = Path.Combine(Path.GetTempPath(), "torritix-complete-test", "SampleTool.sh");
+            var job = bits.CreateJob(Download(), destination);
+            // The local name is taken by a folder, so the finished file cannot be moved there.
+            Directory.CreateDirectory(destination);
+            var events = (Queue<Event>)Field(DownloadManager.Instance, "_pendingEvents");
+            try
+            {
+                job.Resume();
+                Until(() => { lock (events) return events.OfType<EventFromNetworkTrasport>().Any(e => e.DownloadObject == job && (e is EventError || e is EventCompleted)); }, "transfer ended");
+
+                lock (events) Assert.Equal(new[] { typeof(EventError) }, events.OfType<EventFromNetworkTrasport>().Where(e => e.DownloadObject == job && !(e is EventUpdated)).Select(e => e.GetType()));
+                Assert.Equal(GenericDownloadState.Cancelled, job.State);
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(destination), true);
+                PollDownloadInstallTests.Fresh("0");
+            }
+        }
+
+        [Fact]
+        public void A_download_state_written_as_xml_is_read_back()
+        {
+            var serializer = new XmlSerializer(typeof(EntitlementState));
+            var xml = new StringWriter();
+            serializer.Serialize(xml, new EntitlementState(GenericDownloadState.Transferring, 100, 418));
+
+            var state = (EntitlementState)serializer.Deserialize(new StringReader(xml.ToString()));
+
+            Assert.Equal(EntitlementUiState.Downloading, state.State);
+            Assert.Equal(100UL, state.BytesTransferred);
+            Assert.Equal(418UL, state.BytesTotal);
+        }
+
+        [Fact]
+        public void A_silent_installer_writing_more_than_a_pipe_holds_is_waited_for_to_its_end()
+        {
+            var manager = (IInstallationManager)typeof(Controller).Assembly.GetType("Torritix.ClientFulfillmentService.InstallationManager").GetProperty("Instance").GetValue(null);
+            bool installed = false;
+            int exitCode;
+            var run = new Thread(() => installed = manager.RunAppFromService(new ProcessStartInfo("/bin/sh", "-c \"head -c 300000 /dev/zero; head -c 300000 /dev/zero >&2\""), true, out exitCode)) { IsBackground = true };
+
+            run.Start();
+
+            Assert.True(run.Join(30000), "installer run returned");
+            Assert.True(installed);
+        }
+
+        [Fact]
+        public void A_package_is_installed_when_any_one_of_its_registry_alternatives_is_there()
+        {
+            var dd = Download();
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\TorritixAlternatives"))
+                key.SetValue("Set", "1");
+            try
+            {
+                foreach (var alternatives in new[] {
+                    Tuple.Create(@"HKEY_LOCAL_MACHINE\SOFTWARE\TorritixAbsent\;HKEY_LOCAL_MACHINE\SOFTWARE\TorritixAlternatives\", true),
+                    Tuple.Create(@"HKEY_LOCAL_MACHINE\SOFTWARE\TorritixAlternatives\Missing;HKEY_LOCAL_MACHINE\SOFTWARE\TorritixAlternatives\Set", true),
+                    Tuple.Create(@"HKEY_LOCAL_MACHINE\SOFTWARE\TorritixAbsent\;HKEY_LOCAL_MACHINE\SOFTWARE\TorritixAlternatives\Missing", false) })
+                {
+                    dd.InstallInstructions = new List<DDInstallInstruction> { new DDInstallInstruction { InstructionType = InstructType.RegistryKeyExists, InstructionValue = alternatives.Item1 } };
+                    Assert.True(alternatives.Item2 == new Package(dd, Path.GetTempPath() + "\\SampleTool.sh", true).InstalledAccordingToRegistry, alternatives.Item1);
+                }
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKey(@"SOFTWARE\TorritixAlternatives", false);
+            }
+        }
+
+        [Fact]
+        public void An_entitlement_list_never_loaded_or_read_from_a_damaged_file_counts_nothing_as_installed()
+        {
+            var stored = new EntitlementListWrapper();
+            stored.Initialize(new List<EntitlementDTO> { new EntitlementDTO { ID = 1, PackageID = 1, Name = "Tool", Type = "Software", DownloadStatus = EnumDownloadStatus.pending } });
+            var serializer = new XmlSerializer(typeof(EntitlementListWrapper));
+            var xml = new StringWriter();
+            serializer.Serialize(xml, stored);
+            var damaged = (EntitlementListWrapper)serializer.Deserialize(new StringReader(xml.ToString().Replace("MapUiWrapper>", "Other>")));
+
+            Assert.False(damaged.Initialized);
+            foreach (var list in new[] { new EntitlementListWrapper(), damaged })
+                Assert.False(list.AllInstalled || list.AllVisibleInstalledIncludingWithError || list.AllInstalledIncludingWithError);
+        }
+
+        [Fact]
+        public void An_icon_is_downloaded_once_and_then_served_from_the_cache()
+        {
+            string url = "https://cloud.services.example/files/SampleTool.sh";
+
+            string cached = IconsCache.GetCachedUrl(url);
+
+            Assert.StartsWith("file:///", cached);
+            Assert.Equal(cached, IconsCache.GetCachedUrl(url));
         }
 
         [Fact]

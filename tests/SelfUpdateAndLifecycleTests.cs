@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
+using System.Threading;
 using Microsoft.Win32;
 using Torritix.ClientFulfillmentService;
 using Torritix.Core;
@@ -172,6 +173,28 @@ namespace Torritix.Tests
                 if (made)
                     Directory.Delete(Path.GetDirectoryName(stateFile), true);
             }
+        }
+
+        [Fact]
+        public void A_state_value_set_to_null_is_saved_and_read_back_as_null()
+        {
+            StateType.GetProperty("LocalIcons").SetValue(State, null);
+
+            StateType.GetMethod("Save").Invoke(State, null);
+            StateType.GetMethod("Reload").Invoke(State, null);
+
+            Assert.Null(StateType.GetProperty("LocalIcons").GetValue(State));
+        }
+
+        [Fact]
+        public void A_resume_from_suspend_returns_to_the_service_control_manager_while_nobody_is_logged_in()
+        {
+            var service = new ClientFulfillmentService.ClientFulfillmentService();
+            var resume = new Thread(() => Invoke(service, Service, "OnPowerEvent", PowerBroadcastStatus.ResumeSuspend)) { IsBackground = true };
+
+            resume.Start();
+
+            Assert.True(resume.Join(10000), "power event handled");
         }
 
         [Theory]

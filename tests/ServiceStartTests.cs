@@ -124,6 +124,25 @@ namespace Torritix.Tests
         }
 
         [Fact]
+        public void A_commercial_system_whose_app_config_was_processed_polls_at_the_saved_frequencies()
+        {
+            SeedFinishedMachine();
+            using (var key = Registry.LocalMachine.CreateSubKey(TestRegistry.SettingsKey))
+            {
+                key.SetValue("IsCommercial", "1");
+                key.SetValue("AppConfigProcessed", "1");
+                key.SetValue("FastPollingFrequencyMin", "7");
+                key.SetValue("SlowPollingFrequencyMin", "90");
+            }
+            var service = new ClientFulfillmentService.ClientFulfillmentService();
+
+            Invoke(service, service.GetType(), "ProcessAppConfig");
+
+            Assert.Equal(7, Field(service, "FastPollingFrequencyMin"));
+            Assert.Equal(90, Field(service, "SlowPollingFrequencyMin"));
+        }
+
+        [Fact]
         public void EULA_registry_decision_is_only_consulted_on_W7_and_W8()
         {
             SeedFinishedMachine();

@@ -305,6 +305,9 @@ namespace Torritix.ClientFulfillmentService
                 {
                     Log.InfoFormat("Not checking AppConfig becuase this is a commercial platform and app config has already been processed once.");
                     shouldCheckAppConfig = false;
+                    // The polling frequencies saved when app config was processed.
+                    this.FastPollingFrequencyMin = RegistryHelper.GetSetting(Torritix.Core.k.ConfigKey.FastPollingFrequencyMin, this.FastPollingFrequencyMin);
+                    this.SlowPollingFrequencyMin = RegistryHelper.GetSetting(Torritix.Core.k.ConfigKey.SlowPollingFrequencyMin, this.SlowPollingFrequencyMin);
                 }
                 else
                 {
@@ -427,6 +430,7 @@ namespace Torritix.ClientFulfillmentService
                         + "\\" + Path.GetFileNameWithoutExtension(appConfig.AppUrl)
                         + "\\" + Path.GetFileName(appConfig.AppUrl);
 
+                    CirrusWebClient webClient = null;
                     try
                     {
                         if (File.Exists(downloadPath))
@@ -437,7 +441,7 @@ namespace Torritix.ClientFulfillmentService
                         {
                             if (!Directory.Exists(Path.GetDirectoryName(downloadPath)))
                                 FileUtils.CreateSecureDirectory(Path.GetDirectoryName(downloadPath));
-                            var webClient = new CirrusWebClient();
+                            webClient = new CirrusWebClient();
 
 
                             #region Add proxy details if necessary.
@@ -499,6 +503,7 @@ namespace Torritix.ClientFulfillmentService
                     catch (Exception e)
                     {
                         Log.ErrorFormat("Error downloading upgrade: {0}", e.Message);
+                        if (webClient != null) webClient.Dispose();
                         return null;
                     }
 
@@ -892,6 +897,9 @@ namespace Torritix.ClientFulfillmentService
                             if (dispName.ToUpper().Equals(displayName.ToUpper()))
                             {
                                 Log.DebugFormat("Found installed application '{0}'", displayName);
+                                subKey.Close();
+                                uninstallKey.Close();
+                                if (uninstall64Key != null) uninstall64Key.Close();
                                 return false;
                             }
                         }
@@ -937,11 +945,15 @@ namespace Torritix.ClientFulfillmentService
                 case PowerBroadcastStatus.ResumeCritical:
                 case PowerBroadcastStatus.ResumeSuspend:
                     // Lock workstation bug fix.  This is super hacky, but for some reason this doesn't get reliable messages
-                    WaitForUserLogin();
+                    // The wait for a user runs off the service control thread, which must return.
+                    ThreadPool.QueueUserWorkItem(state =>
+                    {
+                        WaitForUserLogin();
 
-                    Log.Info("Launching tray app if necessary.");
-                    Controller._trayAppLaunched = false;
-                    Controller.LaunchTrayAppIfNecessary();
+                        Log.Info("Launching tray app if necessary.");
+                        Controller._trayAppLaunched = false;
+                        Controller.LaunchTrayAppIfNecessary();
+                    });
                     break;
 
                 default:

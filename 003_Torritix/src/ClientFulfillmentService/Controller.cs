@@ -374,6 +374,7 @@ namespace Torritix.ClientFulfillmentService
                             {
                                 Log.InfoFormat("\tDeleting '{0}'.", package.Path);
                                 System.IO.Directory.Delete(package.Path, true);
+                                DownloadedPackages.Remove(package.BigID);
                             }
                             else
                             {
@@ -589,7 +590,7 @@ namespace Torritix.ClientFulfillmentService
                 //Initialize the install status of all the entitlments
                 ResetInstallStatus();
 
-                _actions.AddLast(CreateActionPushPendingUpdateCalls());
+                lock (_actions) _actions.AddLast(CreateActionPushPendingUpdateCalls());
 
                 if (startThread)
                 {
@@ -739,7 +740,7 @@ namespace Torritix.ClientFulfillmentService
         private void PingManagers(Object stateInfo)
         {
             Log.InfoFormat("Adding action: CreateActionInstallPreloadedPackages.");
-            _actions.AddLast(CreateActionInstallPreloadedPackages()); //Before polling, install any preloaded packages that are downloaded but not installed
+            lock (_actions) _actions.AddLast(CreateActionInstallPreloadedPackages()); //Before polling, install any preloaded packages that are downloaded but not installed
 
             _interrupWaitEvt.Set();
 
@@ -922,7 +923,7 @@ namespace Torritix.ClientFulfillmentService
                 Log.InfoFormat("Updating App State to '{0}' (Enabled some entitlement)", appState);
                 UiWcfSession.SetAppState(appState);
 
-                _actions.AddLast(CreateActionInstallPreloadedPackages());
+                lock (_actions) _actions.AddLast(CreateActionInstallPreloadedPackages());
                 _interrupWaitEvt.Set();
 
                 Log.Info("Some entitlement was enabled; pinging download manager.");
@@ -990,7 +991,7 @@ namespace Torritix.ClientFulfillmentService
                         {
                             Log.Info("Executing Manual Poll Request.");
                             ServerRequestInterval = 60;
-                            _actions.AddLast(CreateActionCheckHasWork(true));
+                            lock (_actions) _actions.AddLast(CreateActionCheckHasWork(true));
                         }
                         break;
 
@@ -1002,7 +1003,7 @@ namespace Torritix.ClientFulfillmentService
                         if (queueHasWork)
                         {
                             ServerRequestInterval = 60;
-                            _actions.AddLast(CreateActionCheckHasWork(false));
+                            lock (_actions) _actions.AddLast(CreateActionCheckHasWork(false));
                         }
                         break;
                 }
@@ -1025,8 +1026,8 @@ namespace Torritix.ClientFulfillmentService
 
                 if(!State.Default.PendingUpdateCalls.IsEmpty)
                 {
-                    _actions.AddFirst(CreateActionPushPendingUpdateCalls());
-                    _actions.AddFirst(CreateActionWait(60));
+                    lock (_actions) _actions.AddFirst(CreateActionPushPendingUpdateCalls());
+                    lock (_actions) _actions.AddFirst(CreateActionWait(60));
                 }
                 else
                 {
@@ -1037,7 +1038,7 @@ namespace Torritix.ClientFulfillmentService
                     if(Entitlements.Initialized && !Entitlements.AllVisibleInstalledIncludingWithError)
                     {
                         Log.Info("\tSpecial Case: Some entitlements not installed; Queueing up a downloads-required check.");
-                        _actions.AddLast(CreateActionCheckIfForcedDownloadCheckRequired());
+                        lock (_actions) _actions.AddLast(CreateActionCheckIfForcedDownloadCheckRequired());
                     }
                     else
                     {
@@ -1049,7 +1050,7 @@ namespace Torritix.ClientFulfillmentService
                             Int32 duration = (int)(PollingIntervalMin - t);
                             Log.InfoFormat("\tNothing to do; Waiting for {0} minutes until next poll.", duration);
 
-                            _actions.AddLast(CreateActionWaitAndPoll(duration * 60));
+                            lock (_actions) _actions.AddLast(CreateActionWaitAndPoll(duration * 60));
                             Log.Info("\tSetting _initComplete to true.");
                             _initComplete = true;
                             AppState appState = GetAppState();
@@ -1060,7 +1061,7 @@ namespace Torritix.ClientFulfillmentService
                         {
                             Log.Info("\tPolling now because interval has expired.");
                             ServerRequestInterval = 60;
-                            _actions.AddLast(CreateActionCheckHasWork(false));
+                            lock (_actions) _actions.AddLast(CreateActionCheckHasWork(false));
                         }
                     }
                 }
@@ -1080,17 +1081,17 @@ namespace Torritix.ClientFulfillmentService
                 if (e.GetType() != typeof (EndpointNotFoundException))
                     Log.Error("Error making web service call.", e);
 
-                _actions.AddFirst(retryAction);
+                lock (_actions) _actions.AddFirst(retryAction);
 
                 if (e.GetType() == typeof (EndpointNotFoundException) && NetworkUtils.IsConnectedToTheInternet())
                 {
-                    _actions.AddFirst(CreateActionWait(1440));
+                    lock (_actions) _actions.AddFirst(CreateActionWait(1440 * 60));
                     Log.InfoFormat("Waiting 24 hours before retrying call.");
                 }
                 else
                 {
                     //Wait a little bit before retrying
-                    _actions.AddFirst(CreateActionWait(ServerRequestInterval));
+                    lock (_actions) _actions.AddFirst(CreateActionWait(ServerRequestInterval));
                     Log.InfoFormat("Waiting for {0} seconds before retrying call.", ServerRequestInterval);
                     if (ServerRequestInterval < 960 && NetworkUtils.IsConnectedToTheInternet())
                         ServerRequestInterval *= 2; //Exponential incremental backoff with default interval of 60 sec
@@ -1172,13 +1173,13 @@ namespace Torritix.ClientFulfillmentService
                 if (callGetEntitlements || !Entitlements.Initialized)
                 {
                     ServerRequestInterval = 60;
-                    _actions.AddLast(CreateActionRequestEntitlements());
+                    lock (_actions) _actions.AddLast(CreateActionRequestEntitlements());
                 }
 
                 if (callGetDownloads)
                 {
                     ServerRequestInterval = 60;
-                    _actions.AddLast(CreateActionRequestDownloads());
+                    lock (_actions) _actions.AddLast(CreateActionRequestDownloads());
                 }
                 else
                 {
@@ -1190,7 +1191,7 @@ namespace Torritix.ClientFulfillmentService
                 }
 
                 if (UserDlChoice == UserDownloadChoice.Now) //If user already wants to download now, prepare to install preloaded content *after* processing every call
-                    _actions.AddLast(CreateActionInstallPreloadedPackages()); //to GetHasWork!
+                    lock (_actions) _actions.AddLast(CreateActionInstallPreloadedPackages()); //to GetHasWork!
             });
         }
 
@@ -1218,7 +1219,9 @@ namespace Torritix.ClientFulfillmentService
                 }
 
                 Log.InfoFormat("Examining {0} Downloaded Packages.", DownloadedPackages.Values.Count);
-                foreach (Package package in DownloadedPackages.Values)
+                List<Package> packages;
+                lock (_packagesSync) packages = DownloadedPackages.Values.ToList();
+                foreach (Package package in packages)
                 {
                     EntitlementDTO ent = Entitlements.FindEntitlementByPackageId(package.PackageID);
                     try
@@ -1305,7 +1308,7 @@ namespace Torritix.ClientFulfillmentService
                 if (needPendingDownloads)
                 {
                     ServerRequestInterval = 60;
-                    _actions.AddLast(CreateActionRequestDownloads());
+                    lock (_actions) _actions.AddLast(CreateActionRequestDownloads());
                 }
                 else
                 {
@@ -1339,19 +1342,23 @@ namespace Torritix.ClientFulfillmentService
             {
                 while (_actions.Count > 0 && !_stopThreadEvt.WaitOne(0))
                 {
-                    System.Action action = _actions.First.Value;
-                    _actions.RemoveFirst();
+                    System.Action action;
+                    lock (_actions)
+                    {
+                        action = _actions.First.Value;
+                        _actions.RemoveFirst();
+                    }
                     action();
                 }
 
                 if (!_stopThreadEvt.WaitOne(0) && _actions.Count == 0)
                 {
-                    _actions.AddLast(LaunchTrayAppIfNecessary);
+                    lock (_actions) _actions.AddLast(LaunchTrayAppIfNecessary);
 
                     if (!disableDelays)
                     {
                         Log.InfoFormat("Scheduling next automatic poll for {0} minutes from now.", PollingIntervalMin);
-                        _actions.AddLast(CreateActionWaitAndPoll(PollingIntervalMin * 60));
+                        lock (_actions) _actions.AddLast(CreateActionWaitAndPoll(PollingIntervalMin * 60));
                     }
                 }
             }
@@ -1847,7 +1854,7 @@ namespace Torritix.ClientFulfillmentService
 
                         DownloadManager.RemoveDownloadFromMap(package.DigitalDownloadID);
 
-                        DownloadedPackages.Remove(package.BigID);
+                        lock (_packagesSync) DownloadedPackages.Remove(package.BigID);
 
                         ReRequestDownload(package.DigitalDownloadID, packageId);
                     }

@@ -52,7 +52,7 @@ namespace Torritix.ClientFulfillmentService
                 lock (_entitlementsSync)
                 {
                     bool result = Initialized;
-                    if (_mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Completed && ent.State != EntitlementUiState.Disabled))
+                    if (result && _mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Completed && ent.State != EntitlementUiState.Disabled))
                         result = false;
                     return result;
                 }
@@ -66,7 +66,7 @@ namespace Torritix.ClientFulfillmentService
                 lock (_entitlementsSync)
                 {
                     bool result = Initialized;
-                    if (_mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Completed && ent.State != EntitlementUiState.Failed))
+                    if (result && _mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Completed && ent.State != EntitlementUiState.Failed))
                         result = false;
                     return result;
                 }
@@ -80,7 +80,7 @@ namespace Torritix.ClientFulfillmentService
                 lock (_entitlementsSync)
                 {
                     bool result = Initialized;
-                    if (_mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Completed && ent.State != EntitlementUiState.Failed && ent.State != EntitlementUiState.Disabled))
+                    if (result && _mapUiWrapper.Values.Any(ent => ent.Visible == VisibilityState.Visible && ent.State != EntitlementUiState.Completed && ent.State != EntitlementUiState.Failed && ent.State != EntitlementUiState.Disabled))
                         result = false;
                     return result;
                 }
@@ -549,8 +549,8 @@ namespace Torritix.ClientFulfillmentService
 
         /// <summary>
         /// The stream must contain the Map element followed by the MapUiWrapper element, in the
-        /// order WriteXml writes them. If an exception occurs anywhere, loading stops silently, and
-        /// any field assigned before it keeps the value it got.
+        /// order WriteXml writes them. If an exception occurs anywhere, it is logged and the list
+        /// stays uninitialized.
         /// </summary>
         public void ReadXml(XmlReader reader)
         {
@@ -590,7 +590,12 @@ namespace Torritix.ClientFulfillmentService
                     Log.Debug("   Done.");
                 }
             }
-            catch (Exception ){}
+            catch (Exception e)
+            {
+                Log.Error("Couldn't deserialize the locally-stored EntitlementListWrapper.", e);
+                _map = null;
+                _mapUiWrapper = null;
+            }
         }
 
         public void WriteXml(XmlWriter writer)

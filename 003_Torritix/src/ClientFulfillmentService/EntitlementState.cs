@@ -63,12 +63,12 @@ namespace Torritix.ClientFulfillmentService
             {
                 if (reader.Read())
                 {
-                    // Attributes are read after ReadStartElement has moved past the start tag, so
-                    // GetAttribute is not reading the EntitlementState element itself here.
-                    reader.ReadStartElement("EntitlementState");
+                    // Attributes are read while the reader sits on the start tag, before
+                    // ReadStartElement moves past it.
                     this.State = (EntitlementUiState)Enum.Parse(typeof(EntitlementUiState), reader.GetAttribute("state"));
                     BytesTransferred = UInt64.Parse(reader.GetAttribute("trnsf"));
                     BytesTotal = UInt64.Parse(reader.GetAttribute("total"));
+                    reader.ReadStartElement("EntitlementState");
                     reader.ReadEndElement();
                 }
             }

@@ -28,7 +28,7 @@ namespace Torritix.ClientFulfillmentService
                 return "";
 
 
-            // On a miss the icon is downloaded to a new file. Only the lookup reads the map here.
+            // On a miss the icon is downloaded to a new file, which the map keeps for the next lookup.
             if (!State.Default.LocalIcons.Map.TryGetValue(remoteUrl, out cachedUrl))
             {
                 try
@@ -43,13 +43,14 @@ namespace Torritix.ClientFulfillmentService
                     // file.
                     string localFile = Path.Combine(k.File.IconCachePath, Guid.NewGuid() + extension);
                     
-                    WebClient client = new WebClient();
-                    client.DownloadFile(remoteUrl, localFile);
+                    using (WebClient client = new WebClient())
+                        client.DownloadFile(remoteUrl, localFile);
                     if (File.Exists(localFile))
                     {
                         // OR-ing keeps the file's existing attributes and only adds Hidden.
                         File.SetAttributes(localFile, File.GetAttributes(localFile) | FileAttributes.Hidden);
                         cachedUrl = "file:///" + localFile;
+                        State.Default.LocalIcons.Map[remoteUrl] = cachedUrl;
                     }
                 }
                 catch (Exception)

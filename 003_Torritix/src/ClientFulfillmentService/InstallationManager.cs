@@ -118,6 +118,10 @@ namespace Torritix.ClientFulfillmentService
             {
                 if (waitForExit)
                 {
+                    // The redirected output is drained, so an installer that writes more than the
+                    // pipe holds does not block.
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
                     process.WaitForExit();
                     exitCode = process.ExitCode;
                 }

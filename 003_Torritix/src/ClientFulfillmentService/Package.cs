@@ -42,7 +42,7 @@ namespace Torritix.ClientFulfillmentService
                 if (ddpkg.PackageID > 0)
                 {
                     ddpkg.Path = folder;
-                    if (ddpkg.FileName.Length > 0 && !File.Exists(ddpkg.FullPath))
+                    if (!string.IsNullOrEmpty(ddpkg.FileName) && !File.Exists(ddpkg.FullPath))
                     {
                         Log.WarnFormat("Referenced file does not exist: {0}", ddpkg.FullPath);
                     }
@@ -142,11 +142,14 @@ namespace Torritix.ClientFulfillmentService
                                         RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry32, false);
 
                                 var found = (k != null);
+                                if (found) k.Close();
 
                                 Log.InfoFormat("\tKey {0}{1} found in registry.", key, found ? "" : " NOT");
                                 Log.InfoFormat("\tDID:{0}-PID:{1}, {2} is {3} installed, according to the registry.",
                                                 DigitalDownloadID, PackageID, this.DigitalDownload.TorritixDescription, found ? "already" : "NOT");
-                                return found;
+                                // Any one of the alternatives being present is enough.
+                                if (found) return true;
+                                continue;
                             }
                             
                             int headDirectory;
@@ -170,6 +173,7 @@ namespace Torritix.ClientFulfillmentService
                                     Log.InfoFormat("\tLooking for {0} in '{1}'.", value, path);
 
                                     var ro = rk.GetValue(value);
+                                    rk.Close();
                                     bool found = false;
                                     if (ro != null && optionalValue != null)
                                     {
@@ -181,7 +185,7 @@ namespace Torritix.ClientFulfillmentService
 
                                     Log.InfoFormat("\tDID:{0}-PID:{1}, {2} is {3} installed, according to the registry.", 
                                                     DigitalDownloadID, PackageID, this.DigitalDownload.TorritixDescription, found ? "already" : "NOT");
-                                    return found;   //  We check if the value is registered, not any
+                                    if (found) return true;   //  We check if the value is registered, not any
                                     // particular value, since we don't know what it should be.
                                 }
                             }   //  if registry was valid

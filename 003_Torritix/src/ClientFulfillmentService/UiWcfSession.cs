@@ -182,7 +182,7 @@ namespace Torritix.ClientFulfillmentService
         public static void ShowBalloonTip(string tipTitle, string tipText, BalloonTipIcon tipIcon)
         {
             lock (ClientsSync)
-                foreach (UiWcfSession client in Clients)
+                foreach (UiWcfSession client in Clients.ToList())
                     if (client._callbackChanel != null)
                     {
                         try
@@ -202,7 +202,7 @@ namespace Torritix.ClientFulfillmentService
         {
             bool rc = false;
             lock (ClientsSync)
-                foreach (UiWcfSession client in Clients)
+                foreach (UiWcfSession client in Clients.ToList())
                     if (client._callbackChanel != null)
                     {
                         try
@@ -222,7 +222,7 @@ namespace Torritix.ClientFulfillmentService
         public static void ShutDownApp()
         {
             lock (ClientsSync)
-                foreach (UiWcfSession client in Clients)
+                foreach (UiWcfSession client in Clients.ToList())
                     if (client._callbackChanel != null)
                     {
                         try
@@ -240,7 +240,7 @@ namespace Torritix.ClientFulfillmentService
         public static void SetEntitlementList(List<EntitlementUiWrapper> entitlementList)
         {
             lock (ClientsSync)
-                foreach (UiWcfSession client in Clients.Where(client => client._callbackChanel != null))
+                foreach (UiWcfSession client in Clients.Where(client => client._callbackChanel != null).ToList())
                 {
                     try
                     {
@@ -258,7 +258,7 @@ namespace Torritix.ClientFulfillmentService
                                                    ulong bytesDownloaded, ulong bytesTotal)
         {
             lock (ClientsSync)
-                foreach (UiWcfSession client in Clients)
+                foreach (UiWcfSession client in Clients.ToList())
                     if (client._callbackChanel != null)
                     {
                         try
@@ -277,7 +277,7 @@ namespace Torritix.ClientFulfillmentService
         public static void SetAppState(AppState state)
         {
             lock (ClientsSync)
-                foreach (UiWcfSession client in Clients)
+                foreach (UiWcfSession client in Clients.ToList())
                     if (client._callbackChanel != null)
                     {
                         try

@@ -67,9 +67,10 @@ namespace Torritix.ClientFulfillmentService
                 // a file for compatibility with previous clients.
                 SettingsXML.Save(GetConfigFilePath());
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // Save failures are ignored.
+                // A failed save is logged; the settings stay in memory.
+                Log.Error("Couldn't save the settings file.", e);
             }
         }
 
@@ -296,11 +297,11 @@ namespace Torritix.ClientFulfillmentService
 			}
 
 			if (setting != null) 
-				setting.InnerText = propVal.SerializedValue.ToString();
+				setting.InnerText = Convert.ToString(propVal.SerializedValue);
 			else
 			{
 				setting = SettingsXML.CreateElement(propVal.Name);
-				setting.InnerText = propVal.SerializedValue.ToString();
+				setting.InnerText = Convert.ToString(propVal.SerializedValue);
 				SettingsXML.SelectSingleNode(SettingsRoot).AppendChild(setting);
 			}
 		}

@@ -130,7 +130,14 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
                             // this means that msbits job was added, but we didn't get around to linkedDd on it and we've extited *.exe without saving _ddMap
                             // downloading package will never complete, so just kill that msbits job and move on.
                             add = false;
-                            item.Delete();
+                            try
+                            {
+                                item.Delete();
+                            }
+                            catch (Exception e)
+                            {
+                                Log.Error("Couldn't delete the recovered job.", e);
+                            }
                         }
                     }
 

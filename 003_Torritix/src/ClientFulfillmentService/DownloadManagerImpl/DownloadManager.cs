@@ -178,10 +178,11 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
             set
             {
                 if (value == _maxSimultaneousDownloads) return;
-                // When the limit is raised, waiting jobs are started through the queue. A value of
-                // zero or less is stored as 1.
-                if(value > _maxSimultaneousDownloads) ResumeAll(false);
+                // When the limit is raised, waiting jobs are started through the queue once the new
+                // value is stored. A value of zero or less is stored as 1.
+                bool raised = value > _maxSimultaneousDownloads;
                 _maxSimultaneousDownloads = (value > 0) ? value : 1;
+                if (raised) ResumeAll(false);
             }
         }
 

@@ -108,8 +108,8 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
                 }
 
                 // Any earlier content for this entitlement is wiped, so each download starts from
-                // an empty folder.
-                if (Directory.Exists(destFolder))
+                // an empty folder; a folder that holds another listed download's file is kept.
+                if (Directory.Exists(destFolder) && !Downloads.WorkingList.Any(d => d.DestinationPath != null && IsPathInsideFolder(d.DestinationPath, destFolder)))
                 {
                     Log.Debug("Final download folder already exists. Deleting...");
                     Directory.Delete(destFolder, true);

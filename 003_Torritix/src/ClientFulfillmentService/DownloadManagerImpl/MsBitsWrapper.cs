@@ -216,7 +216,8 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
 
         public override void Delete()
         {
-            if (_job != null)
+            // A job already cancelled (its completion failed) is not cancelled twice.
+            if (_job != null && State != GenericDownloadState.Cancelled)
             {
                 _job.Cancel();
 
@@ -299,9 +300,18 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
             _manager.CreateJob(obj.EncodedName, BG_JOB_TYPE.BG_JOB_TYPE_DOWNLOAD, out jobId, out pJob);
             if (pJob != null)
             {
-                // Only the first download location is used; an empty list throws here.
-                var url = dd.DownloadLocations[0];
-                pJob.AddFile(url, destination);
+                // Only the first download location is used; an empty list throws here, and the
+                // job that can never start is cancelled.
+                try
+                {
+                    var url = dd.DownloadLocations[0];
+                    pJob.AddFile(url, destination);
+                }
+                catch
+                {
+                    pJob.Cancel();
+                    throw;
+                }
 
                 obj.JobInterface = pJob;
                 obj.SetGuid(jobId);
@@ -462,8 +472,8 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
 
         /// <summary>
         /// BITS completion callback. Complete() moves the files to their final names; if that fails
-        /// the job is cancelled, yet Acknowledged is still reported, and Ignored is set so no later
-        /// callback reports it again.
+        /// the job is cancelled and the download reported failed; else Acknowledged is reported, and
+        /// Ignored is set so no later callback reports it again.
         /// </summary>
         public void JobTransferred(IBackgroundCopyJob pJob)
         {
@@ -493,6 +503,9 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
                                 RemoveJobFromMap(obj);
                             }
                             catch (Exception) { }
+                            // The file never reached its local name: the download failed.
+                            _callbackHandler.OnDownloadFailed(obj, ex.Message);
+                            return;
                         }
                     }
 

@@ -191,6 +191,9 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                 {
                     Log.InfoFormat("Not checking AppConfig becuase this is a commercial platform and app config has already been processed once.");
                     checkAppConfig = false;
+                    // Use the polling frequencies saved when app config was processed.
+                    this.FastPollingFrequencyMin = int.Parse(RegistryHelper.GetSetting("FastPollingFrequencyMin", this.FastPollingFrequencyMin.ToString()));
+                    this.SlowPollingFrequencyMin = int.Parse(RegistryHelper.GetSetting("SlowPollingFrequencyMin", this.SlowPollingFrequencyMin.ToString()));
                 }
                 else
                 {
@@ -314,6 +317,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                     String tempUpgradeLoc =  (Core.CommonAppDataPath.File.DownloadedEntitlementsPath)+"\\" + Path.GetFileNameWithoutExtension(appConfig.AppUrl) + "\\" + Path.GetFileName(appConfig.AppUrl);
 
                     #region Download the file and verify the hash
+                    WebClient client = null;
                     try
                     {
                         if (File.Exists(tempUpgradeLoc))
@@ -325,7 +329,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                             if (!Directory.Exists(Path.GetDirectoryName(tempUpgradeLoc)))
                                 Directory.CreateDirectory(Path.GetDirectoryName(tempUpgradeLoc));
 
-                            var client = new WebClient();
+                            client = new WebClient();
                             Uri proxyAddress;
                             if (NetworkUtils.IsProxyEnabled())
                             {
@@ -357,6 +361,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                     catch (Exception e)//couldn't download the file -don't upgrade
                     {
                         Log.ErrorFormat("Error downloading upgrade: {0}", e.Message);
+                        if (client != null) client.Dispose();
                         return null;
                     }
 

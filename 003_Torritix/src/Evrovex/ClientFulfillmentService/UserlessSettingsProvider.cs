@@ -73,8 +73,9 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                 EncryptStringToFile(file, text);
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.Error("Couldn't save the settings file.", e);
             }
 
         }
@@ -278,12 +279,12 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             }
             //If it exists then update it
             if (element != null)
-                element.InnerText = propVal.SerializedValue.ToString();
+                element.InnerText = Convert.ToString(propVal.SerializedValue);
             else
             {
                 //If it doesn't then create the app.setting node...
                 element = SettingsXML.CreateElement(propVal.Name);
-                element.InnerText = propVal.SerializedValue.ToString();
+                element.InnerText = Convert.ToString(propVal.SerializedValue);
                 //...and add it
                 SettingsXML.SelectSingleNode(SettingsRoot).AppendChild(element);
             }

@@ -336,12 +336,16 @@ namespace Torritix.Core.DawsClient
                     if (!s.EndsWith("exe"))
                         s = s.Substring(0, s.LastIndexOf(".exe") + 4);
                     returnValue = s;
-                    key.Close();
                 }
             }
             catch
             {
                 return String.Empty;
+            }
+            finally
+            {
+                if (key != null)
+                    key.Close();
             }
             return returnValue;
         }
@@ -530,19 +534,22 @@ namespace Torritix.Core.DawsClient
         private static Collection<Version> InstalledDotNetVersions()
         {
             var installedVersions = new Collection<Version>();
-            RegistryKey ndpRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP");
+            using (RegistryKey ndpRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP"))
             if (ndpRegKey != null)
             {
                 var subKeyNames = ndpRegKey.GetSubKeyNames();
                 foreach (string versionKeyName in subKeyNames)
+                using (RegistryKey versionKey = ndpRegKey.OpenSubKey(versionKeyName))
                 {
                     // The version key and its Client and Full subkeys are each checked. A Version
                     // already in the collection is added only once.
-                    GetDotNetVersion(ndpRegKey.OpenSubKey(versionKeyName), versionKeyName, installedVersions);
+                    GetDotNetVersion(versionKey, versionKeyName, installedVersions);
                     // OpenSubKey returns null for a missing key, and calling OpenSubKey on that
                     // null throws.
-                    GetDotNetVersion(ndpRegKey.OpenSubKey(versionKeyName).OpenSubKey("Client"), versionKeyName, installedVersions);
-                    GetDotNetVersion(ndpRegKey.OpenSubKey(versionKeyName).OpenSubKey("Full"), versionKeyName, installedVersions);
+                    using (RegistryKey clientKey = versionKey.OpenSubKey("Client"))
+                        GetDotNetVersion(clientKey, versionKeyName, installedVersions);
+                    using (RegistryKey fullKey = versionKey.OpenSubKey("Full"))
+                        GetDotNetVersion(fullKey, versionKeyName, installedVersions);
                 }
             }
             return installedVersions;
@@ -610,10 +617,17 @@ namespace Torritix.Core.DawsClient
                         SYSTEMTIME systemTime = new SYSTEMTIME();
                         var sizeOfSystemTime = Marshal.SizeOf(systemTime);
                         IntPtr ptr = Marshal.AllocHGlobal(sizeOfSystemTime);
-                        // At least 16 bytes are needed, otherwise Copy throws and the date stays
-                        // empty. The unmanaged block is never freed here.
-                        Marshal.Copy(byteArray, 0, ptr, sizeOfSystemTime);
-                        systemTime = (SYSTEMTIME)Marshal.PtrToStructure(ptr, systemTime.GetType());
+                        try
+                        {
+                            // At least 16 bytes are needed, otherwise Copy throws and the date
+                            // stays empty. The unmanaged block is freed either way.
+                            Marshal.Copy(byteArray, 0, ptr, sizeOfSystemTime);
+                            systemTime = (SYSTEMTIME)Marshal.PtrToStructure(ptr, systemTime.GetType());
+                        }
+                        finally
+                        {
+                            Marshal.FreeHGlobal(ptr);
+                        }
                         // The date is formatted without padding, for example "2015-7-3".
                         _ocd = systemTime.Year + "-" + systemTime.Month + "-" + systemTime.Day;
                     }

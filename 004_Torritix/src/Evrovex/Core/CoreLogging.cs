@@ -37,6 +37,7 @@ namespace Torritix.Core
         private static ILog _crashLogger;
         private static ILog _serviceLogger;
         private static ILog _shellExecuteLogger;
+        private static ILog _winSvcAdminLogger;
         /// <summary>
         /// Guards the one-time root configuration so later loggers do not add further console
         /// appenders.
@@ -98,13 +99,11 @@ namespace Torritix.Core
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static ILog GetWinSvcAdminLogger()
         {
-            // This shares the main logger field, so whichever of this and GetClientLogger runs
-            // first decides the file both write to afterwards.
-            if (_mainLogger == null)
+            if (_winSvcAdminLogger == null)
             {
-                CreateLogger(ref _mainLogger, "WinSvcAdmin", WinSvcAdminLogFileName);
+                CreateLogger(ref _winSvcAdminLogger, "WinSvcAdmin", WinSvcAdminLogFileName);
             }
-            return _mainLogger;
+            return _winSvcAdminLogger;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]

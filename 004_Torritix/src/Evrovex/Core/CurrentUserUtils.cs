@@ -26,13 +26,17 @@ namespace Torritix.Core
                 return false;
             }
 
-            if (currentUser.IsGuest)
+            // The identity holds a token handle: it is disposed once it has been asked.
+            bool isGuest = currentUser.IsGuest;
+            currentUser.Dispose();
+
+            if (isGuest)
             {
                 Logging.GetClientLogger().DebugFormat("Current user is guest.");
                 return true;
             }
 
-            if (!currentUser.IsGuest)
+            if (!isGuest)
             {
                 Logging.GetClientLogger().DebugFormat("Current user is NOT guest.");
                 return false;

@@ -37,7 +37,7 @@ namespace Torritix.Core
                     ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT IdentifyingNumber FROM Win32_ComputerSystemProduct");
                     // With several result rows, the last one's number is kept.
                     foreach (ManagementObject mObj in mos.Get())
-                        _serviceTag = (string)mObj["IdentifyingNumber"];
+                        _serviceTag = (string)mObj["IdentifyingNumber"] ?? string.Empty;
                 }
             }
             catch (Exception ex)

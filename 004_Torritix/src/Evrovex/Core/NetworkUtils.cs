@@ -275,8 +275,10 @@ namespace Torritix.Core
         {
             string SID = "";
 
-            var searchProcedure = new ManagementObjectSearcher("SELECT * FROM Win32_Process");
-            foreach (ManagementObject obj in searchProcedure.Get())
+            using (var searchProcedure = new ManagementObjectSearcher("SELECT * FROM Win32_Process"))
+            using (var processes = searchProcedure.Get())
+            foreach (ManagementObject obj in processes)
+            using (obj)
             {
                 if (obj["ExecutablePath"] == null) continue;
                 var fileName = Path.GetFileName(obj["ExecutablePath"].ToString()).ToLower();

@@ -79,7 +79,8 @@ namespace Torritix.Core
 
                 var registryKey = GetKeyFromKeyName(keyName, view, isWritable);
                 if (registryKey != null)
-                    return registryKey.GetValue(name);
+                    using (registryKey)
+                        return registryKey.GetValue(name);
             }
 
             return null;

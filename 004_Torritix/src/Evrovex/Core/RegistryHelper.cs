@@ -189,6 +189,7 @@ namespace Torritix.Core
                     keyBase = RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry32, false);
     
                 if (keyBase != null)
+                using (keyBase)
                 {
                     object val = keyBase.GetValue(valueName);
                     return val;

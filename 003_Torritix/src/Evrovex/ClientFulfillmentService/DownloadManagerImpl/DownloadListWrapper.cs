@@ -129,7 +129,14 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
                             {
                                 Log.ErrorFormat("_ddMap doesn't have object that matches recovered job DID:{0}-PID:{1}; Deleting it.", item.DId, item.PId);
                                 addItem = false;
-                                item.Delete(); //Delete recovered job from BITS manager and recovery log file
+                                try
+                                {
+                                    item.Delete(); //Delete recovered job from BITS manager and recovery log file
+                                }
+                                catch (Exception e)
+                                {
+                                    Log.Error("Couldn't delete the recovered job.", e);
+                                }
                             }
                         }
                         if (addItem)

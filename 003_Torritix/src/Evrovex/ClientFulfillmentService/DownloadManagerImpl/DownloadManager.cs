@@ -171,12 +171,13 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
                 if (value != _maxSimultaneousDownloads) 
                 {
                     // Raising the limit queues a resume so the extra slots get used. The new value
-                    // is stored before the worker handles that resume. Zero or negative values are
+                    // is stored before that resume is queued. Zero or negative values are
                     // clamped to 1.
-                    if (value > _maxSimultaneousDownloads)
-                        ResumeAll(false);
-                    
+                    var raised = value > _maxSimultaneousDownloads;
                     _maxSimultaneousDownloads = (value > 0) ? value : 1;
+                    
+                    if (raised)
+                        ResumeAll(false);
                 } 
             }
         }
@@ -322,8 +323,8 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
                     return EntitlementUiState.Downloading;
 
                 case GenericDownloadState.Transferring:
-                    // Transferring maps to Downloaded, not to Downloading.
-                    return EntitlementUiState.Downloaded;
+                    // A job still transferring is in progress, so it maps to Downloading.
+                    return EntitlementUiState.Downloading;
 
                 case GenericDownloadState.Stopped:
                     return EntitlementUiState.Paused;
@@ -434,11 +435,12 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
 		            return;
 		        }
 
-		        if (Directory.Exists(finalDir))
+		        if (Directory.Exists(finalDir) && !Downloads.WorkingList.Any(d => d.DestinationPath != null && IsInsideFolder(d.DestinationPath, finalDir)))
 		        {
 		            Log.Debug("Final download folder already exists. Deleting...");
-		            // Clears any leftovers from an earlier attempt, so the job always starts in an
-		            // empty folder.
+		            // Clears any leftovers from an earlier attempt, so the job starts in an empty
+		            // folder. A folder that still holds the file of another listed download (same
+		            // category and description, other package) is kept.
 		            Directory.Delete(finalDir, true);
 		        }
 		        Log.Debug("Creating final download folder...");

@@ -215,7 +215,8 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
 		}
 		public override void Delete()
 		{
-			if( null != _job )
+			// A job already cancelled (its completion failed) is not cancelled twice.
+			if( null != _job && State != GenericDownloadState.Cancelled )
 			{
 				_job.Cancel();
 				UpdateState( GenericDownloadState.Cancelled );
@@ -298,10 +299,18 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
  
 			if( null != job )
 			{
-				// Assumes at least one download location. An empty list throws here after the BITS
-				// job has already been created.
-				string url = dd.DownloadLocations[0];
-				job.AddFile( url, destination );
+				// Assumes at least one download location. An empty list or a failing AddFile throws
+				// here after the BITS job has already been created, so the job is cancelled first.
+				try
+				{
+					string url = dd.DownloadLocations[0];
+					job.AddFile( url, destination );
+				}
+				catch
+				{
+					job.Cancel();
+					throw;
+				}
 				down.JobInterface = job;
 				down.SetGuid( guid );
 				down.DestinationPath = destination;
@@ -470,8 +479,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
 						try
 						{
 							// Complete hands the files to their final names. If it fails, the job
-							// is cancelled and dropped, yet it is still reported as acknowledged
-							// below.
+							// is cancelled, dropped and reported as failed, not as acknowledged.
 							pJob.Complete();
 			            }
 			            catch (System.Exception ex)
@@ -483,6 +491,8 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
 			                    RemoveJobFromMap(jobWrapper);
 			                }
 			                catch (System.Exception) { }
+			                _callbackHandler.OnDownloadFailed(jobWrapper, ex.Message);
+			                return;
 			            }
 			        }
 	                jobWrapper.Ignored = true;
