@@ -184,6 +184,7 @@ namespace Torritix.Tests
             StateType.GetMethod("Reload").Invoke(State, null);
 
             Assert.Null(StateType.GetProperty("LocalIcons").GetValue(State));
+            PollDownloadInstallTests.Fresh("0");
         }
 
         [Fact]

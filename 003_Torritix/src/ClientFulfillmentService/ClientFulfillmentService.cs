@@ -899,7 +899,7 @@ namespace Torritix.ClientFulfillmentService
                                 Log.DebugFormat("Found installed application '{0}'", displayName);
                                 subKey.Close();
                                 uninstallKey.Close();
-                                if (uninstall64Key != null) uninstall64Key.Close();
+                                if (uninstall64Key != null && uninstall64Key != uninstallKey) uninstall64Key.Close();
                                 return false;
                             }
                         }
@@ -948,11 +948,18 @@ namespace Torritix.ClientFulfillmentService
                     // The wait for a user runs off the service control thread, which must return.
                     ThreadPool.QueueUserWorkItem(state =>
                     {
-                        WaitForUserLogin();
+                        try
+                        {
+                            WaitForUserLogin();
 
-                        Log.Info("Launching tray app if necessary.");
-                        Controller._trayAppLaunched = false;
-                        Controller.LaunchTrayAppIfNecessary();
+                            Log.Info("Launching tray app if necessary.");
+                            Controller._trayAppLaunched = false;
+                            Controller.LaunchTrayAppIfNecessary();
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Error("Error waiting for a user after resume.", e);
+                        }
                     });
                     break;
 

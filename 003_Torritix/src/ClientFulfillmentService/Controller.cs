@@ -374,7 +374,6 @@ namespace Torritix.ClientFulfillmentService
                             {
                                 Log.InfoFormat("\tDeleting '{0}'.", package.Path);
                                 System.IO.Directory.Delete(package.Path, true);
-                                DownloadedPackages.Remove(package.BigID);
                             }
                             else
                             {
@@ -385,6 +384,7 @@ namespace Torritix.ClientFulfillmentService
                         {
                             Log.Error(string.Format("\tCan't delete folder {0}", package.Path), e);
                         }
+                        DownloadedPackages.Remove(package.BigID);
                     }
                 }
             }
@@ -1510,7 +1510,9 @@ namespace Torritix.ClientFulfillmentService
 
                 if (DownloadedPackages != null)
                 {
-                    foreach (Package package in DownloadedPackages.Values)
+                    List<Package> packages;
+                    lock (_packagesSync) packages = DownloadedPackages.Values.ToList();
+                    foreach (Package package in packages)
                     {
                         if (package.PackageID == dd.PackageID)
                             Entitlements.SetEntitlementLocalPath(dd.PackageID, package.FullPath);

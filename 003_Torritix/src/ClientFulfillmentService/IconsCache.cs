@@ -50,7 +50,7 @@ namespace Torritix.ClientFulfillmentService
                         // OR-ing keeps the file's existing attributes and only adds Hidden.
                         File.SetAttributes(localFile, File.GetAttributes(localFile) | FileAttributes.Hidden);
                         cachedUrl = "file:///" + localFile;
-                        State.Default.LocalIcons.Map[remoteUrl] = cachedUrl;
+                        lock (State.Default) State.Default.LocalIcons.Map[remoteUrl] = cachedUrl;
                     }
                 }
                 catch (Exception)

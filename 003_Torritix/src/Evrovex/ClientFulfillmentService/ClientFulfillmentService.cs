@@ -645,10 +645,21 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                 // On resume, check if tray app is currently running. Launch tray app if it is not currently running
                 case PowerBroadcastStatus.ResumeCritical:
                 case PowerBroadcastStatus.ResumeSuspend:
-                    WaitForUserLogin();
-                    Log.Info("Launching tray app if necessary.");
-                    Controller._trayAppLaunched = false; // was closed during suspend and can't get the exiting event?
-                    Controller.LaunchTrayAppIfNecessary();
+                    // The wait for a user runs off the service control thread, which must return.
+                    ThreadPool.QueueUserWorkItem(state =>
+                    {
+                        try
+                        {
+                            WaitForUserLogin();
+                            Log.Info("Launching tray app if necessary.");
+                            Controller._trayAppLaunched = false; // was closed during suspend and can't get the exiting event?
+                            Controller.LaunchTrayAppIfNecessary();
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Error("Error waiting for a user after resume.", e);
+                        }
+                    });
                     break;
             }
             return base.OnPowerEvent(powerStatus);

@@ -186,7 +186,7 @@ namespace Torritix.Core.DawsClient
                     ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT IdentifyingNumber FROM Win32_ComputerSystemProduct");
                     foreach (ManagementObject queryObj in searcher.Get())
                     {
-                        _serviceTag = (String)queryObj["IdentifyingNumber"];
+                        _serviceTag = (String)queryObj["IdentifyingNumber"] ?? string.Empty;
                     }
                 }
             }

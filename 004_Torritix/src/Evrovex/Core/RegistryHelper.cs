@@ -182,6 +182,7 @@ namespace Torritix.Core
         /// </summary>
         public static object GetValue(String key, String valueName)
         {
+            lock (sRegistryLock)
             try
             {
                 RegistryKey keyBase = RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry64, false);
