@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace EULA
+namespace Eula
 {
     // A plain Application (no App.xaml) so that Program.Main stays the entry point.
     public class App : Application
@@ -8,7 +8,7 @@ namespace EULA
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            new Eula.EulaWindow().Show();
+            new EulaWindow().Show();
         }
     }
 }

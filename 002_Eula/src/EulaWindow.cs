@@ -70,14 +70,14 @@ namespace Eula
                 {
                     Log.Info("Displaying notification toast.");
                     // display the notification
-                    string[] toastName = { Strings.ApplicationName, Strings.BannerTextEULA };
+                    string[] toastLines = { Strings.ApplicationName, Strings.BannerTextEULA };
                     if (CyberelUtils.IsCyberel)
                     {
-                        toast.SendToast(toastName, "Cyberel Digital Delivery.lnk");
+                        toast.SendToast(toastLines, "Cyberel Digital Delivery.lnk");
                     }
                     else
                     {
-                        toast.SendToast(toastName, "Torritix Digital Delivery.lnk");
+                        toast.SendToast(toastLines, "Torritix Digital Delivery.lnk");
                     }
 
                 }
@@ -124,14 +124,14 @@ namespace Eula
                 TorritixDigitalDeliveryDescription.Text = Strings.EulaAgreementCheckboxText;
                 EulaAgreementCheckboxText.Text = Strings.EulaAgreementCheckboxText;
             }
-            const string hyperLink = "[PrivacyLink]";
+            const string privacyLinkPlaceholder = "[PrivacyLink]";
 
             // The chosen description must contain "[PrivacyLink]". Otherwise IndexOf returns -1
             // and Substring throws. For example, "See [PrivacyLink] now." becomes "See ", then the
             // consent link, then " now."
-            var index = description.IndexOf(hyperLink);
+            var index = description.IndexOf(privacyLinkPlaceholder);
             var part1 = description.Substring(0, index);
-            var part2 = description.Substring(index + hyperLink.Length);
+            var part2 = description.Substring(index + privacyLinkPlaceholder.Length);
 
             var link = new Hyperlink(new Run(Strings.Consent));
             link.Click += Hyperlink_Click;

@@ -79,7 +79,7 @@ static class Program
 
                 Log.Info("EULA: Launching Main Window.");
                 
-                var app = new EULA.App();
+                var app = new App();
                 app.Run();
 
                 Log.InfoFormat("EULA: Exiting with exit code {0}.", Environment.ExitCode);
