@@ -98,7 +98,7 @@ namespace Torritix.Tests
         public PipeOperationsTests()
         {
             _pipe = (IClientFulfillmentPipeService)FormatterServices.GetUninitializedObject(SessionType);
-            SessionType.GetField("_callbackChanel", Any).SetValue(_pipe, _tray);
+            SessionType.GetField("_callbackChannel", Any).SetValue(_pipe, _tray);
             lock (SessionType.GetField("ClientsSync", Any).GetValue(null))
                 ((IList)SessionType.GetField("Clients", Any).GetValue(null)).Add(_pipe);
         }
@@ -300,7 +300,7 @@ namespace Torritix.Tests
                 Tuple.Create("SetAppState", new object[] { AppState.NothingToDo }, "SetAppState NothingToDo") })
             {
                 object broken = FormatterServices.GetUninitializedObject(SessionType);
-                SessionType.GetField("_callbackChanel", Any).SetValue(broken, new BrokenTray());
+                SessionType.GetField("_callbackChannel", Any).SetValue(broken, new BrokenTray());
                 lock (SessionType.GetField("ClientsSync", Any).GetValue(null))
                     clients.Insert(0, broken);
 

@@ -307,9 +307,9 @@ namespace Torritix.Tests
             try
             {
                 job.Resume();
-                Until(() => { lock (events) return events.OfType<EventFromNetworkTrasport>().Any(e => e.DownloadObject == job && (e is EventError || e is EventCompleted)); }, "transfer ended");
+                Until(() => { lock (events) return events.OfType<EventFromNetworkTransport>().Any(e => e.DownloadObject == job && (e is EventError || e is EventCompleted)); }, "transfer ended");
 
-                lock (events) Assert.Equal(new[] { typeof(EventError) }, events.OfType<EventFromNetworkTrasport>().Where(e => e.DownloadObject == job && !(e is EventUpdated)).Select(e => e.GetType()));
+                lock (events) Assert.Equal(new[] { typeof(EventError) }, events.OfType<EventFromNetworkTransport>().Where(e => e.DownloadObject == job && !(e is EventUpdated)).Select(e => e.GetType()));
                 Assert.Equal(GenericDownloadState.Cancelled, job.State);
             }
             finally

@@ -396,7 +396,7 @@ namespace Torritix.ClientFulfillmentService
 
                     // Check to make sure we don't get stuck in a loop.
                     var numUpgrades = State.Default.NumUpgradesCompleted;
-                    var hoursSinceLastUpgrade = DateTime.Now.Subtract(State.Default.LastUpgradeTime).TotalDays;
+                    var daysSinceLastUpgrade = DateTime.Now.Subtract(State.Default.LastUpgradeTime).TotalDays;
                     var lastTry = State.Default.LastUpgradeTime == DateTime.MinValue ? "Never" : State.Default.LastUpgradeTime.ToShortDateString();
 
                     Log.InfoFormat("Last Upgrade Attempt: {0}", lastTry);
@@ -406,9 +406,9 @@ namespace Torritix.ClientFulfillmentService
                     {
                         Log.WarnFormat("\tUpgrade Case: Maximum number of automatic upgrade attempts reached ({0}).  Last attempt was {1} days ago.", 
                             10,
-                            hoursSinceLastUpgrade.ToString("F1", CultureInfo.InvariantCulture));
+                            daysSinceLastUpgrade.ToString("F1", CultureInfo.InvariantCulture));
 
-                        if (hoursSinceLastUpgrade <= 7.0)
+                        if (daysSinceLastUpgrade <= 7.0)
                         {
                             Log.WarnFormat("\tUpgrade Case: Skipping upgrade; will retry after a full week has passed.");
                             Log.WarnFormat("\tTo Upgrade this application manually, download and install the following file: \n\t{0}", appConfig.AppUrl);
@@ -486,7 +486,7 @@ namespace Torritix.ClientFulfillmentService
                             
                             Log.InfoFormat("Download Complete.");
 
-                            var barrierWaiter = new Torritix.Core.DawsClient.Event
+                            var completedEvent = new Torritix.Core.DawsClient.Event
                             {
                                 EventType = Torritix.Core.DawsClient.EventType.DownloadComplete,
                                 Url = appConfig.AppUrl,
@@ -495,7 +495,7 @@ namespace Torritix.ClientFulfillmentService
                                 FileVersion = appConfig.AppVersion,
                                 EventTrackingCode = guid,
                             };
-                            Torritix.Core.MiscUtils.LogEventToDawsAndWait(barrierWaiter, true);
+                            Torritix.Core.MiscUtils.LogEventToDawsAndWait(completedEvent, true);
 
                             webClient.Dispose();
                         }
@@ -829,7 +829,7 @@ namespace Torritix.ClientFulfillmentService
             try
             {
                 RegistryKey uninstallKey = null;
-                RegistryKey uninstall32Key = null,  uninstall64Key = null; ;
+                RegistryKey uninstall32Key = null,  uninstall64Key = null;
 
                 try
                 {

@@ -182,7 +182,7 @@ namespace Torritix.ClientFulfillmentService
 
                     List<int> dnrEntitlementIds = Entitlements.GetDnrList();
 
-                    foreach (Package package in DownloadedPackages.Values.Select(pair => pair))
+                    foreach (Package package in DownloadedPackages.Values)
                     {
                         pendings.Remove(package.BigID);
                         ret = true;
@@ -339,7 +339,7 @@ namespace Torritix.ClientFulfillmentService
                 }
             }
 
-            var invalidPackages = new List<Package>();
+            var validPackages = new List<Package>();
 
             Log.InfoFormat("{0} preloaded packages were found. Verifying them against {1} pending download(s) from DFE.",
                            DownloadedPackages.Count, pendingDownloads.Count);
@@ -355,13 +355,13 @@ namespace Torritix.ClientFulfillmentService
                     {
                         Log.InfoFormat("\tLocal Package in {0} matches Digital Download DID:{1}-PID:{2}; Already installed so skipping hash check (hash will be validated upon reinstallation).",
                                         package.Path, pending.DigitalDownloadID, pending.PackageID);
-                        invalidPackages.Add(package);
+                        validPackages.Add(package);
                     }
                     else if (package.IsBinarySignatureValid())
                     {
                         Log.InfoFormat("\tLocal Package in {0} matches hash of Digital Download DID:{1}-PID:{2} obtained from server.",
                                         package.Path, pending.DigitalDownloadID, pending.PackageID);
-                        invalidPackages.Add(package);
+                        validPackages.Add(package);
                     }
                     else
                     {
@@ -490,7 +490,7 @@ namespace Torritix.ClientFulfillmentService
             catch (Exception exc)
             {
                 //If we can't set folder permissions then log exception and proceed
-                Torritix.ClientFulfillmentService.Controller.Log.ErrorFormat("Exception setting Download folder permissions:" + exc.Message);
+                Log.ErrorFormat("Exception setting Download folder permissions:" + exc.Message);
             }
 
             WindowsServiceName = serviceName;
@@ -508,7 +508,7 @@ namespace Torritix.ClientFulfillmentService
             if (State.Default.PendingUpdateCalls == null)
                 State.Default.PendingUpdateCalls = new PendingUpdateCallsWrapper();
 
-            //Do a one-time transfer of the 'DONT_REINSTALL_ENTITLEMENTS' lyric and the disabled state to the local machine
+            //Do a one-time transfer of the 'DONT_REINSTALL_ENTITLEMENTS' list and the disabled state to the local machine
             if (RegistryHelper.GetSetting(k.ConfigKey.CopiedPersistentData, 0) == 0)
             {
                 try
@@ -580,7 +580,7 @@ namespace Torritix.ClientFulfillmentService
 
                 _host = WcfServiceUtil.StandupServiceHost(typeof (UiWcfSession), typeof (IClientFulfillmentPipeService), "DDDService");
 
-                if (!Torritix.NamedPipe.AuthenticationManager.Singleton.IsRuning)
+                if (!Torritix.NamedPipe.AuthenticationManager.Singleton.IsRunning)
                     Torritix.NamedPipe.AuthenticationManager.Singleton.StartAsync();
 
                 //Get current download choice from registry
@@ -612,11 +612,11 @@ namespace Torritix.ClientFulfillmentService
         {
             if (Entitlements.GetEntitlementsCount() > 0)
             {
-                List<long> entIDs = Entitlements.GetPackageIDsWithStatus(EnumDownloadStatus.installing);
+                List<long> packageIds = Entitlements.GetPackageIDsWithStatus(EnumDownloadStatus.installing);
 
-                if (entIDs.Count > 0)
+                if (packageIds.Count > 0)
                 {
-                    foreach (long i in entIDs)
+                    foreach (long i in packageIds)
                     {
                         EntitlementDTO ed = Entitlements.FindEntitlementByPackageId(i);
                         if (ed != null)
@@ -695,8 +695,7 @@ namespace Torritix.ClientFulfillmentService
                     //Otherwise, this does a pretty good bit of work (making network calls) and the tray app will freeze or
                     //call the service again mistakenly believing that the original call timed out.
                     Log.InfoFormat("Starting 150 msec timer to ping download manager and install manager.");
-                    System.Threading.TimerCallback tcb = this.PingManagers;
-                    _PingManagersTimer = new System.Threading.Timer(tcb, null, 150, Timeout.Infinite);
+                    _PingManagersTimer = new System.Threading.Timer(PingManagers, null, 150, Timeout.Infinite);
                 }
 
                 if (newChoice == UserDownloadChoice.DontRemindMe)
@@ -766,12 +765,12 @@ namespace Torritix.ClientFulfillmentService
 
             State.Default.Save();
             SaveDisabledEntitlementsToFile();
-            string hkcuPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Torritix\\Digital Delivery";
+            string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Torritix\\Digital Delivery";
             try
             {
                 Log.Info("Zipping up user's settings/log files.");
                 string dateString = string.Format("{0:yyyy-M-dd}", DateTime.Now);
-                string zipFilename = Path.Combine(Path.GetDirectoryName(hkcuPath), string.Format("Torritix Digital Delivery Logs {0}.zip", dateString));
+                string zipFilename = Path.Combine(Path.GetDirectoryName(appDataPath), string.Format("Torritix Digital Delivery Logs {0}.zip", dateString));
 
                 if (System.IO.File.Exists(zipFilename))
                 {
@@ -787,7 +786,7 @@ namespace Torritix.ClientFulfillmentService
                 string[] excludedItem = { @"C:\ProgramData\Torritix\Digital Delivery\Downloads" };
 
                 if (!System.IO.File.Exists(zipFilename))
-                    ZipUtil.ZipUpFolder(zipFilename, hkcuPath, excludedItem);
+                    ZipUtil.ZipUpFolder(zipFilename, appDataPath, excludedItem);
             }
             catch (Exception)
             {
@@ -1032,7 +1031,7 @@ namespace Torritix.ClientFulfillmentService
                 else
                 {
                     Log.InfoFormat("Pending update calls processed; Next step: Should we poll?");
-                    if (_downloadManager.PendingEventsCount > 0) // (%() process any queued up download event completions!
+                    if (_downloadManager.PendingEventsCount > 0) // process any queued up download event completions!
                         _downloadManager.PingWorkingThread();
 
                     if(Entitlements.Initialized && !Entitlements.AllVisibleInstalledIncludingWithError)
@@ -1473,7 +1472,7 @@ namespace Torritix.ClientFulfillmentService
                 }
             }
 
-            return pendingDownloads ?? (pendingDownloads = new List<DigitalDownload>());
+            return pendingDownloads ?? new List<DigitalDownload>();
         }
 
         private int ProcessPendingDownloads(List<DigitalDownload> pendingDownloads)
@@ -1691,7 +1690,6 @@ namespace Torritix.ClientFulfillmentService
                 }
 
                 HttpStatusCode statusCode = ((HttpWebResponse) we.Response).StatusCode;
-                string message = ((HttpWebResponse) we.Response).StatusDescription;
                 Log.WarnFormat("Got WebException; status code {0}", statusCode);
 
                 switch (statusCode)
@@ -1735,7 +1733,7 @@ namespace Torritix.ClientFulfillmentService
             if (entitlements == null)
                 Log.Warn("Service.GetEntitlements() returned NULL -- this should not happen; assuming empty list.");
 
-            return entitlements ?? (entitlements = new List<EntitlementDTO>());
+            return entitlements ?? new List<EntitlementDTO>();
         }
 
         private static void ValidateEntitlements(ref List<EntitlementDTO> entitlements)

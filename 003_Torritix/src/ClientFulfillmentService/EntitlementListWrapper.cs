@@ -634,7 +634,7 @@ namespace Torritix.ClientFulfillmentService
             {
                 // A download whose package ID maps to no entitlement simply contributes nothing
                 // here.
-                List<long> downloadPackageIDs = list.Select(download1 => download1.PackageID).Distinct().ToList();
+                List<long> downloadPackageIDs = list.Select(download => download.PackageID).Distinct().ToList();
                 _mapPackageIdToEntitlementSync.EnterReadLock();
                 var downloadEntitlements = _mapPackageIdToEntitlement.Where(pair => downloadPackageIDs.Contains(pair.Key)).Select(valuePair => valuePair.Value.ID).ToList();
                 _mapPackageIdToEntitlementSync.ExitReadLock();

@@ -46,7 +46,7 @@ namespace Torritix.ClientFulfillmentService
         public event EventHandler<OnInstallEventArgs> InstallStarted;
         public event EventHandler<OnInstallEventArgs> InstallCompleted;
         public event EventHandler<OnInstallEventArgs> InstallInterrupted;
-        private bool _InstallationInProgress;
+        private bool _installationInProgress;
 
         #endregion Events
 
@@ -90,7 +90,7 @@ namespace Torritix.ClientFulfillmentService
 
                 // If we killing this thread, then any install job that was in progress
                 // will never finish, so it should be re-downloaded when the service is restarted.
-                if (_InstallationInProgress)
+                if (_installationInProgress)
                 {
                     InvokeInstallInterrupted(_packageInstalling.Package);
                     Log.InfoFormat("Installation Interrupted by service shutdown for '{0}'", 
@@ -142,7 +142,7 @@ namespace Torritix.ClientFulfillmentService
             if (evt != null)
                 evt(this, new OnInstallEventArgs(package, false));
 
-            _InstallationInProgress = true;
+            _installationInProgress = true;
         }
 
         private void InvokeInstallCompleted(Package package, bool isInstalled, int exitCode)
@@ -151,7 +151,7 @@ namespace Torritix.ClientFulfillmentService
             if (evt != null)
                 evt(this, new OnInstallEventArgs(package, isInstalled, exitCode));
 
-            _InstallationInProgress = false;
+            _installationInProgress = false;
         }
 
         private void InvokeInstallInterrupted(Package package)
@@ -160,7 +160,7 @@ namespace Torritix.ClientFulfillmentService
             if (evt != null)
                 evt(this, new OnInstallEventArgs(package, false));
 
-            _InstallationInProgress = false;
+            _installationInProgress = false;
         }
         #endregion
 
@@ -283,15 +283,15 @@ namespace Torritix.ClientFulfillmentService
                     var ss = new[] { installCommand, silentInstallCommandArg, interactiveInstallCommandArg };
                     for (byte i = 0; i < ss.Length; i++)
                     {
-                        const string destinationPlansReplace = "{$DestinationFolder}";
-                        const string destinationPlansFileReplace = "{$DestinationFile}";
+                        const string destinationFolderPlaceholder = "{$DestinationFolder}";
+                        const string destinationFilePlaceholder = "{$DestinationFile}";
                         const string serialReplace = "{$SerialKey}";
 
-                        if (ss[i].IndexOf(destinationPlansReplace, StringComparison.Ordinal) != -1)
-                            ss[i] = ss[i].Replace(destinationPlansReplace, destFolder);
+                        if (ss[i].IndexOf(destinationFolderPlaceholder, StringComparison.Ordinal) != -1)
+                            ss[i] = ss[i].Replace(destinationFolderPlaceholder, destFolder);
 
-                        if (ss[i].IndexOf(destinationPlansFileReplace, StringComparison.Ordinal) != -1)
-                            ss[i] = ss[i].Replace(destinationPlansFileReplace, destFile);
+                        if (ss[i].IndexOf(destinationFilePlaceholder, StringComparison.Ordinal) != -1)
+                            ss[i] = ss[i].Replace(destinationFilePlaceholder, destFile);
 
                         if (ss[i].IndexOf(serialReplace, StringComparison.Ordinal) != -1)
                             ss[i] = ss[i].Replace(serialReplace, Controller.Instance.GetEntitlementLicenceKey(dd));

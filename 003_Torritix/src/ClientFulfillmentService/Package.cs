@@ -74,9 +74,9 @@ namespace Torritix.ClientFulfillmentService
 
             if(!string.IsNullOrEmpty(fullPath) && File.Exists(fullPath))
             {
-                var indexDot = fullPath.LastIndexOf('\\');
-                Path = fullPath.Substring(0, indexDot);
-                FileName = fullPath.Substring(indexDot + 1);
+                var lastSeparatorIndex = fullPath.LastIndexOf('\\');
+                Path = fullPath.Substring(0, lastSeparatorIndex);
+                FileName = fullPath.Substring(lastSeparatorIndex + 1);
             }
         }
 
@@ -138,11 +138,11 @@ namespace Torritix.ClientFulfillmentService
                                 string key = registryPath.TrimEnd('\\');
                                 Log.InfoFormat("\tLooking for the existence of key {0}", key);
 
-                                var k = RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry64, false) ??
+                                var registryKey = RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry64, false) ??
                                         RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry32, false);
 
-                                var found = (k != null);
-                                if (found) k.Close();
+                                var found = (registryKey != null);
+                                if (found) registryKey.Close();
 
                                 Log.InfoFormat("\tKey {0}{1} found in registry.", key, found ? "" : " NOT");
                                 Log.InfoFormat("\tDID:{0}-PID:{1}, {2} is {3} installed, according to the registry.",
@@ -152,19 +152,19 @@ namespace Torritix.ClientFulfillmentService
                                 continue;
                             }
                             
-                            int headDirectory;
+                            int valueDataSeparatorIndex;
                             string optionalValue = null;
-                            if ((headDirectory = registryPath.LastIndexOf(@"\\")) > 0)
+                            if ((valueDataSeparatorIndex = registryPath.LastIndexOf(@"\\")) > 0)
                             {// we've got a value
-                                optionalValue = registryPath.Substring(headDirectory + 2);
-                                registryPath = registryPath.Remove(headDirectory);
+                                optionalValue = registryPath.Substring(valueDataSeparatorIndex + 2);
+                                registryPath = registryPath.Remove(valueDataSeparatorIndex);
                             }
 
-                            int tailDirectory;
-                            if ((tailDirectory = registryPath.LastIndexOf(@"\")) > 0)
+                            int valueNameSeparatorIndex;
+                            if ((valueNameSeparatorIndex = registryPath.LastIndexOf(@"\")) > 0)
                             {//we've got a full registry path
-                                string path = registryPath.Substring(0, tailDirectory);
-                                string value = registryPath.Substring(tailDirectory + 1);
+                                string path = registryPath.Substring(0, valueNameSeparatorIndex);
+                                string value = registryPath.Substring(valueNameSeparatorIndex + 1);
                                 var rk = RegistryFake4.GetKeyFromKeyName(path, RegistryFake4.RegistryView.Registry64, false) ??
                                             RegistryFake4.GetKeyFromKeyName(path, RegistryFake4.RegistryView.Registry32, false);
 

@@ -34,7 +34,7 @@ namespace Torritix.ClientFulfillmentService
 
         public delegate void EnableEntitlementsDelegate(IList<KeyValuePair<int, bool>> values);
 
-        private IClientFulfillmentPipeServiceCallbacks _callbackChanel;
+        private IClientFulfillmentPipeServiceCallbacks _callbackChannel;
 
         public UiWcfSession()
         {
@@ -42,7 +42,7 @@ namespace Torritix.ClientFulfillmentService
 
             lock (ClientsSync) Clients.Add(this);
 
-            _callbackChanel = OperationContext.Current.GetCallbackChannel<IClientFulfillmentPipeServiceCallbacks>();
+            _callbackChannel = OperationContext.Current.GetCallbackChannel<IClientFulfillmentPipeServiceCallbacks>();
             OperationContext.Current.InstanceContext.Faulted += InstanceContextOnFaulted;
             OperationContext.Current.Channel.Faulted += ChannelOnFaulted;
         }
@@ -183,11 +183,11 @@ namespace Torritix.ClientFulfillmentService
         {
             lock (ClientsSync)
                 foreach (UiWcfSession client in Clients.ToList())
-                    if (client._callbackChanel != null)
+                    if (client._callbackChannel != null)
                     {
                         try
                         {
-                            client._callbackChanel.ShowBalloonTip(5000, tipTitle, tipText,
+                            client._callbackChannel.ShowBalloonTip(5000, tipTitle, tipText,
                                                                   tipIcon);
                         }
                         catch (Exception e)
@@ -203,11 +203,11 @@ namespace Torritix.ClientFulfillmentService
             bool rc = false;
             lock (ClientsSync)
                 foreach (UiWcfSession client in Clients.ToList())
-                    if (client._callbackChanel != null)
+                    if (client._callbackChannel != null)
                     {
                         try
                         {
-                            client._callbackChanel.SetWallpaper(filename);
+                            client._callbackChannel.SetWallpaper(filename);
                             rc = true;
                         }
                         catch (Exception e)
@@ -223,11 +223,11 @@ namespace Torritix.ClientFulfillmentService
         {
             lock (ClientsSync)
                 foreach (UiWcfSession client in Clients.ToList())
-                    if (client._callbackChanel != null)
+                    if (client._callbackChannel != null)
                     {
                         try
                         {
-                            client._callbackChanel.ShutDownApp();
+                            client._callbackChannel.ShutDownApp();
                         }
                         catch (Exception e)
                         {
@@ -240,11 +240,11 @@ namespace Torritix.ClientFulfillmentService
         public static void SetEntitlementList(List<EntitlementUiWrapper> entitlementList)
         {
             lock (ClientsSync)
-                foreach (UiWcfSession client in Clients.Where(client => client._callbackChanel != null).ToList())
+                foreach (UiWcfSession client in Clients.Where(client => client._callbackChannel != null).ToList())
                 {
                     try
                     {
-                        client._callbackChanel.SetEntitlementList(entitlementList);
+                        client._callbackChannel.SetEntitlementList(entitlementList);
                     }
                     catch (Exception e)
                     {
@@ -259,11 +259,11 @@ namespace Torritix.ClientFulfillmentService
         {
             lock (ClientsSync)
                 foreach (UiWcfSession client in Clients.ToList())
-                    if (client._callbackChanel != null)
+                    if (client._callbackChannel != null)
                     {
                         try
                         {
-                            client._callbackChanel.UpdateEntitlementUiState(entitlementId, state, bytesDownloaded,
+                            client._callbackChannel.UpdateEntitlementUiState(entitlementId, state, bytesDownloaded,
                                                                             bytesTotal);
                         }
                         catch (Exception e)
@@ -278,11 +278,11 @@ namespace Torritix.ClientFulfillmentService
         {
             lock (ClientsSync)
                 foreach (UiWcfSession client in Clients.ToList())
-                    if (client._callbackChanel != null)
+                    if (client._callbackChannel != null)
                     {
                         try
                         {
-                            client._callbackChanel.SetAppState(state);
+                            client._callbackChannel.SetAppState(state);
                         }
                         catch (Exception e)
                         {
@@ -296,7 +296,7 @@ namespace Torritix.ClientFulfillmentService
 
         public void Dispose()
         {
-            _callbackChanel = null;
+            _callbackChannel = null;
             lock (ClientsSync) Clients.Remove(this);
         }
     }

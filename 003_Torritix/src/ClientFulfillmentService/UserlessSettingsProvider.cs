@@ -23,7 +23,7 @@ namespace Torritix.ClientFulfillmentService
 
     public class UserlessSettingsProvider : SettingsProvider
     {
-        new private static readonly ILog Log = Logging.GetWinServiceLogger();
+        private static readonly ILog Log = Logging.GetWinServiceLogger();
 
         private static string _key;
         private const string KeyFiller = "XXXXXXXX";
@@ -112,7 +112,7 @@ namespace Torritix.ClientFulfillmentService
 
         private static string GetAppSettingsPath()
         {
-            return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + "Torritix\\Digital Delivery\\".TrimEnd('\\');
+            return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + "Torritix\\Digital Delivery";
         }
 
         private static string GetAppSettingsFilename(string className)
@@ -209,9 +209,7 @@ namespace Torritix.ClientFulfillmentService
                     }
                 }
 
-                var rc = _settingsXML;
-
-                return rc;
+                return _settingsXML;
             }
 
         }

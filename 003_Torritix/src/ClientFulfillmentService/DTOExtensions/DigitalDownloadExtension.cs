@@ -39,7 +39,7 @@ namespace Torritix.ClientFulfillmentService.DTOExtensions
         #endregion
 
         #region Public Methods
-		public static bool Validate(this DigitalDownload dd, EntitlementListWrapper entilementsList)
+		public static bool Validate(this DigitalDownload dd, EntitlementListWrapper entitlementsList)
 		{
 
 			// Required fields
@@ -58,8 +58,8 @@ namespace Torritix.ClientFulfillmentService.DTOExtensions
 
 
 			//DescriptionTorritix - required by UI, but we can set it to blank and carry on
-			if (entilementsList != null)
-				if (entilementsList.FindEntitlementByPackageId(dd.PackageID) == null)
+			if (entitlementsList != null)
+				if (entitlementsList.FindEntitlementByPackageId(dd.PackageID) == null)
 				{
 					Log.ErrorFormat("\tDID:{0}-PID:{1}, {2} has Package ID that doesn't match any entitlement", dd.DigitalDownloadID, dd.PackageID, dd.TorritixDescription);
 					return false;
@@ -129,8 +129,8 @@ namespace Torritix.ClientFulfillmentService.DTOExtensions
 			}
 			
 			return true;
-		#endregion
     }
+		#endregion
 	}
 
 }

@@ -61,18 +61,18 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
         public EventResumeAll(bool forceStopped) { ForceStopped = forceStopped; }
     }
 
-    public abstract class EventFromNetworkTrasport : Event
+    public abstract class EventFromNetworkTransport : Event
     {
         public IDownloadObject DownloadObject { get; private set; }
-        protected EventFromNetworkTrasport(IDownloadObject dob) { DownloadObject = dob; }
+        protected EventFromNetworkTransport(IDownloadObject dob) { DownloadObject = dob; }
     }
 
-    public class EventCompleted : EventFromNetworkTrasport
+    public class EventCompleted : EventFromNetworkTransport
     {
         public EventCompleted(IDownloadObject dob) : base(dob) { }
     }
 
-    public class EventUpdated : EventFromNetworkTrasport
+    public class EventUpdated : EventFromNetworkTransport
     {
         public EntitlementState State { get; private set; }
 
@@ -88,18 +88,18 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
         }
     }
 
-    public class EventTemporaryError : EventFromNetworkTrasport
+    public class EventTemporaryError : EventFromNetworkTransport
     {
         public EventTemporaryError(IDownloadObject dob) : base(dob) { }
     }
 
-    public class EventError : EventFromNetworkTrasport
+    public class EventError : EventFromNetworkTransport
     {
         public string Reason { get; private set; }
         public EventError(IDownloadObject item, string errorMessage) : base(item) { Reason = errorMessage; }
     }
 
-    public class EventCancelled : EventFromNetworkTrasport
+    public class EventCancelled : EventFromNetworkTransport
     {
         public EventCancelled(IDownloadObject item) : base(item) { }
     }

@@ -11,7 +11,7 @@ using log4net;
 
 namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
 {
-    /// <see cref="Torritix.ClientFulfillmentService.DownloadManagerImpl.State.Downloads"/>
+    /// <see cref="Torritix.ClientFulfillmentService.State.Downloads"/>
     public class DownloadListWrapper : IXmlSerializable
     {
         /// <summary>

@@ -35,10 +35,10 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
         public MsBitsFiles(IEnumBackgroundCopyFiles files)
             : base(files.Reset, () =>
                        {
-                           IBackgroundCopyFile job;
+                           IBackgroundCopyFile file;
                            uint fetched = 0;
-                           files.Next(1, out job, ref fetched);
-                           return (fetched == 1) ? job : null;
+                           files.Next(1, out file, ref fetched);
+                           return (fetched == 1) ? file : null;
                        },
                    delegate
                        {

@@ -363,10 +363,9 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
         private void SetDefaultSettings(IBackgroundCopyJob job)
         {
             job.SetNotifyInterface(this);
-            // 11 is the sum of the flags for transferred (1), error (2) and modification (8).
-            job.SetNotifyFlags(11u); // job transferred | job error | job modification
+            job.SetNotifyFlags((uint)(MsBitsNotifyFlags.BgNotifyJobTransferred | MsBitsNotifyFlags.BgNotifyJobError | MsBitsNotifyFlags.BgNotifyJobModification));
 
-            job.SetMinimumRetryDelay(10*1); // 10 seconds
+            job.SetMinimumRetryDelay(10); // 10 seconds
             job.SetPriority(BG_JOB_PRIORITY.BG_JOB_PRIORITY_FOREGROUND);
 
             // Proxy problems are logged and skipped, so the job falls back to the default proxy
@@ -409,10 +408,10 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
             _manager.EnumJobs(0, out enumJobs);
             var jobs = new MsBitsJobs(enumJobs);
 
-            foreach (var file in jobs)
+            foreach (var job in jobs)
             {
                 var obj = new DownloadObjectBits();
-                if (obj.InitFromExistingJob(file))
+                if (obj.InitFromExistingJob(job))
                 {
                     BG_JOB_STATE state;
                     obj.JobInterface.GetState(out state);
@@ -435,7 +434,7 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
                             break;
                         case BG_JOB_STATE.BG_JOB_STATE_ERROR:
                             // bad job, so kill it.
-                            file.Cancel();
+                            job.Cancel();
                             continue;
                         case BG_JOB_STATE.BG_JOB_STATE_CANCELLED:
                             continue;
@@ -445,10 +444,10 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
                     _downloadsByGuid.Add(obj.Guid, obj);
                     _downloadsMapSync.ExitWriteLock();
 
-                    // BackgroundCopyManager locks the jobs thanks to file.EnumFiles(out enumFiles)
+                    // BackgroundCopyManager locks the jobs thanks to job.EnumFiles(out enumFiles)
                     // So JobModification callback cannot be called before the object is correctly registered in _downloadsByGuid
                     // so it's safe to call 'SetDefaultSettings'
-                    SetDefaultSettings(file);
+                    SetDefaultSettings(job);
                 }
             }
         }
@@ -638,8 +637,8 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
                         // Only report an error if we did not find a problem with the current folder
                         if (!success)
                         {
-                            var newError = obj.FirstTransientErrorTime;
-                            if (!newError.HasValue)
+                            var firstError = obj.FirstTransientErrorTime;
+                            if (!firstError.HasValue)
                             {
                                 obj.FirstTransientErrorTime = DateTime.Now;
                                 Log.ErrorFormat("Transient error 0x{0:x} has occured for download DID:{1}-PID:{2} (err: {3}. {4})",
@@ -647,7 +646,7 @@ namespace Torritix.ClientFulfillmentService.DownloadManagerImpl
 
                                 _callbackHandler.OnDownloadTemporaryError(obj);
                             }
-                            else if (DateTime.Now.Subtract(newError.Value).TotalMinutes > 2)
+                            else if (DateTime.Now.Subtract(firstError.Value).TotalMinutes > 2)
                             {
                                 Log.ErrorFormat("Download DID:{0}-PID:{1} didn't recover from 0x{2:x} within {3} mins.",
                                                 obj.DId, obj.PId, errorCode, 2);

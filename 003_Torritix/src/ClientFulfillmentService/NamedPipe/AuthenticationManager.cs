@@ -15,11 +15,11 @@ namespace Torritix.NamedPipe
 
         public static readonly AuthenticationManager Singleton = new AuthenticationManager();
 
-        public bool IsRuning { get; private set; }
+        public bool IsRunning { get; private set; }
 
         public void StartAsync()
         {
-            IsRuning = true;
+            IsRunning = true;
             Log.Info("Pipe callers are authenticated by the pipe's Windows transport security.");
         }
     }
