@@ -66,9 +66,9 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             catch 
             { }
             if (Debugger.IsAttached)
-                _initializeTimer = new Timer(InitializeService, null, 0, -1);
+                _initializeTimer = new Timer(InitializeService, null, 0, Timeout.Infinite);
             else
-                _initializeTimer = new Timer(InitializeService, null, 500, -1);
+                _initializeTimer = new Timer(InitializeService, null, 500, Timeout.Infinite);
             
         }
 
@@ -126,9 +126,9 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                     else
                         Log.Error("Receiver Failed to Start.");
                 }
-                catch (Exception sex)
+                catch (Exception ex)
                 {
-                    Log.Fatal("InitializeService", sex);
+                    Log.Fatal("InitializeService", ex);
                 }
                 Log.Debug("Disposing initialization timer.");
                 _initializeTimer.Dispose();
@@ -201,7 +201,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                 }
             }
 
-            var appConfig = (AppConfig)null;
+            AppConfig appConfig = null;
             if (checkAppConfig)
             {
                 int numMinutesToWait = 1;
@@ -278,14 +278,14 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                 // Parse assembly version for availiable, check against running version
                 // Convert assembly version string to Version
                 var availableVersion = new Version(appConfig.AppVersion);
-                Version exceVersion = Assembly.GetExecutingAssembly().GetName().Version;
+                Version currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
 
-                Log.InfoFormat("Available Version: {0}; Current Version: {1}", availableVersion, exceVersion);
-                if (availableVersion <= exceVersion)
+                Log.InfoFormat("Available Version: {0}; Current Version: {1}", availableVersion, currentVersion);
+                if (availableVersion <= currentVersion)
                     // No upgrade necessary:  Version is the same or newer than that available.
                     Log.InfoFormat("This version is up to date.");
 
-                if (availableVersion > exceVersion)
+                if (availableVersion > currentVersion)
                 {
                     // Upgrade is available!  Download and install.
                     Log.InfoFormat("An upgrade is available.");
@@ -314,7 +314,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
 
                     // mark that we are starting an upgrade
                     RegistryHelper.SaveSetting("IsUpgrading", "1");
-                    String tempUpgradeLoc =  (Core.CommonAppDataPath.File.DownloadedEntitlementsPath)+"\\" + Path.GetFileNameWithoutExtension(appConfig.AppUrl) + "\\" + Path.GetFileName(appConfig.AppUrl);
+                    String tempUpgradeLoc =  k.File.DownloadedEntitlementsPath+"\\" + Path.GetFileNameWithoutExtension(appConfig.AppUrl) + "\\" + Path.GetFileName(appConfig.AppUrl);
 
                     #region Download the file and verify the hash
                     WebClient client = null;
@@ -348,11 +348,10 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                                 }
                             }
 
-                            string userAgentString = string.Format("TorritixDigitalDelivery/{0}", exceVersion);
+                            string userAgentString = string.Format("TorritixDigitalDelivery/{0}", currentVersion);
                             client.Headers.Add("user-agent", userAgentString);
 
                             Log.InfoFormat("Downloading upgrade.");
-                            string DownloadID = Guid.NewGuid().ToString();
                             client.DownloadFile(appConfig.AppUrl, tempUpgradeLoc);
                             Log.InfoFormat("Download Complete.");
                             client.Dispose();
@@ -376,7 +375,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
 
                     #region Package Install
                     String installArgs = @"/log """+
-                                        Path.Combine(Core.CommonAppDataPath.File.CirrusAppDataPath, string.Format("{0}_install_log.txt", Path.GetFileName(appConfig.AppUrl))) +
+                                        Path.Combine(k.File.CirrusAppDataPath, string.Format("{0}_install_log.txt", Path.GetFileName(appConfig.AppUrl))) +
                                         @""" ALLUSERS=1 IS_COMMERCIAL=" + (SystemIsCommercial() ? 1 : 0) +
                                         @" /qn /norestart" +
                                         @" /i """ + tempUpgradeLoc + @"""";
@@ -401,7 +400,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
 
         private static Boolean UserHasAcceptedEula()
         {
-            string regPageFileLoc = Core.CommonAppDataPath.File.RegPageUserChoicesFile32;
+            string regPageFileLoc = k.File.RegPageUserChoicesFile32;
             Boolean retVal = false;
             Object val = null;
             Object val2 = null;
@@ -415,7 +414,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                         RegistryKey wow6432key = null;
                         if ((wow6432key = Registry.LocalMachine.OpenSubKey("software\\Wow6432Node")) != null)
                         {
-                            regPageFileLoc = Core.CommonAppDataPath.File.RegPageUserChoicesFile64;
+                            regPageFileLoc = k.File.RegPageUserChoicesFile64;
                             wow6432key.Close();
                         }
                     }
@@ -502,7 +501,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             if (directory == null)
                 return false;
 
-            string eulaHelper = Path.Combine(directory, Core.CommonAppDataPath.File.EulaExe);
+            string eulaHelper = Path.Combine(directory, k.File.EulaExe);
             Log.DebugFormat("EULA Executable: {0}", eulaHelper);
 
             if (!File.Exists(eulaHelper))
@@ -511,7 +510,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                 return false;
             }
 
-            var psi = new ProcessStartInfo(eulaHelper, Core.CommonAppDataPath.File.EulaCommandLineSwitch) { WorkingDirectory = directory };
+            var psi = new ProcessStartInfo(eulaHelper, k.File.EulaCommandLineSwitch) { WorkingDirectory = directory };
             
             int exitCode;
             ImpersonationHelper.LaunchAppOnActiveDesktopAndWait(psi, out exitCode);

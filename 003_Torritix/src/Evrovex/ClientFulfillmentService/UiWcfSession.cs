@@ -21,7 +21,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
 
         #region Private memebers
 
-        IClientFulfillmentPipeServiceCallbacks _callbackChanel;
+        IClientFulfillmentPipeServiceCallbacks _callbackChannel;
 
         #endregion
 
@@ -34,7 +34,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             lock (ClientsSync)
                 Clients.Add(this);
 
-            _callbackChanel = OperationContext.Current.GetCallbackChannel<IClientFulfillmentPipeServiceCallbacks>();
+            _callbackChannel = OperationContext.Current.GetCallbackChannel<IClientFulfillmentPipeServiceCallbacks>();
 
             OperationContext.Current.InstanceContext.Faulted += InstanceContextOnFaulted;
             OperationContext.Current.Channel.Faulted += ChannelOnFaulted;
@@ -194,10 +194,10 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             {
                 foreach (var uiWcfSession in Clients.ToList())
                 {
-                    if (uiWcfSession._callbackChanel != null)
+                    if (uiWcfSession._callbackChannel != null)
                         try
                         {
-                            uiWcfSession._callbackChanel.ShowBalloonTip(5000, tipTitle, tipText, tipIcon);
+                            uiWcfSession._callbackChannel.ShowBalloonTip(5000, tipTitle, tipText, tipIcon);
                         }
                         catch(Exception exception)
                         {
@@ -221,11 +221,11 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             {
                 foreach (var uiWcfSession in Clients.ToList())
                 {
-                    if (uiWcfSession._callbackChanel != null)
+                    if (uiWcfSession._callbackChannel != null)
                     {
                         try
                         {
-                            uiWcfSession._callbackChanel.SetWallpaper(filename);
+                            uiWcfSession._callbackChannel.SetWallpaper(filename);
 
                             succeeded = true;
                         }
@@ -245,10 +245,10 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             lock (ClientsSync)
             {
                 foreach (var uiWcfSession in Clients.ToList())
-                    if (uiWcfSession._callbackChanel != null)
+                    if (uiWcfSession._callbackChannel != null)
                         try
                         {
-                            uiWcfSession._callbackChanel.ShutDownApp();
+                            uiWcfSession._callbackChannel.ShutDownApp();
                         }
                         catch (Exception exception)
                         {
@@ -262,10 +262,10 @@ namespace Torritix.Evrovex.ClientFulfillmentService
         {
             lock (ClientsSync)
             {
-                foreach (var uiWcfSession in Clients.Where(client => client._callbackChanel != null).ToList())
+                foreach (var uiWcfSession in Clients.Where(client => client._callbackChannel != null).ToList())
                     try
                     {
-                        uiWcfSession._callbackChanel.SetEntitlementList(entitlementList);
+                        uiWcfSession._callbackChannel.SetEntitlementList(entitlementList);
                     }
                     catch (Exception exception)
                     {
@@ -280,10 +280,10 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             lock (ClientsSync)
             {
                 foreach (var uiWcfSession in Clients.ToList())
-                    if (uiWcfSession._callbackChanel != null)
+                    if (uiWcfSession._callbackChannel != null)
                         try
                         {
-                            uiWcfSession._callbackChanel.UpdateEntitlementUiState(entitlementId, state, bytesDownloaded, bytesTotal);
+                            uiWcfSession._callbackChannel.UpdateEntitlementUiState(entitlementId, state, bytesDownloaded, bytesTotal);
                         }
                         catch (Exception exception)
                         {
@@ -298,10 +298,10 @@ namespace Torritix.Evrovex.ClientFulfillmentService
             lock (ClientsSync)
             {
                 foreach (var uiWcfSession in Clients.ToList())
-                    if (uiWcfSession._callbackChanel != null)
+                    if (uiWcfSession._callbackChannel != null)
                         try
                         {
-                            uiWcfSession._callbackChanel.SetDeviceEntitlementUiState(state);
+                            uiWcfSession._callbackChannel.SetDeviceEntitlementUiState(state);
                         }
                         catch (Exception exception)
                         {
@@ -315,7 +315,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService
 
         public void Dispose()
         {
-            _callbackChanel = null;
+            _callbackChannel = null;
             lock (ClientsSync)
                 Clients.Remove(this);
         }

@@ -158,8 +158,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
             var bigID = Package.GetBigID(dd);
             // Only the live map is checked, so a download that was saved but not yet recovered can
             // still be added.
-            var res = !_map.ContainsKey(bigID);
-            return res; 
+            return !_map.ContainsKey(bigID);
         }
         
         /// <summary>

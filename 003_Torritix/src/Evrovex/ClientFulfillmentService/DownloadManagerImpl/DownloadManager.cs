@@ -130,12 +130,9 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
             if (item.State != GenericDownloadState.Pending)
                 return;
 
-            var actTransfers = _activeTransfers;
-            var maxDowns = _maxSimultaneousDownloads;
-
             if (checkLimit)
             {
-                if (actTransfers >= maxDowns)
+                if (_activeTransfers >= _maxSimultaneousDownloads)
                     return;
             }
 
@@ -503,7 +500,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
             {
                 string msg = string.Format("Job (DID {0}) is not in Acknowledged state!", item.DId);
                 Log.Fatal(msg);
-                (this as IDownloadTransportCallbacks).OnDownloadFailed(item, msg);
+                OnDownloadFailed(item, msg);
             }
 		}
 
@@ -597,10 +594,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
 		{
             Log.DebugFormat("   IDownloadEventHandler->EventResumeAll(force:{0})", evt.ForceStopped);
 
-            var maxDls = _maxSimultaneousDownloads;
-            var actTransfers = _activeTransfers;
-
-            if (actTransfers < maxDls)
+            if (_activeTransfers < _maxSimultaneousDownloads)
             {
                 var jobs = Downloads.WorkingList;
                 foreach (var item in jobs)

@@ -57,27 +57,27 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
     /// <summary>
     /// Base class for events raised by the transfer layer about one particular download object.
     /// </summary>
-    public abstract class EventFromNetworkTrasport : Event
+    public abstract class EventFromNetworkTransport : Event
     {
         public IDownloadObject DownloadObject { get; private set; }
 
-        protected EventFromNetworkTrasport(IDownloadObject dob)
+        protected EventFromNetworkTransport(IDownloadObject dob)
         {
             DownloadObject = dob;
         }
     }
 
-    public class EventCompleted : EventFromNetworkTrasport
+    public class EventCompleted : EventFromNetworkTransport
     {
         public EventCompleted(IDownloadObject dob): base(dob) { }
     }
 
-    public class EventTemporaryError : EventFromNetworkTrasport
+    public class EventTemporaryError : EventFromNetworkTransport
     {
         public EventTemporaryError(IDownloadObject dob) : base(dob) { }
     }
 
-    public class EventError : EventFromNetworkTrasport
+    public class EventError : EventFromNetworkTransport
     {
         public string Reason { get; private set; }
 

@@ -3,7 +3,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
     /// <summary>
     /// Event used to re-request a download.
     /// </summary>
-    public class EventRerequestDownload : EventFromNetworkTrasport
+    public class EventRerequestDownload : EventFromNetworkTransport
     {
         /// <summary>
         /// Initializes a new instance of the <see cref="EventRerequestDownload"/> class.

@@ -3,7 +3,7 @@ using Torritix.Evrovex.ContentDownloadManager;
 
 namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
 {
-    public class EventUpdated : EventFromNetworkTrasport
+    public class EventUpdated : EventFromNetworkTransport
     {
         public EntitlementState State { get; private set; }
 

@@ -357,7 +357,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
 			job.SetNotifyInterface( this );
 			// The flags value 11 sets the bits for transferred, error and modification
 			// notifications, matching the three callbacks below.
-			job.SetNotifyFlags( 11 );
+			job.SetNotifyFlags( (uint)(MsBitsNotifyFlags.BgNotifyJobTransferred | MsBitsNotifyFlags.BgNotifyJobError | MsBitsNotifyFlags.BgNotifyJobModification) );
 			job.SetMinimumRetryDelay( 10 ); // 10 seconds
 			job.SetPriority( BG_JOB_PRIORITY.BG_JOB_PRIORITY_FOREGROUND );
 		    
@@ -535,7 +535,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
 					    Log.ErrorFormat("Download Error: {0}", errorDescription);
 						// This HRESULT is the BITS form of HTTP status 403 (0x80190000 plus 0x193,
 						// which is 403).
-						if (hr == unchecked((int)0x80190193))
+						if (hr == unchecked((int)BgHresult.BgEHttpError403))
 						{
 						    errorType = DownloadErrorType.Http403;
 							Log.ErrorFormat( @"Download of '{0}' failed with HTTP 403; Client will re-request download.", jobWrapper.LinkedDD.TorritixDescription );
@@ -611,7 +611,7 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
 							    }
 							}
 						}
-						else if (hr == unchecked((int)0x80200010))
+						else if (hr == unchecked((int)BgHresult.BgENetworkDisconnected))
 						{
 							recreateSucceeded = true;
 						}
