@@ -42,8 +42,7 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
             using (XmlTextReader reader = new XmlTextReader(new StringReader(xml)))
             {
                 DataContractSerializer ser = new DataContractSerializer(typeof(AppConfig));
-                AppConfig config = (AppConfig)ser.ReadObject(reader);
-                return config;
+                return (AppConfig)ser.ReadObject(reader);
             }
         }
 
@@ -64,9 +63,9 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
         /// When set, CreateConnection returns this object instead of real channels. Passing null
         /// restores normal behaviour.
         /// </summary>
-        public static void SetFakeFulfillmentConnection(IFulfillmentConnection param)
+        public static void SetFakeFulfillmentConnection(IFulfillmentConnection connection)
         {
-            _fakeFulfillmentConnection = param;
+            _fakeFulfillmentConnection = connection;
         }
 
         public static IFulfillmentConnection CreateConnection()
@@ -89,9 +88,7 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
 
             Log.DebugFormat("Connecting to Services URL: {0}", urlBase);
 
-            IFulfillmentConnection connection = CreateConnection(urlBase);
-
-            return connection;
+            return CreateConnection(urlBase);
 
         }
 
@@ -103,7 +100,7 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
         {
             
                 WebHttpBinding binding = new WebHttpBinding(WebHttpSecurityMode.Transport) { MaxReceivedMessageSize = k.BindingMaxBufferSize };
-                WebChannelFactory<T> s;
+                WebChannelFactory<T> factory;
 
 
             // Proxy lookup failures are logged and the channel falls back to the binding's default
@@ -129,15 +126,14 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
                 }
             }
                 binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
-                s = new WebChannelFactory<T>(binding, new Uri(host + servicePath));
-                s.Credentials.UserName.UserName = "<USERNAME>";
-                s.Credentials.UserName.Password = "<PASSWORD>";
+                factory = new WebChannelFactory<T>(binding, new Uri(host + servicePath));
+                factory.Credentials.UserName.UserName = "<USERNAME>";
+                factory.Credentials.UserName.Password = "<PASSWORD>";
                 // The inspector adds the device header, client version and Authorization header to
                 // every request and rejects any reply that is not 200.
-                GenericEndpointBehavior.AddClientMessageInspector(s.Endpoint, new StpPasser());
+                GenericEndpointBehavior.AddClientMessageInspector(factory.Endpoint, new StpPasser());
 
-            T result = s.CreateChannel();
-            return result;
+            return factory.CreateChannel();
         }
 
         /// <summary>
@@ -186,17 +182,17 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
         /// Reuses the behaviour already on the endpoint, so an endpoint never gets two of these
         /// behaviours.
         /// </summary>
-        public static GenericEndpointBehavior FindEndpoint(ServiceEndpoint endpoint)
+        public static GenericEndpointBehavior FindOrAddBehavior(ServiceEndpoint endpoint)
         {
             //find an existing behavior
-            GenericEndpointBehavior behaviorExists = endpoint.Behaviors.Find<GenericEndpointBehavior>();
-            if (behaviorExists == null)
+            GenericEndpointBehavior behavior = endpoint.Behaviors.Find<GenericEndpointBehavior>();
+            if (behavior == null)
             {
                 //add a new one
-                behaviorExists = new GenericEndpointBehavior();
-                endpoint.Behaviors.Add(behaviorExists);
+                behavior = new GenericEndpointBehavior();
+                endpoint.Behaviors.Add(behavior);
             }
-            return behaviorExists;
+            return behavior;
 
         }
 
@@ -206,22 +202,22 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
         /// </summary>
         public static void AddClientMessageInspector(ServiceEndpoint endpoint, IClientMessageInspector inspector)
         {
-            GenericEndpointBehavior behavior = GenericEndpointBehavior.FindEndpoint(endpoint);
+            GenericEndpointBehavior behavior = GenericEndpointBehavior.FindOrAddBehavior(endpoint);
             behavior.ClientMessageInspector.Add(inspector);
 
         }
 
         public static void AddDispatchMessageInspector(ServiceEndpoint endpoint, IDispatchMessageInspector inspector)
         {
-            GenericEndpointBehavior behavior = GenericEndpointBehavior.FindEndpoint(endpoint);
-            behavior.DisplatchMessageInspector.Add(inspector);
+            GenericEndpointBehavior behavior = GenericEndpointBehavior.FindOrAddBehavior(endpoint);
+            behavior.DispatchMessageInspector.Add(inspector);
 
         }
 
         public GenericEndpointBehavior()
         {
             this.ClientMessageInspector = new List<IClientMessageInspector>();
-            this.DisplatchMessageInspector = new List<IDispatchMessageInspector>();
+            this.DispatchMessageInspector = new List<IDispatchMessageInspector>();
         }
 
         public void Validate(ServiceEndpoint endpoint)
@@ -237,7 +233,7 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
         /// </summary>
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
         {
-            foreach (var inspector in DisplatchMessageInspector)
+            foreach (var inspector in DispatchMessageInspector)
             {
                 endpointDispatcher.DispatchRuntime.MessageInspectors.Add(inspector);
 
@@ -256,6 +252,6 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
         }
 
         public List<IClientMessageInspector> ClientMessageInspector { get; set; }
-        public List<IDispatchMessageInspector> DisplatchMessageInspector { get; set; }
+        public List<IDispatchMessageInspector> DispatchMessageInspector { get; set; }
     }
 }

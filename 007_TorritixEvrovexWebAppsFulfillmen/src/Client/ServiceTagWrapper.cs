@@ -22,8 +22,7 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
         /// </summary>
         public static string GetServiceTagPlus()
         {
-            string s = _GetServiceTagPlus();
-            return s;
+            return _GetServiceTagPlus();
         }
 
         /// <summary>
@@ -31,8 +30,7 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
         /// </summary>
         public static string GetServiceTag()
         {
-            string s = _GetServiceTag();
-            return s;
+            return _GetServiceTag();
         }
 
     }

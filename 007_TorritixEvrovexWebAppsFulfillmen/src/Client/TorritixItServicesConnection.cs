@@ -39,8 +39,7 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
             // this request. It is disposed before returning.
             using (new OperationContextScope((IContextChannel)(EntitlementChannel)))
             {
-                var result = EntitlementChannel.GetEntitlements(_deviceID);
-                return result;
+                return EntitlementChannel.GetEntitlements(_deviceID);
             }
         }
 
@@ -48,8 +47,7 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
         {
             using (new OperationContextScope((IContextChannel)(EntitlementChannel)))
             {
-            var result = EntitlementChannel.UpdateDownloadStatus(_deviceID, entitlementID, status);
-            return result;
+            return EntitlementChannel.UpdateDownloadStatus(_deviceID, entitlementID, status);
         }
         }
 
@@ -68,8 +66,7 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
         {
             using (new OperationContextScope((IContextChannel)(FulfillmentChannel)))
             {
-                var result = FulfillmentChannel.GetPendingDownloads(_deviceID);
-                return result;
+                return FulfillmentChannel.GetPendingDownloads(_deviceID);
             }
         }
 
@@ -125,8 +122,7 @@ namespace Torritix.Evrovex.WebApps.Fulfillment.Client
             {
                 
                 // Sends an empty string rather than the device id.
-                var result = ClientChannel.GetHasWork(string.Empty);
-                return result;
+                return ClientChannel.GetHasWork(string.Empty);
             }
         }
 
