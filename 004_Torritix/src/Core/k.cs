@@ -69,7 +69,7 @@ namespace Torritix.Core
             /// <summary>Full key path, read with RegistryHelper.GetValue(key, name).</summary>
             public const string SupportSoftwareRegKey = @"HKEY_LOCAL_MACHINE\Software\TORRITIX\SupportSoftware";
             /// <summary>Relative to HKEY_LOCAL_MACHINE.</summary>
-            public const string uninstall32RegKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+            public const string UninstallRegKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
         }
 
         public static class ConfigDefault

@@ -833,18 +833,18 @@ namespace Torritix.ClientFulfillmentService
 
                 try
                 {
-                    uninstall32Key = RegistryFake4.GetKeyFromKeyName(
-                        "HKEY_LOCAL_MACHINE\\" + Torritix.Core.k.ConfigKey.uninstall32RegKey,
-                        RegistryFake4.RegistryView.Registry32,
+                    uninstall32Key = RegistryViewHelper.GetKeyFromKeyName(
+                        "HKEY_LOCAL_MACHINE\\" + Torritix.Core.k.ConfigKey.UninstallRegKey,
+                        RegistryViewHelper.RegistryView.Registry32,
                         false);
                 }
                 catch { }
 
                 try
                 {
-                    uninstall64Key = RegistryFake4.GetKeyFromKeyName(
-                        "HKEY_LOCAL_MACHINE\\" + Torritix.Core.k.ConfigKey.uninstall32RegKey, 
-                        RegistryFake4.RegistryView.Registry64,
+                    uninstall64Key = RegistryViewHelper.GetKeyFromKeyName(
+                        "HKEY_LOCAL_MACHINE\\" + Torritix.Core.k.ConfigKey.UninstallRegKey, 
+                        RegistryViewHelper.RegistryView.Registry64,
                         false);
                 }
                 catch { }

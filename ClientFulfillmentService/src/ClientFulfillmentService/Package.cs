@@ -138,8 +138,8 @@ namespace Torritix.ClientFulfillmentService
                                 string key = registryPath.TrimEnd('\\');
                                 Log.InfoFormat("\tLooking for the existence of key {0}", key);
 
-                                var registryKey = RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry64, false) ??
-                                        RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry32, false);
+                                var registryKey = RegistryViewHelper.GetKeyFromKeyName(key, RegistryViewHelper.RegistryView.Registry64, false) ??
+                                        RegistryViewHelper.GetKeyFromKeyName(key, RegistryViewHelper.RegistryView.Registry32, false);
 
                                 var found = (registryKey != null);
                                 if (found) registryKey.Close();
@@ -165,8 +165,8 @@ namespace Torritix.ClientFulfillmentService
                             {//we've got a full registry path
                                 string path = registryPath.Substring(0, valueNameSeparatorIndex);
                                 string value = registryPath.Substring(valueNameSeparatorIndex + 1);
-                                var rk = RegistryFake4.GetKeyFromKeyName(path, RegistryFake4.RegistryView.Registry64, false) ??
-                                            RegistryFake4.GetKeyFromKeyName(path, RegistryFake4.RegistryView.Registry32, false);
+                                var rk = RegistryViewHelper.GetKeyFromKeyName(path, RegistryViewHelper.RegistryView.Registry64, false) ??
+                                            RegistryViewHelper.GetKeyFromKeyName(path, RegistryViewHelper.RegistryView.Registry32, false);
 
                                 if (rk != null)
                                 {

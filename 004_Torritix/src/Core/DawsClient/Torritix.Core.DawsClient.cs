@@ -26,7 +26,7 @@ namespace Torritix.Core.DawsClient
         private static string _serviceTag = string.Empty;
         private static string _platformName = string.Empty;
         private static string _platformId = string.Empty;
-        private static string _eulaAcceptedSring = string.Empty;
+        private static string _eulaAcceptedString = string.Empty;
         private static string _languageCultureName = string.Empty;
         private static DeviceInfo.Browser _browser = null;
         private static string _osTypeId = string.Empty;
@@ -37,9 +37,9 @@ namespace Torritix.Core.DawsClient
         private static string _biosVersion = string.Empty;
         private static string _cpuName = string.Empty;
         private static string _geoId = string.Empty;
-        private static string _dnv = string.Empty;
-        private static string _ocd = string.Empty;
-        private static string _isTd = string.Empty;
+        private static string _dotNetVersions = string.Empty;
+        private static string _oobeCompleteDate = string.Empty;
+        private static string _isTestDevice = string.Empty;
 
         /// <summary>
         /// Each header variant is built once and cached for the process. A variant is rebuilt only
@@ -201,19 +201,19 @@ namespace Torritix.Core.DawsClient
         {
             try
             {
-                if (_eulaAcceptedSring == string.Empty)
+                if (_eulaAcceptedString == string.Empty)
                 {
                     // Consent from either the registry value or the setup-choices file counts,
                     // giving "1" or "0". This is cached once set, so later changes to consent are
                     // not seen in this process.
-                    _eulaAcceptedSring = (DeviceInfo.UserHasAgreedToTorritixUpdatesWin7() || DeviceInfo.UserHasAgreedToTorritixUpdatesWin8()) ? "1" : "0";
+                    _eulaAcceptedString = (DeviceInfo.UserHasAgreedToTorritixUpdatesWin7() || DeviceInfo.UserHasAgreedToTorritixUpdatesWin8()) ? "1" : "0";
                 }
             }
             catch (Exception ex)
             {
                 Log.Error("Error getting EULA value.", ex);
             }
-            return _eulaAcceptedSring;
+            return _eulaAcceptedString;
         }
 
         private static bool UserHasAgreedToTorritixUpdatesWin7()
@@ -238,13 +238,13 @@ namespace Torritix.Core.DawsClient
 
         private static bool UserHasAgreedToTorritixUpdatesWin8()
         {
-            string fileNameX84 = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System), @"OOBE\info\userchoices.xml");
+            string fileNameX86 = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System), @"OOBE\info\userchoices.xml");
             // Sysnative lets a 32-bit process on a 64-bit system reach the real System32 folder
             // instead of the redirected one.
             string fileNameX64 = @"C:\Windows\Sysnative\OOBE\info\userchoices.xml";
             try
             {
-                string fileName = fileNameX84;
+                string fileName = fileNameX86;
                 try
                 {
                     // Handle file path redirection for 32-bit processes that run on a 64-bit system
@@ -514,21 +514,21 @@ namespace Torritix.Core.DawsClient
         {
             try
             {
-                if (_dnv == string.Empty)
+                if (_dotNetVersions == string.Empty)
                 {
                     // Versions are joined with spaces, for example "2.0.50727 3.5.30729 4.7.2". If
                     // the walk throws partway, the versions gathered so far stay cached.
                     foreach (var version in DeviceInfo.InstalledDotNetVersions())
-                        _dnv += version + " ";
+                        _dotNetVersions += version + " ";
 
-                    _dnv = _dnv.Trim();
+                    _dotNetVersions = _dotNetVersions.Trim();
                 }
             }
             catch (Exception ex)
             {
                 Log.Error("Error getting .NET Versions.", ex);
             }
-            return _dnv;
+            return _dotNetVersions;
         }
 
         private static Collection<Version> InstalledDotNetVersions()
@@ -606,7 +606,7 @@ namespace Torritix.Core.DawsClient
 
         private static string GetOobeCompleteDate()
         {
-            if (_ocd == string.Empty)
+            if (_oobeCompleteDate == string.Empty)
             {
                 try
                 {
@@ -629,7 +629,7 @@ namespace Torritix.Core.DawsClient
                             Marshal.FreeHGlobal(ptr);
                         }
                         // The date is formatted without padding, for example "2015-7-3".
-                        _ocd = systemTime.Year + "-" + systemTime.Month + "-" + systemTime.Day;
+                        _oobeCompleteDate = systemTime.Year + "-" + systemTime.Month + "-" + systemTime.Day;
                     }
                 }
                 catch (Exception ex)
@@ -637,7 +637,7 @@ namespace Torritix.Core.DawsClient
                     Log.Error("Error getting OOBE Complete date.", ex);
                 }
             }
-            return _ocd;
+            return _oobeCompleteDate;
         }
 
         private static string GetIsTestDevice()
@@ -646,18 +646,18 @@ namespace Torritix.Core.DawsClient
             {
                 // "1" is set only for a test device. Otherwise the field stays empty, so the check
                 // repeats and the header carries "td=".
-                if (_isTd == string.Empty)
+                if (_isTestDevice == string.Empty)
                 {
                     if (Win32Helper.IsTestDevice())
-                        _isTd = "1";
+                        _isTestDevice = "1";
                 }
             }
             catch (Exception ex)
             {
-                _isTd = "0";
+                _isTestDevice = "0";
                 Log.Error("Error getting .NET Versions.", ex);
             }
-            return _isTd;
+            return _isTestDevice;
 
         }
 

@@ -31,8 +31,7 @@ namespace Torritix.Core.DawsClient
                 sortedKeyValuePairs.AppendFormat("{0}={1}|", key, nvc[key]);
             }
             string sortedKeyValueString = sortedKeyValuePairs.ToString().TrimEnd(new char[] { '|' });
-            var hmac = ComputeHash(secretKey, sortedKeyValueString);
-            return hmac;
+            return ComputeHash(secretKey, sortedKeyValueString);
         }
         #endregion
 

@@ -227,7 +227,7 @@ namespace Torritix.Core
             
             // This filter accepts every event, so it ends the filter chain without dropping
             // anything.
-            appender.AddFilter(new MyFilter());
+            appender.AddFilter(new AcceptAllFilter());
 
             // %method needs caller location information, which is comparatively slow to collect
             // for each event.
@@ -253,7 +253,7 @@ namespace Torritix.Core
         }
     }
 
-    public class MyFilter : FilterSkeleton
+    public class AcceptAllFilter : FilterSkeleton
     {
         public override FilterDecision Decide(LoggingEvent loggingEvent)
         {

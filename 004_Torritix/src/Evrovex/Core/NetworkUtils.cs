@@ -156,8 +156,7 @@ namespace Torritix.Core
                     {
                         var ProxyOverride = (string)registryKey.GetValue("ProxyOverride", "");
                         registryKey.Close();
-                        ProxyOverride = ProxyOverride.Replace(";", " ");
-                        return ProxyOverride;
+                        return ProxyOverride.Replace(";", " ");
                     }
                 }
             }
@@ -227,12 +226,10 @@ namespace Torritix.Core
                         if (s.ToLower().IndexOf("http=") > -1)
                         {
                             string proxyStr = s.Replace("http=", "http://");
-                            var retUri = new Uri(proxyStr);
-                            return retUri;
+                            return new Uri(proxyStr);
                         }
                     }
-                    var retUri2 = new Uri("http://" + ProxyServers[0]);
-                    return retUri2;
+                    return new Uri("http://" + ProxyServers[0]);
                 }
             }
             catch (Exception err)

@@ -148,13 +148,13 @@ namespace Torritix.Core
         public static int GetSetting(String settingName, int defaultValue)
         {
             int value;
-            return int.TryParse(GetSetting(settingName, (String)null), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : defaultValue;
+            return int.TryParse(GetSetting(settingName, null), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : defaultValue;
         }
 
         public static DateTime GetSetting(String settingName, DateTime defaultValue)
         {
             DateTime value;
-            return DateTime.TryParse(GetSetting(settingName, (String)null), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value) ? value : defaultValue;
+            return DateTime.TryParse(GetSetting(settingName, null), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value) ? value : defaultValue;
         }
 
         public static object GetValue(RegistryKey baseKey, String subKey, String valueName)
@@ -185,15 +185,14 @@ namespace Torritix.Core
             lock (sRegistryLock)
             try
             {
-                RegistryKey keyBase = RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry64, false);
+                RegistryKey keyBase = RegistryViewHelper.GetKeyFromKeyName(key, RegistryViewHelper.RegistryView.Registry64, false);
                 if (keyBase == null)
-                    keyBase = RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry32, false);
+                    keyBase = RegistryViewHelper.GetKeyFromKeyName(key, RegistryViewHelper.RegistryView.Registry32, false);
     
                 if (keyBase != null)
                 using (keyBase)
                 {
-                    object val = keyBase.GetValue(valueName);
-                    return val;
+                    return keyBase.GetValue(valueName);
                 }
             }
             catch (Exception e)

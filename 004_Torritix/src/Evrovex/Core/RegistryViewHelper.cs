@@ -7,7 +7,7 @@ namespace Torritix.Core
     /// <summary>
     /// Opens keys in an explicit 32- or 64-bit registry view.
     /// </summary>
-    public class RegistryFake4
+    public class RegistryViewHelper
     {
         public enum RegistryView
         {
