@@ -1025,8 +1025,11 @@ namespace Torritix.ClientFulfillmentService
 
                 if(!State.Default.PendingUpdateCalls.IsEmpty)
                 {
-                    lock (_actions) _actions.AddFirst(CreateActionPushPendingUpdateCalls());
-                    lock (_actions) _actions.AddFirst(CreateActionWait(60));
+                    lock (_actions)
+                    {
+                        _actions.AddFirst(CreateActionPushPendingUpdateCalls());
+                        _actions.AddFirst(CreateActionWait(60));
+                    }
                 }
                 else
                 {
