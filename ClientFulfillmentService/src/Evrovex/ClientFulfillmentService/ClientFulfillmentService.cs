@@ -192,8 +192,8 @@ namespace Torritix.Evrovex.ClientFulfillmentService
                     Log.InfoFormat("Not checking AppConfig becuase this is a commercial platform and app config has already been processed once.");
                     checkAppConfig = false;
                     // Use the polling frequencies saved when app config was processed.
-                    this.FastPollingFrequencyMin = int.Parse(RegistryHelper.GetSetting("FastPollingFrequencyMin", this.FastPollingFrequencyMin.ToString()));
-                    this.SlowPollingFrequencyMin = int.Parse(RegistryHelper.GetSetting("SlowPollingFrequencyMin", this.SlowPollingFrequencyMin.ToString()));
+                    this.FastPollingFrequencyMin = RegistryHelper.GetSetting("FastPollingFrequencyMin", this.FastPollingFrequencyMin);
+                    this.SlowPollingFrequencyMin = RegistryHelper.GetSetting("SlowPollingFrequencyMin", this.SlowPollingFrequencyMin);
                 }
                 else
                 {

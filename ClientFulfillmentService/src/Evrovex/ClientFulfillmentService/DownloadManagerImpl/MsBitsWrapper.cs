@@ -355,8 +355,8 @@ namespace Torritix.Evrovex.ClientFulfillmentService.DownloadManagerImpl
 		private void SetDefaultSettings(IBackgroundCopyJob job)
 		{
 			job.SetNotifyInterface( this );
-			// The flags value 11 sets the bits for transferred, error and modification
-			// notifications, matching the three callbacks below.
+			// Transferred, error and modification notifications, matching the three callbacks
+			// below.
 			job.SetNotifyFlags( (uint)(MsBitsNotifyFlags.BgNotifyJobTransferred | MsBitsNotifyFlags.BgNotifyJobError | MsBitsNotifyFlags.BgNotifyJobModification) );
 			job.SetMinimumRetryDelay( 10 ); // 10 seconds
 			job.SetPriority( BG_JOB_PRIORITY.BG_JOB_PRIORITY_FOREGROUND );
